@@ -1,0 +1,3 @@
+namespace PriroNor.Services.Committees;
+
+public sealed record SeatingOutcome(int StudentsNumbered, int CommitteesUsed);
