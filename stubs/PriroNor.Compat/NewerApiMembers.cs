@@ -1,6 +1,6 @@
 // Stand-ins for members of string, char, Math, Enum and LINQ that .NET Core added and net48 lacks
 // (string.Contains/Replace/IndexOf with StringComparison, char.IsAsciiDigit, Math.Clamp, Enum.GetValues<T>,
-// Enumerable.Chunk/ToHashSet, GetValueOrDefault). Called members only, written as C# 14 extension members
+// Enumerable.Chunk, GetValueOrDefault). Called members only, written as C# 14 extension members
 // so the callers' lines compile as written.
 namespace System
 {
@@ -69,10 +69,6 @@ namespace System.Linq
                 }
                 if (chunk.Count > 0) yield return chunk.ToArray();
             }
-
-            public HashSet<TSource> ToHashSet() => new(source);
-
-            public HashSet<TSource> ToHashSet(IEqualityComparer<TSource>? comparer) => new(source, comparer);
         }
     }
 }

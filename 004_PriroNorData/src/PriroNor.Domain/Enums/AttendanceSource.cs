@@ -1,0 +1,9 @@
+namespace PriroNor.Domain.Enums;
+
+/// <summary>مصدر البصمة.</summary>
+public enum AttendanceSource
+{
+    Device,
+    Barcode,
+    Manual,
+}

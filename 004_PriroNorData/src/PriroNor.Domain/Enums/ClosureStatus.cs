@@ -1,0 +1,8 @@
+namespace PriroNor.Domain.Enums;
+
+/// <summary>يوم حضور مقفل لا تغيّره المزامنة.</summary>
+public enum ClosureStatus
+{
+    Open,
+    Locked,
+}

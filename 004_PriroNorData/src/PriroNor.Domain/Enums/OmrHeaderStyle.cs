@@ -1,0 +1,8 @@
+namespace PriroNor.Domain.Enums;
+
+public enum OmrHeaderStyle
+{
+    Official,
+    OfficialAbove,
+    SideColumn,
+}

@@ -1,0 +1,14 @@
+namespace PriroNor.Domain.Enums;
+
+public enum OmrSectionKind
+{
+    MultipleChoice,
+    TrueFalse,
+    Matching,
+    Essay,
+    Completion,
+    Practical,
+    ExtraMarks,
+    Score,
+    WritingLines,
+}

@@ -1,0 +1,7 @@
+namespace PriroNor.Domain.Enums;
+
+public enum OmrSheetLanguage
+{
+    Arabic,
+    English,
+}

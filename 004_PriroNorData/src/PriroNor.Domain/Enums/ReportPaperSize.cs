@@ -1,0 +1,8 @@
+namespace PriroNor.Domain.Enums;
+
+public enum ReportPaperSize
+{
+    A4,
+    A5,
+    Quarter,
+}
