@@ -250,7 +250,7 @@ public sealed class BehaviorService
         var deduction = action.Deduction > 0 ? type.Deduction ?? action.Deduction : 0m;
 
         return Result<EscalationPreview>.Success(
-            new EscalationPreview(order, previous, action, deduction, LastStep: order >= actions.Count));
+            new EscalationPreview(order, previous, action, deduction, IsLastAction: order >= actions.Count));
     }
 
     /// <summary>

@@ -74,6 +74,7 @@ public sealed class AttendanceSyncService
         outcome.CapacityWarning = response.DeviceStatus?.CapacityWarning;
 
         await StoreRecordsAsync(device, response.Records, outcome, ct);
+        await _db.SaveChangesAsync(ct); // الملخصات تُحسب من البصمات المخزّنة.
         await RebuildSummariesAsync(response.Records, outcome, ct);
 
         device.LastSyncUtc = _clock.UtcNow;
@@ -111,8 +112,8 @@ public sealed class AttendanceSyncService
         // ربط رقم الجهاز بالطالب.
         var studentByDeviceUser = await _db.Students
             .Where(s => s.DeviceUserId != null)
-            .Select(s => new { s.Id, s.DeviceUserId })
-            .ToDictionaryAsync(s => s.DeviceUserId!.Value, s => s.Id, ct);
+            .Select(s => new { s.Id, s.DeviceUserId, s.FullName })
+            .ToDictionaryAsync(s => s.DeviceUserId!.Value, s => (s.Id, s.FullName), ct);
 
         foreach (var record in records.OrderBy(r => r.PunchTime))
         {
@@ -124,7 +125,8 @@ public sealed class AttendanceSyncService
                 continue;
             }
 
-            studentByDeviceUser.TryGetValue(record.UserNumber, out var studentId);
+            studentByDeviceUser.TryGetValue(record.UserNumber, out var student);
+            var studentId = student.Id;
             if (studentId == 0) outcome.UnmatchedUsers++;
 
             _db.AttendanceRecords.Add(new AttendanceRecord
@@ -132,6 +134,7 @@ public sealed class AttendanceSyncService
                 DeviceId = device.Id,
                 StudentId = studentId == 0 ? null : studentId,
                 DeviceUserNumber = record.UserNumber,
+                PersonName = student.FullName,
                 PunchTime = record.PunchTime,
                 PunchType = MapPunchType(record.InOutMode),
                 VerifyMode = MapVerifyMode(record.VerifyMode),

@@ -94,16 +94,17 @@ public sealed class StudentLifecycleService
         await using var transaction = await _db.Database.BeginTransactionAsync(ct);
 
         var students = await _db.Students.Where(s => ids.Contains(s.Id) && s.IsActive)
-            .Include(s => s.Enrollments.Where(e => e.IsCurrent))
+            .Include(s => s.Enrollments)
             .ToListAsync(ct);
 
         var now = _clock.UtcNow;
         foreach (var student in students)
         {
             student.TerminationDate = now;
+            student.ModifiedAtUtc = now;
             student.RegistrationStatus = WithdrawnRegistration;
             student.EnrollmentStatus = WithdrawnEnrollment;
-            foreach (var enrollment in student.Enrollments)
+            foreach (var enrollment in student.Enrollments.Where(e => e.IsCurrent))
             {
                 enrollment.TerminationCause = WithdrawnEnrollment;
                 enrollment.TerminationDate = now;
@@ -133,7 +134,7 @@ public sealed class StudentLifecycleService
 
         await using var transaction = await _db.Database.BeginTransactionAsync(ct);
         var students = await _db.Students.Where(s => ids.Contains(s.Id) && !s.IsActive)
-            .Include(s => s.Enrollments.Where(e => e.IsCurrent))
+            .Include(s => s.Enrollments)
             .ToListAsync(ct);
 
         foreach (var student in students)
@@ -141,7 +142,7 @@ public sealed class StudentLifecycleService
             student.TerminationDate = null;
             student.RegistrationStatus = "مستمر في الدراسة";
             student.EnrollmentStatus = "مستمر في الدراسة";
-            foreach (var enrollment in student.Enrollments)
+            foreach (var enrollment in student.Enrollments.Where(e => e.IsCurrent))
             {
                 enrollment.TerminationCause = null;
                 enrollment.TerminationDate = null;

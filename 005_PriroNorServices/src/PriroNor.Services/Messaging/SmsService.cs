@@ -411,7 +411,7 @@ namespace PriroNor.Services.Messaging
                     ApplyHeaders(request, draft);
                     using (HttpResponseMessage response = await http.SendAsync(request, ct))
                     {
-                        string text = Redact((await response.Content.ReadAsStringAsync(ct)).Trim(), draft);
+                        string text = Redact((await response.Content.ReadAsStringAsync()).Trim(), draft);
                         if (!response.IsSuccessStatusCode)
                         {
                             int statusCode = (int)response.StatusCode;
@@ -483,7 +483,7 @@ namespace PriroNor.Services.Messaging
                     }
                     using (HttpResponseMessage response = await http.SendAsync(request, ct))
                     {
-                        string reply = (await response.Content.ReadAsStringAsync(ct)).Trim();
+                        string reply = (await response.Content.ReadAsStringAsync()).Trim();
                         string redactedReply = Redact(reply, settings);
                         if (!response.IsSuccessStatusCode)
                         {

@@ -118,7 +118,7 @@ public static class NoorGradeFile
         if (raw.Length == 0) return MarkStatus.None;
         if (raw.Contains('غ', StringComparison.Ordinal)) return MarkStatus.Absent;
         if (raw.Contains('ح', StringComparison.Ordinal)) return MarkStatus.None; // حاضر = عليه درجة
-        if (raw.Contains('ض', StringComparison.Ordinal)) return MarkStatus.None;
+        if (raw.Contains('ض', StringComparison.Ordinal)) return MarkStatus.Suspended;
         return MarkStatus.None;
     }
 
@@ -126,14 +126,13 @@ public static class NoorGradeFile
     private static Encoding DetectEncoding(string path)
     {
         using var fs = File.OpenRead(path);
-        Span<byte> bom = stackalloc byte[4];
-        var read = fs.Read(bom);
+        var bom = new byte[4];
+        var read = fs.Read(bom, 0, bom.Length);
         if (read >= 3 && bom[0] == 0xEF && bom[1] == 0xBB && bom[2] == 0xBF) return new UTF8Encoding(true);
         if (read >= 2 && bom[0] == 0xFF && bom[1] == 0xFE) return Encoding.Unicode;
         if (read >= 2 && bom[0] == 0xFE && bom[1] == 0xFF) return Encoding.BigEndianUnicode;
         try
         {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             return Encoding.GetEncoding(1256);
         }
         catch (Exception)

@@ -195,11 +195,11 @@ public static class NoorGradeSheet
     }
 
     private static List<string> ExtractRows(string table)
-        => Regex.Matches(table, "<tr[^>]*>(.*?)</tr>", RegexOptions.IgnoreCase | RegexOptions.Singleline)
+        => Regex.Matches(table, "<tr[^>]*>(.*?)</tr>", RegexOptions.IgnoreCase | RegexOptions.Singleline).Cast<Match>()
             .Select(m => m.Groups[1].Value).ToList();
 
     private static List<string> ExtractCells(string row)
-        => Regex.Matches(row, "<t[dh][^>]*>(.*?)</t[dh]>", RegexOptions.IgnoreCase | RegexOptions.Singleline)
+        => Regex.Matches(row, "<t[dh][^>]*>(.*?)</t[dh]>", RegexOptions.IgnoreCase | RegexOptions.Singleline).Cast<Match>()
             .Select(m => m.Groups[1].Value).ToList();
 
     private static string? FirstElementId(string cell, string tag)

@@ -1,5 +1,4 @@
 using PriroNor.Data;
-using PriroNor.Data.Extensions;
 using Microsoft.EntityFrameworkCore;
 using PriroNor.Domain.Abstractions;
 using PriroNor.Domain.Entities;
