@@ -23,7 +23,7 @@ internal class Program
 
         Log($"بدأ الجسر. الأنبوب: {pipeName}. العملية: {(Environment.Is64BitProcess ? 64 : 32)}-بت.");
 
-        if (Environment.Is64BitProcess)
+        if (OperatingSystem.IsWindows() && Environment.Is64BitProcess)
         {
             // مكتبة zkemkeeper تتطلب عملية 32-بت.
             Log("خطأ: الجسر يعمل 64-بت. مكتبة zkemkeeper تتطلب عملية 32-بت.");

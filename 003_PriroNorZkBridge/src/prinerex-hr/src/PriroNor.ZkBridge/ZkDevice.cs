@@ -17,13 +17,16 @@ public sealed class ZkDevice : IDisposable
     private bool _connected;
     private int _machineNumber = 1;
 
-    public static bool IsDriverInstalled => Type.GetTypeFromProgID(ProgId) is not null;
+    // Off Windows the device library is its stand-in (stubs/ZkDeviceStandIn).
+    private static Type? ComType() => OperatingSystem.IsWindows() ? Type.GetTypeFromProgID(ProgId) : Type.GetType(ProgId + ", ZkDeviceStandIn");
+
+    public static bool IsDriverInstalled => ComType() is not null;
 
     public bool IsConnected => _connected;
 
     public void Connect(ZkDeviceInfo device)
     {
-        _type = Type.GetTypeFromProgID(ProgId)
+        _type = ComType()
             ?? throw new InvalidOperationException(
                 "مكتبة جهاز البصمة (zkemkeeper) غير مسجّلة على هذا الجهاز. ثبّت تعريف ZKTeco ثم أعد المحاولة.");
 
