@@ -2,7 +2,7 @@
 // which net48 lacks.
 namespace System;
 
-public static class StringCharTests
+public static class StringCharMembers
 {
     extension(string text)
     {
