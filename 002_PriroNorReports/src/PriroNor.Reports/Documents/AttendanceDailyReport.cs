@@ -49,13 +49,13 @@ public sealed class AttendanceDailyReport : SchoolReportDocument
 
     private void ComposeStatistics(IContainer container)
     {
-        var counts = Enum.GetValues<AttendanceStatus>()
+        var counts = Enum.GetValues<AttendanceStatus>().Distinct()
             .ToDictionary(s => s, s => _rows.Count(r => r.Status == s));
 
         container.Row(row =>
         {
             row.Spacing(6);
-            foreach (AttendanceStatus status in Enum.GetValues<AttendanceStatus>())
+            foreach (AttendanceStatus status in Enum.GetValues<AttendanceStatus>().Distinct())
             {
                 if (counts[status] == 0 && status != AttendanceStatus.Present) continue;
                 row.RelativeItem().Background(ReportTheme.ForStatus(status)).Border(0.5f).BorderColor("#C7CED6").Padding(6).Column(c =>
@@ -119,7 +119,7 @@ public sealed class AttendanceDailyReport : SchoolReportDocument
         container.Row(row =>
         {
             row.Spacing(10);
-            foreach (AttendanceStatus status in Enum.GetValues<AttendanceStatus>())
+            foreach (AttendanceStatus status in Enum.GetValues<AttendanceStatus>().Distinct())
             {
                 row.AutoItem().Row(item =>
                 {

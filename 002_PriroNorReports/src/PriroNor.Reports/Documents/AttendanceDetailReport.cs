@@ -161,7 +161,7 @@ public sealed class AttendanceDetailReport : SchoolReportDocument
         {
             row.Spacing(6);
             Box(row, "أيام السجل", Bidi.Number(person.Days.Count), "#FFFFFF");
-            foreach (var status in Enum.GetValues<AttendanceStatus>())
+            foreach (var status in Enum.GetValues<AttendanceStatus>().Distinct())
             {
                 var count = person.Count(status);
                 if (count == 0 && status is not (AttendanceStatus.Present or AttendanceStatus.Absent))

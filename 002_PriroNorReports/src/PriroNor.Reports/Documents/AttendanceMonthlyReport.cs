@@ -122,7 +122,7 @@ public sealed class AttendanceMonthlyReport : SchoolReportDocument
         container.Row(row =>
         {
             row.Spacing(10);
-            foreach (var status in Enum.GetValues<AttendanceStatus>())
+            foreach (var status in Enum.GetValues<AttendanceStatus>().Distinct())
             {
                 row.AutoItem().Row(item =>
                 {

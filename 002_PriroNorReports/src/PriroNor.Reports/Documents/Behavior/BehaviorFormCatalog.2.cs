@@ -6,13 +6,7 @@ namespace PriroNor.Reports.Documents.Behavior;
 /// <summary>
 /// بطاقة النموذج: ما هو، وما درجة حساسيّته، وهل يلزم ختم المدرسة.
 /// </summary>
-public sealed record BehaviorFormInfo(
-    BehaviorFormKind Kind,
-    string Title,
-    FormSecrecy Secrecy,
-    bool NeedsStudent,
-    bool OfficialStamp,
-    string Description);
+public sealed partial record BehaviorFormInfo;
 
 /// <summary>
 /// سجلّ نماذج السلوك والمواظبة.

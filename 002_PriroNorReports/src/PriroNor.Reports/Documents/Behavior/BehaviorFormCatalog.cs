@@ -3,7 +3,7 @@ namespace PriroNor.Reports.Documents.Behavior;
 /// <summary>
 /// One behavior form in the list: what it produces and what data it needs.
 /// </summary>
-public sealed record BehaviorFormInfo(
+public sealed partial record BehaviorFormInfo(
     BehaviorFormKind Kind,
     string Title,
     FormSecrecy Secrecy,

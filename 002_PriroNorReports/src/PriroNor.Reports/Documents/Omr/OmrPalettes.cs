@@ -1,3 +1,5 @@
+using PriroNor.Domain.Enums;
+
 namespace PriroNor.Reports.Documents.Omr;
 
 /// <summary>An answer-band colour scheme.</summary>

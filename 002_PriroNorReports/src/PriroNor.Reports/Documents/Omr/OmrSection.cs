@@ -9,15 +9,15 @@ namespace PriroNor.Reports.Documents.Omr;
 /// </summary>
 /// <param name="Kind">Which marking grid the group carries.</param>
 /// <param name="Count">How many boxes the group's number has.</param>
-/// <param name="Options">
+/// <param name="OptionsPerQuestion">
 ///     Marking boxes per digit position when <paramref name="Kind"/> is
 ///     <see cref="OmrSectionKind.MultipleChoice"/>.
 /// </param>
-/// <param name="Columns">How many digits to lay out across.</param>
-/// <param name="ScoreMax">
+/// <param name="DifficultyColumns">How many digits to lay out across.</param>
+/// <param name="Marks">
 ///     Highest score a <see cref="OmrSectionKind.Score"/> group lets the checker mark.
 /// </param>
-/// <param name="ScoreStep">
+/// <param name="RatingStep">
 ///     Value of one box in a <see cref="OmrSectionKind.Score"/> group; <c>0</c> is the default.
 /// </param>
 /// <param name="TitleArabic">Arabic group title.</param>
@@ -31,10 +31,10 @@ namespace PriroNor.Reports.Documents.Omr;
 public sealed record OmrSection(
     OmrSectionKind Kind,
     int Count,
-    int Options = 0,
-    int Columns = 1,
-    decimal ScoreMax = 0m,
-    decimal ScoreStep = 0m,
+    int OptionsPerQuestion = 0,
+    int DifficultyColumns = 1,
+    decimal Marks = 0m,
+    decimal RatingStep = 0m,
     string? TitleArabic = null,
     string? TitleEnglish = null,
     int Group = 0,

@@ -83,7 +83,7 @@ public sealed partial class OmrSheetDocument : IDocument
             var page = template.PageSize();
             var margin = Compact ? 10f : 14f;
             var height = page.Height - (2 * margin);
-            if (template.HeaderStyle == OmrHeaderStyle.OfficialAbove)
+            if (template.HeaderStyle != OmrHeaderStyle.SideColumn)
             {
                 // The official header sits above the sections and takes its own height.
                 height -= Compact ? 162f : 196f;
@@ -728,7 +728,7 @@ public sealed partial class OmrSheetDocument : IDocument
     private int EffectiveColumns(OmrSection section)
     {
         plan ??= BuildPlan();
-        return plan.TryGetValue(section, out var chosen) ? chosen : FitWidth(section, section.Columns);
+        return plan.TryGetValue(section, out var chosen) ? chosen : FitWidth(section, section.DifficultyColumns);
     }
 
     private const float ColumnGap = 3;
@@ -771,7 +771,7 @@ public sealed partial class OmrSheetDocument : IDocument
             .ToList();
         foreach (var section in sections)
         {
-            columns[section] = FitWidth(section, section.Columns);
+            columns[section] = FitWidth(section, section.DifficultyColumns);
         }
         plan = columns;
         return plan = SpreadToFit(columns, sections);
@@ -941,7 +941,7 @@ public sealed partial class OmrSheetDocument : IDocument
     {
         var possible = ScoreLabels(section).Length;
         // A section asking for columns wraps its strip at that many bubbles.
-        return section.Columns <= 1 ? possible : Math.Min(section.Columns, possible);
+        return section.DifficultyColumns <= 1 ? possible : Math.Min(section.DifficultyColumns, possible);
     }
 
     private void ComposeScoreStrip(IContainer container, OmrSection section)
@@ -1017,7 +1017,7 @@ public sealed partial class OmrSheetDocument : IDocument
     {
         OmrSectionKind.TrueFalse => Text.TrueFalseLabels,
         OmrSectionKind.MultipleChoice or OmrSectionKind.Matching
-            => Text.Letters.Take(Math.Clamp(section.Options == 0 ? 4 : section.Options, 2, Text.Letters.Length)).ToArray(),
+            => Text.Letters.Take(Math.Clamp(section.OptionsPerQuestion == 0 ? 4 : section.OptionsPerQuestion, 2, Text.Letters.Length)).ToArray(),
         // Essay and Completion place one mark from an ordered score ladder.
         OmrSectionKind.Essay or OmrSectionKind.Completion => ScoreLabels(section),
         _ => Array.Empty<string>()
@@ -1025,8 +1025,8 @@ public sealed partial class OmrSheetDocument : IDocument
 
     private string[] ScoreLabels(OmrSection section)
     {
-        var step = section.ScoreStep <= 0 ? 1 : section.ScoreStep;
-        var end = section.ScoreMax <= 0 ? 1 : section.ScoreMax;
+        var step = section.RatingStep <= 0 ? 1 : section.RatingStep;
+        var end = section.Marks <= 0 ? 1 : section.Marks;
         var labels = new List<string>();
         for (decimal score = 0; score <= end + 0.0001m; score += step)
         {

@@ -121,12 +121,10 @@ public static class OmrTemplateCatalog
 
         // --- Plain templates ----------------------------------------------
         new("Empty", "ترويسة فقط — لورق التظليل الجاهز", "Header only — for pre-printed sheets",
-            ReportPaperSize.A4, ReportOrientation.Portrait, OmrHeaderStyle.Official, [],
-            HasAnswerSlots: false),
+            ReportPaperSize.A4, ReportOrientation.Portrait, OmrHeaderStyle.Official, []),
 
         new("JPG", "ترويسة مع تصميم مرفوع", "Header with uploaded design",
-            ReportPaperSize.A4, ReportOrientation.Portrait, OmrHeaderStyle.Official, [],
-            HasAnswerSlots: false),
+            ReportPaperSize.A4, ReportOrientation.Portrait, OmrHeaderStyle.Official, []),
     ];
 
     /// <summary>Looks a template up by code; throws when the code is unknown.</summary>
