@@ -175,7 +175,7 @@ internal static class Program
         ActivatorUtilities.CreateInstance<TeacherImportService>(_host.Services, db);
 
     private static SmsService MakeSmsService(PriroNorDbContext db) =>
-        ActivatorUtilities.CreateInstance<SmsService>(_host.Services, db);
+        new SmsService(db, _host.Get<System.Net.Http.IHttpClientFactory>().CreateClient(AppHost.SmsHttpClientName));
 
     private static BehaviorService MakeBehaviorService(PriroNorDbContext db) =>
         ActivatorUtilities.CreateInstance<BehaviorService>(_host.Services, db);

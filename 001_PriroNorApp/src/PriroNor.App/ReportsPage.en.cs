@@ -6,6 +6,7 @@ using QuestPDF.Infrastructure;
 using PriroNor.Controls.Forms;
 using PriroNor.Data;
 using PriroNor.Domain.Entities;
+using PriroNor.Domain.Enums;
 using PriroNor.Reports.Documents;
 using PriroNor.Reports.Documents.Omr;
 using PriroNor.Reports.Infrastructure;
@@ -54,11 +55,12 @@ namespace PriroNor.App.Views
                     Logo = context.Logo,
                     ExamDate = examDate,
                     StudentName = r.FullName,
-                    StudentNationalId = r.NationalId,
+                    NationalId = r.NationalId,
+                    SeatNumber = r.SeatNumber,
                     Grade = r.Grade,
                     Classroom = r.Classroom,
-                    ExamCommittee = r.Committee,
-                    ExamRoom = r.Room
+                    CommitteeName = r.Committee,
+                    CommitteeRoom = r.Room
                 })
                 .ToList();
             return new OmrSheetDocument(template, sheets, language);

@@ -186,7 +186,7 @@ public class SrPdfPreview : Panel, IThemedControl
         for (var row = 0; row < height; row++)
             Marshal.Copy(bgra, row * width * 4, data.Scan0 + row * data.Stride, width * 4);
         raw.UnlockBits(data);
-        var page = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+        var page = new Bitmap(width, height, PixelFormat.Format32bppArgb);
         using var g = Graphics.FromImage(page);
         g.Clear(Color.White);
         g.DrawImageUnscaled(raw, 0, 0);

@@ -198,8 +198,9 @@ public partial class MainShell: SrForm {
         }
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e) {
-        base.OnDpiChanged(e);
+    // Mono لا يعرف OnDpiChanged: تُطبَّق دقة الشاشة حين تُنشأ النافذة.
+    protected override void OnHandleCreated(EventArgs e) {
+        base.OnHandleCreated(e);
         RefreshRasdFrame();
         SetSidebarCollapsed(_sidebarCollapsed);
         FitNavigationWidths();

@@ -1,15 +1,10 @@
-using FontAwesome.Sharp;
 using Microsoft.EntityFrameworkCore;
 using QuestPDF.Helpers;
-using PriroNor.App.Di;
-using PriroNor.App.Views.Forms;
-using PriroNor.Controls.Controls.Shared;
 using PriroNor.Controls.Forms;
 using PriroNor.Data;
 using PriroNor.Domain.Enums;
 using PriroNor.Reports.Documents;
 using PriroNor.Reports.Infrastructure;
-using PriroNor.Services.StudentImports;
 namespace PriroNor.App.Views;
 
 public sealed partial class ReportsPage : SrPage
@@ -45,9 +40,9 @@ public sealed partial class ReportsPage : SrPage
                 g.First().NationalId,
                 g.First().Classroom,
                 g.ToDictionary(x => x.Date.Day, x => x.Status),
+                g.Count(x => x.Status == AttendanceStatus.Present),
                 g.Count(x => x.Status == AttendanceStatus.Absent),
                 g.Count(x => x.Status == AttendanceStatus.Late),
-                g.Count(x => x.Status == AttendanceStatus.Excused),
                 g.Sum(x => x.LateMinutes)))
             .OrderBy(r => r.Name)
             .ToList();

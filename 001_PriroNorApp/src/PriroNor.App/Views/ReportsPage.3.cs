@@ -74,11 +74,11 @@ public sealed partial class ReportsPage : SrPage
             .ThenBy(s => s.SeatNumber)
             .Select(s => new SeatCardRow(
                 s.FullName, s.NationalId,
-                s.Grade.Name + " / " + s.Classroom.Name,
-                s.Section.Name, s.SeatNumber))
+                s.SeatNumber, s.ExamCommittee!.Name, s.ExamRoom!.Name,
+                s.Grade.Name, s.Classroom.Name))
             .ToListAsync();
 
         return rows.Count == 0 ? null
-            : new SeatCardReport(context, options, rows);
+            : new SeatCardsReport(context, options, rows);
     }
 }

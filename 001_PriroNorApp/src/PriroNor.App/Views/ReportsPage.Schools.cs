@@ -51,8 +51,8 @@ public sealed partial class ReportsPage
                 group.First().GuardianPhone,
                 group.Count(),
                 group.Count(row => row.Status == AttendanceStatus.Absent),
-                group.Count(row => row.Status == AttendanceStatus.Late),
                 group.Count(row => row.Status == AttendanceStatus.Excused),
+                group.Count(row => row.Status == AttendanceStatus.Late),
                 group.Sum(row => row.LateMinutes),
                 group.Where(row => row.Status == AttendanceStatus.Absent)
                     .Select(row => (DateOnly?)row.Date)
@@ -71,6 +71,6 @@ public sealed partial class ReportsPage
                 from,
                 to,
                 followUps,
-                priorityThresholdAbsentDays: 3);
+                alertThreshold: 3);
     }
 }

@@ -412,4 +412,6 @@ public sealed class StudentsPage : SrPage
     {
         public override string ToString() => Label;
     }
+
+    private enum StudentSortMode { NoorOrder, Alphabetical, SeatNumber }
 }

@@ -6,15 +6,13 @@ using PriroNor.Controls;
 using PriroNor.Controls.Forms;
 using System.Net.Http;
 using PriroNor.Reports.Documents;
-using PriroNor.Reports.Excel;
 using PriroNor.Reports.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace PriroNor.App.Views;
 
-public sealed class ReportsPage : SrPage
+public sealed partial class ReportsPage : SrPage
 {
     private async Task<QuestPDF.Infrastructure.IDocument?> BuildBehaviorPdfAsync(
         DateOnly from,
@@ -79,56 +77,11 @@ public sealed class ReportsPage : SrPage
                 var first = g.First();
                 decimal totalDeduction = g.Sum(x => x.Deduction);
                 var award = awards.FirstOrDefault(a => a.StudentId == g.Key)?.Points ?? 0m;
-                return new BehaviorSummaryRow(first.StudentName, first.NationalId, first.Grade, first.Classroom, g.Count(), totalDeduction, award, Math.Max(0m, 100m - totalDeduction));
+                return new BehaviorSummaryRow(first.StudentName, first.NationalId, first.Grade, first.Classroom, g.Count(), totalDeduction, award, Math.Max(0m, 80m - totalDeduction) + Math.Min(20m, award));
             })
             .OrderBy(s => s.Total)
             .ToList();
 
         return new BehaviorReport(context, options, from, to, Array.Empty<BehaviorReportRow>(), summary, detailed: false);
-    }
-
-    private async Task<QuestPDF.Infrastructure.IDocument?> BuildStudentsCardPdfAsync(PriroNorDbContext db, PriroNor.Reports.Infrastructure.ReportContext context, PriroNor.Reports.Infrastructure.ReportOptions options)
-    {
-        var list = await db.Students
-            .AsNoTracking()
-            .Where(student => student.IsActive)
-            .Select(student => new
-            {
-                student.NationalId,
-                student.RegisterNo,
-                student.FullName,
-                student.FatherName,
-                student.BirthDate,
-                student.Gender,
-                Grade = student.Grade != null ? student.Grade.Name : null,
-                Classroom = student.Classroom != null ? student.Classroom.Name : null,
-                student.GuardianName,
-                student.GuardianPhone,
-                student.EmergencyPhone,
-                student.Address
-            })
-            .ToListAsync();
-
-        if (list.Count == 0) return null;
-
-        var rows = list.Select(student => new StudentCardRow(
-                student.NationalId,
-                student.RegisterNo,
-                student.FullName,
-                student.FatherName,
-                student.BirthDate,
-                student.Gender,
-                student.Grade,
-                student.Classroom,
-                student.GuardianName,
-                student.GuardianPhone,
-                student.EmergencyPhone,
-                string.IsNullOrWhiteSpace(student.Address) ? "-" : student.Address))
-            .OrderBy(r => r.Grade)
-            .ThenBy(r => r.Classroom)
-            .ThenBy(r => r.FullName)
-            .ToList();
-
-        return new StudentCardReport(context, options, rows);
     }
 }

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using PriroNor.App.Services;
 using PriroNor.Controls.Forms;
-using PriroNor.Controls.Primitives;
 using PriroNor.Data;
 using PriroNor.Domain.Enums;
 using PriroNor.Reports.Documents;

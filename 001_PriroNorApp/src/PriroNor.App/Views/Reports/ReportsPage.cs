@@ -2,13 +2,7 @@ namespace PriroNor.App.Views;
 
 using Microsoft.EntityFrameworkCore;
 
-using PriroNor.App.Controller.Reports;
-using PriroNor.App.Services.Reports;
-using PriroNor.Controls.Buttons;
-using PriroNor.Controls.Cards;
 using PriroNor.Controls.Forms;
-using PriroNor.Controls.Grids;
-using PriroNor.Controls.Inputs;
 using PriroNor.Domain.Enums;
 using PriroNor.Reports.Documents;
 using PriroNor.Reports.Infrastructure;

@@ -46,14 +46,14 @@ public sealed class PageToolbar : FlowLayoutPanel, IThemedControl
     }
 
     public SrButton AddButton(string text, SrIcon glyph, SrButtonVariant variant = SrButtonVariant.Filled,
-        AccentRole role = AccentRole.Primary)
+        AccentRole accent = AccentRole.Primary)
     {
         var button = new SrButton
         {
             Text = text,
             Glyph = glyph,
             Variant = variant,
-            Role = variant == SrButtonVariant.Filled ? role : AccentRole.Default,
+            Role = variant == SrButtonVariant.Filled ? accent : AccentRole.Default,
             Height = 38,
             Margin = new Padding(0, 0, 8, 8),
 

@@ -2,7 +2,6 @@ using System.Drawing;
 using PriroNor.Controls;
 using PriroNor.Controls.Forms;
 using PriroNor.Controls.Layout;
-using PriroNor.Controls.Modern.RJControls;
 using PriroNor.Controls.Theming;
 using PriroNor.Data;
 using PriroNor.Domain.Abstractions;

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using PriroNor.ApiClient;
 using PriroNor.Controls;
 using PriroNor.Controls.Forms;
-using PriroNor.Controls.Modern.RJControls;
 using PriroNor.Controls.Theming;
 using PriroNor.Data;
 using PriroNor.Domain.Enums;
@@ -52,6 +51,7 @@ public sealed partial class ReportsPage : SrPage
     private readonly SrButton _openExternal;
 
     private bool _previewReady;
+    private enum GenerateMode { Preview, Save }
 
     public ReportsPage(Func<PriroNorDbContext> dbFactory, ReportService reports, AuthService auth)
     {
@@ -420,164 +420,24 @@ public sealed partial class ReportsPage : SrPage
 
         return kind.Code switch
         {
-            "students.roster" => await BuildRosterAsync(db, context, options, seats: false),
-            "students.seats" => await BuildRosterAsync(db, context, options, seats: true),
-            "students.cards" => await BuildCardsAsync(db, context, options),
+            "students.roster" => await BuildStudentRosterAsync(db, context, options, seats: false),
+            "students.seats" => await BuildStudentRosterAsync(db, context, options, seats: true),
+            "students.cards" => await BuildAllStudentsCardsAsync(db, context, options),
             "students.seatcards" => await BuildSeatCardsAsync(db, context, options),
-            "grades.sheet" => await BuildGradesAsync(db, context, options),
-            "committees.distribution" => await BuildCommitteesAsync(db, context, options),
-            "committees.members" => await BuildMembersAsync(db, context, options),
-            "committees.labels" => await BuildLabelsAsync(db, context, options),
-            "attendance.daily" => await BuildAttendanceAsync(db, context, options, to),
-            "attendance.monthly" => await BuildMonthlyAsync(db, context, options, to),
-            "attendance.detail" => await BuildDetailAsync(db, context, options, from, to),
-            "attendance.absence" => await BuildAbsenceAsync(db, context, options, from, to),
+            "grades.sheet" => await GradesSheetAsync(db, context, options),
+            "committees.distribution" => await BuildCommitteeDistributionAsync(db, context, options),
+            "committees.members" => await BuildCommitteeMembersDocument(db, context, options),
+            "committees.labels" => await RoomLabelsAsync(db, context, options),
+            "attendance.daily" => await BuildAttendanceDailyAsync(to, db, context, options),
+            "attendance.monthly" => await BuildAttendanceMonthlyDocument(db, context, options, to),
+            "attendance.detail" => await BuildAttendanceDetailReportAsync(from, to, db, context, options),
+            "attendance.absence" => await BuildAbsenceFollowUpDocumentAsync(db, context, options, from, to),
             "attendance.punchlog" => await BuildPunchLogAsync(db, context, options, from, to),
-            "behavior.detail" => await BuildBehaviorAsync(db, context, options, from, to, detail: true),
-            "behavior.summary" => await BuildBehaviorAsync(db, context, options, from, to, detail: false),
-            "exams.answersheet" => await BuildAnswerSheetAsync(db, context, options, blank: false),
-            "exams.answersheet.blank" => await BuildAnswerSheetAsync(db, context, options, blank: true),
+            "behavior.detail" => await BuildBehaviorPdfAsync(from, to, db, detailed: true, context, options),
+            "behavior.summary" => await BuildBehaviorPdfAsync(from, to, db, detailed: false, context, options),
+            "exams.answersheet" => await BuildPreparedSheetsAsync(context, blank: false, db),
+            "exams.answersheet.blank" => await BuildPreparedSheetsAsync(context, blank: true, db),
             _ => null,
         };
-    }
-
-    private static async Task<IDocument?> BuildRosterAsync(
-        PriroNorDbContext db, ReportContext context, ReportOptions options, bool seats)
-    {
-        var query = db.Students.AsNoTracking().Include(s => s.Grade).Include(s => s.Section)
-            .Where(s => s.Status == StudentStatus.Active);
-
-        var items = await query
-            .OrderBy(s => s.GradeId).ThenBy(s => s.SectionId).ThenBy(s => s.FullName)
-            .Select(s => new SeatingRow(
-                s.FullName, $"{s.Grade.Name} {s.Section.Name}", s.NationalId, s.StudentNumber, null))
-            .ToArrayAsync();
-
-        if (items.Length == 0) return null;
-
-        var doc = new SeatingDocument(items, context, options, seats)
-        {
-            Subtitle = context.AcademicYear,
-        };
-        return doc.BuildPages();
-    }
-
-    private static async Task<IDocument?> BuildCardsAsync(
-        PriroNorDbContext db, ReportContext context, ReportOptions options)
-    {
-        var students = await LoadStudentsAsync(db);
-        return students.Length == 0
-            ? null
-            : new StudentCardsDocument(students, context, options).BuildPages();
-    }
-
-    private static async Task<IDocument?> BuildSeatCardsAsync(
-        PriroNorDbContext db, ReportContext context, ReportOptions options)
-    {
-        var students = await LoadStudentsAsync(db);
-        return students.Length == 0
-            ? null
-            : new StudentCardsDocument(students, context, options, seatOnly: true).BuildPages();
-    }
-
-    private static async Task<IDocument?> BuildGradesAsync(
-        PriroNorDbContext db, ReportContext context, ReportOptions options)
-    {
-        var students = await LoadStudentsAsync(db);
-        return students.Length == 0 ? null : new GradeSheetDocument(students, context, options).BuildPages();
-    }
-
-    private static async Task<IDocument?> BuildCommitteesAsync(
-        PriroNorDbContext db, ReportContext context, ReportOptions options)
-    {
-        var exams = await db.Exams.AsNoTracking().Include(e => e.Subject)
-            .Include(e => e.Committees).ThenInclude(c => c.Rooms)
-            .ThenInclude(r => r.Seats).ThenInclude(s => s.Assignment).ThenInclude(a => a!.Student)
-            .OrderBy(e => e.ExamDate).ThenBy(e => e.Id)
-            .ToArrayAsync();
-
-        if (exams.Length == 0) return null;
-
-        var wanted = exams.Where(e => e.Committees.Count > 0).ToArray();
-        var infos = wanted.SelectMany(e => e.Committees).ToDictionary(c => c.Id, ToInfo);
-
-        var pages = wanted.Select((exam, i) =>
-        {
-            var doc = new CommitteeDocument(exam, infos, context, options)
-            {
-                Subtitle = $"{exam.ExamDate:yyyy-MM-dd} — {(exam.Period == ExamPeriod.Morning ? "صباحاً" : exam.Period == ExamPeriod.Afternoon ? "مساءً" : "مسائية")}",
-            };
-            return doc.BuildPages();
-        }).ToArray();
-
-        if (pages.Length == 0) return null;
-        if (pages.Length == 1) return pages[0];
-        return new CatalogDocument("توزيع اللجان", string.Join("  •  ", wanted.Select(e => e.ExamDate.ToString("yyyy-MM-dd")))) { Exams = wanted }.BuildPages();
-    }
-
-    private static async Task<IDocument?> BuildMembersAsync(
-        PriroNorDbContext db, ReportContext context, ReportOptions options)
-    {
-        var committees = await db.Committees.AsNoTracking().Include(c => c.Exam).Include(c => c.Members)
-            .Where(c => c.Members.Any())
-            .OrderBy(c => c.Exam.ExamDate).ThenBy(c => c.Id)
-            .ToArrayAsync();
-
-        if (committees.Length == 0) return null;
-
-        var rows = committees.Select(c => new CommitteeMembersDocument.Row(
-            c.Exam.SubjectName,
-            c.Code ?? c.Name,
-            c.Exam.ExamDate.ToString("yyyy-MM-dd"),
-            string.Join("، ", c.Members.Select(m => m.Role switch
-            {
-                CommitteeRole.Head => $"{m.TeacherName} (رئيس)",
-                CommitteeRole.Deputy => $"{m.TeacherName} (وكيل)",
-                _ => m.TeacherName,
-            }))))
-            .ToArray();
-
-        var doc = new CommitteeMembersDocument(rows, context, options) { Subtitle = context.AcademicYear };
-        return doc.BuildPages();
-    }
-
-    private static async Task<IDocument?> BuildLabelsAsync(
-        PriroNorDbContext db, ReportContext context, ReportOptions options)
-    {
-        var committees = await db.Committees.AsNoTracking()
-            .Include(c => c.Exam).Include(c => c.Rooms).ThenInclude(r => r.Seats)
-            .ThenInclude(s => s.Assignment).ThenInclude(a => a!.Student)
-            .OrderBy(c => c.Exam.ExamDate)
-            .ToArrayAsync();
-
-        var rows = committees.SelectMany(c => c.Rooms.SelectMany(r => r.Seats)).OrderBy(s => s.RoomId).ThenBy(s => s.SeatNumber)
-            .Select(s => new LabelRow(s.Assignment?.Student.FullName ?? "—", s.Assignment?.Student.StudentNumber ?? string.Empty,
-                s.Assignment is null ? "شاغر" : $"قاعة {s.Room.RoomNumber} • مكان {s.SeatNumber}", null))
-            .ToArray();
-
-        if (rows.Length == 0) return null;
-        return new GenericListDocument("لصاقات اللجان", context, options, ["الطالب", "رقم الطالب", "المكان"],
-            [.. rows.Select(r => (IReadOnlyList<string?>)new[] { r.Title, r.Subtitle, r.Meta })]).BuildPages();
-    }
-
-    // ---------------------------------------------------------------------
-    // Attendance
-    // ---------------------------------------------------------------------
-
-    private static async Task<IDocument?> BuildAttendanceAsync(
-        PriroNorDbContext db, ReportContext context, ReportOptions options, DateOnly date)
-    {
-        var query = from r in db.AttendanceRecords.AsNoTracking().Where(r => r.Date == date)
-                    join s in db.Students.AsNoTracking() on r.StudentId equals s.Id
-                    orderby s.ClassRoomId, s.FullName
-                    select new { s.FullName, ClassName = s.ClassRoomText };
-
-        var rows = await query.Take(500).ToArrayAsync();
-        if (rows.Length == 0) return null;
-
-        return new GenericListDocument(
-            $"تقرير حضور يوم {date:dd-MM-yyyy}", context, options,
-            ["الطالب", "الصف"],
-            rows.Select(r => (IReadOnlyList<string?>)new[] { r.FullName, r.ClassName }).ToArray()).BuildPages();
     }
 }
