@@ -25,14 +25,6 @@ public sealed class ReportsPageTests
 {
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-    // xunit shadow-copies assemblies but not the native pdfium the preview loads beside them.
-    static ReportsPageTests()
-    {
-        var shadow = Path.GetDirectoryName(typeof(Docnet.Core.DocLib).Assembly.Location)!;
-        if (shadow != AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pdfium.so"), Path.Combine(shadow, "pdfium.so"), overwrite: true);
-    }
-
     [Fact]
     public async Task Every_catalogue_report_is_previewed_as_a_pdf_with_its_title()
     {

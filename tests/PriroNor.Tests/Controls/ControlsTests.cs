@@ -32,10 +32,6 @@ public sealed class ControlsTests
     [Fact]
     public void Preview_shows_each_page_of_a_pdf()
     {
-        // xunit shadow-copies assemblies but not the native pdfium beside them.
-        var shadow = Path.GetDirectoryName(typeof(Docnet.Core.DocLib).Assembly.Location)!;
-        if (shadow != AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pdfium.so"), Path.Combine(shadow, "pdfium.so"), overwrite: true);
         var path = Path.Combine(Path.GetTempPath(), "prironor-preview-" + Guid.NewGuid().ToString("N") + ".pdf");
         File.WriteAllBytes(path, TwoPagePdf());
         try
