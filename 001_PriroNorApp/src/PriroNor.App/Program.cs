@@ -133,7 +133,7 @@ internal static class Program
     /// <summary>إنشاء شاشة الوحدة حسب مفتاحها.</summary>
     private static SrPage? CreatePage(string key) => key switch
     {
-        "dashboard" => new PriroNor.App.Shell.DashboardPage(),
+        "dashboard" => new PriroNor.App.Shell.DashboardPage(Db),
         "students" => new StudentsPage(Db),
         "withdrawn" => new WithdrawnStudentsPage(Db, MakeLifecycleService),
         "import" => new ImportPage(Db, MakeImportService, MakeLifecycleService, _host.Get<AuthService>()),

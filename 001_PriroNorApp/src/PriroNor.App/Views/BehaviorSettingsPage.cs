@@ -137,6 +137,7 @@ public sealed class BehaviorSettingsPage : SrPage
         {
             _dirty.Clear();
             _grid.CurrentCell = null;
+            _grid.AllowUserToAddRows = false; // Mono builds the new row from the columns present when it appears
             _grid.Rows.Clear();
             _grid.Columns.Clear();
             _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Id", Visible = false });
@@ -170,6 +171,7 @@ public sealed class BehaviorSettingsPage : SrPage
                     foreach (var p in await service.GetPositiveActionsAsync(ct)) _grid.Rows.Add(p.Id, p.Text, p.Points, p.SortOrder);
                     break;
             }
+            _grid.AllowUserToAddRows = true;
             Note($"{_grid.Rows.Count - 1} عنصراً.");
         }
         catch (Exception ex)

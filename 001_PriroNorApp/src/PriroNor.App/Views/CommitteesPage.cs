@@ -696,7 +696,7 @@ public sealed class CommitteesPage : SrPage
         AllowUserToAddRows = false,
         AllowUserToDeleteRows = false,
         AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.Fill,
-        EditMode = System.Windows.Forms.DataGridViewEditMode.EditOnEnter,
+        EditMode = System.Windows.Forms.DataGridViewEditMode.EditOnKeystrokeOrF2,
     };
 
     private static void NumericOnly(SrTextBox box) =>

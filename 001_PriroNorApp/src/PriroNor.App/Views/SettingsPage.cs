@@ -49,7 +49,7 @@ public sealed class SettingsPage : SrPage
         // العمود العريض يحوي حقول المدرسة — والحقول تملأه (Fill) ليسير الإدخال على طول الصف.
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 62));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 38));
-        grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 260));
+        grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 340));
         grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 150));
         grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         grid.Controls.Add(BuildSchoolCard(),     0, 0);

@@ -188,7 +188,7 @@ public sealed class TimetablePage : SrPage
             // المادة تُختار من القائمة لا تُدخَل حرّاً، فلا يُسند اسمٌ غير موجود.
             List<Lookup> subjects = (await db.Subjects.AsNoTracking().Where(s => s.IsActive)
                 .OrderBy(s => s.Code)
-                .Select(s => new { s.Id, Title = s.Code + " — " + s.Name })
+                .Select(s => new { s.Id, Title = s.Code.ToString() + " — " + s.Name })
                 .ToListAsync(ct))
                 .Select(s => new Lookup(s.Id, s.Title))
                 .ToList();

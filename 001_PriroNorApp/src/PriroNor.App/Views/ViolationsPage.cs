@@ -118,7 +118,7 @@ public sealed class ViolationsPage : SrPage
         refresh.Click += async (_, _) => await ReloadAsync();
         notify.Click += async (_, _) => await NotifyGuardianAsync();
         delete.Click += async (_, _) => await DeleteAsync();
-        add.Click += async (_, _) => await OpenAddAsync();
+        add.Click += async (_, _) => { cancel.PerformClick(); await OpenAddAsync(); };
         bulk.Click += async (_, _) => await OpenBulkAsync();
         execute.Click += async (_, _) => await MarkExecutedAsync();
         refer.Click += async (_, _) => await ReferAsync();
@@ -127,7 +127,7 @@ public sealed class ViolationsPage : SrPage
         absences.Click += async (_, _) => await ShowAbsenceAlertsAsync();
         cancel.Click += (_, _) => { _addPanel.Visible = false; _bulkMode = false; _studentList.Visible = false; _studentPicker.Visible = true; };
         save.Click += async (_, _) => await SaveAsync();
-        _studentSearch.TextChanged += (_, _) => FilterStudents();
+        _studentSearch.TextChanged += async (_, _) => { FilterStudents(); await OnStudentChangedAsync(); };
         _studentPicker.SelectedIndexChanged += async (_, _) => await OnStudentChangedAsync();
         _degreePicker.SelectedIndexChanged += async (_, _) => await LoadTypesAsync();
         _typePicker.SelectedIndexChanged += async (_, _) => await UpdatePreviewAsync();
@@ -470,6 +470,7 @@ public sealed class ViolationsPage : SrPage
             .ToListAsync();
         _students = _students.OrderBy(s => s.Name, Services.ArabicNameComparer.Instance).ToList();
         FilterStudents();
+        await OnStudentChangedAsync();
 
         var degrees = await service.GetDegreesAsync();
         _binding = true;

@@ -44,7 +44,7 @@ public static class ThemeManager
     {
         switch (control)
         {
-            case ListBox or TextBoxBase or ComboBox or UpDownBase or DateTimePicker:
+            case ListBox or TextBoxBase or ComboBox or UpDownBase:
                 control.BackColor = theme.Surface;
                 control.ForeColor = theme.TextPrimary;
                 break;

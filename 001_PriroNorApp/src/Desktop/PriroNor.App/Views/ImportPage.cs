@@ -629,7 +629,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
         _progress.Visible = busy;
         Cursor = busy ? Cursors.WaitCursor : Cursors.Default;
 
-        if (!busy)
+        if (!busy && _status.Text.StartsWith("جارٍ معالجة", StringComparison.Ordinal))
         {
             _status.Text = string.Empty;
         }

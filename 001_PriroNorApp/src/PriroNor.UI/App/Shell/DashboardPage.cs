@@ -1,4 +1,7 @@
 using System.Windows.Forms;
+using Microsoft.EntityFrameworkCore;
+using PriroNor.Data;
+using PriroNor.Domain.Enums;
 using PriroNor.Controls.Forms;
 using PriroNor.Controls.Layout;
 using PriroNor.Controls.Theming;
@@ -13,9 +16,11 @@ public sealed class DashboardPage : SrPage
     private readonly TableLayoutPanel _metrics;
     private readonly ResponsiveWatcher _watcher;
     private readonly List<Controls.SrCard> _cards = new();
+    private readonly Func<PriroNorDbContext> _dbFactory;
 
-    public DashboardPage()
+    public DashboardPage(Func<PriroNorDbContext> dbFactory)
     {
+        _dbFactory = dbFactory;
         PageTitle = "الرئيسية";
         PageDescription = "نظرة عامة على بيانات المدرسة";
 
@@ -52,6 +57,18 @@ public sealed class DashboardPage : SrPage
         card.Tag = lower;
         _cards.Add(card);
         PlaceCard(card, _cards.Count - 1, _metrics.ColumnCount);
+    }
+
+    /// <summary>يملأ المؤشرات من القاعدة عند كل فتح للشاشة.</summary>
+    public override async Task OnActivatedAsync(CancellationToken ct = default)
+    {
+        await using var db = _dbFactory();
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        SetMetric(0, (await db.Students.CountAsync(s => s.IsActive, ct)).ToString());
+        SetMetric(1, (await db.Classrooms.CountAsync(ct)).ToString());
+        SetMetric(2, (await db.ExamCommittees.CountAsync(ct)).ToString());
+        SetMetric(3, (await db.AttendanceSummaries.CountAsync(a => a.Date == today
+            && (a.Status == AttendanceStatus.Present || a.Status == AttendanceStatus.Late), ct)).ToString());
     }
 
     protected override void OnLoad(EventArgs e)

@@ -140,7 +140,7 @@ public sealed class TeachersPage : SrPage
                 .AsNoTracking()
                 .Where(s => s.IsActive)
                 .OrderBy(s => s.Code)
-                .Select(s => new Lookup(s.Id, s.Code + " — " + s.Name))
+                .Select(s => new Lookup(s.Id, s.Code.ToString() + " — " + s.Name))
                 .ToListAsync(ct);
 
             _subject.Items.Clear();
@@ -288,7 +288,10 @@ public sealed class TeachersPage : SrPage
         _isActive.Checked = true;
         _rows = [];
         BindAssignments();
+        _binding = true;
         _grid.ClearSelection();
+        _grid.CurrentCell = null;
+        _binding = false;
         _civilId.Focus();
         Note("معلّم جديد: اكتب رقم هويته واسمه.");
     }
@@ -389,9 +392,9 @@ public sealed class TeachersPage : SrPage
             return;
         }
 
+        await ReloadAsync();
         _rows = await _serviceFactory(db).GetAssignmentsAsync(_editingId);
         BindAssignments();
-        await ReloadAsync();
         Note($"أُسندت «{subject.Title}».", success: true);
     }
 
@@ -415,9 +418,9 @@ public sealed class TeachersPage : SrPage
             return;
         }
 
+        await ReloadAsync();
         _rows = await _serviceFactory(db).GetAssignmentsAsync(_editingId);
         BindAssignments();
-        await ReloadAsync();
         Note($"أُلغي إسناد «{row.SubjectName}».", success: true);
     }
 

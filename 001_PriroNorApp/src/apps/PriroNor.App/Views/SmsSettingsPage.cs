@@ -204,7 +204,7 @@ public sealed class SmsSettingsPage : SrPage
             Title = "تحرير القالب",
             Subtitle = "استخدم العناصر النائبة نفسها: {student} {grade} {school} {date} …",
             Dock = DockStyle.Bottom,
-            Height = 300,
+            Height = 340,
             Padding = new Padding(12, 64, 12, 12),
             Margin = new Padding(0, 12, 0, 0),
         };

@@ -1,0 +1,23 @@
+using System.Windows.Forms;
+
+namespace PriroNor.Tests.App;
+
+/// <summary>Answers each modal dialog the page opens with OK, as the user would, while its work runs.</summary>
+internal static class ModalAnswer
+{
+    public static async Task OkAsync(Func<Task> work)
+    {
+        using var stop = new CancellationTokenSource();
+        _ = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.OK));
+                await Task.Delay(100);
+            }
+        });
+        await work();
+        stop.Cancel();
+    }
+}
