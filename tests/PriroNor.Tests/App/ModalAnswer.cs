@@ -2,7 +2,7 @@ using System.Windows.Forms;
 
 namespace PriroNor.Tests.App;
 
-/// <summary>Answers each modal dialog the page opens with OK, as the user would, while its work runs.</summary>
+/// <summary>Answers each modal dialog the page opens with its accept button (a file dialog's Save), or OK, as the user would, while its work runs.</summary>
 internal static class ModalAnswer
 {
     public static async Task OkAsync(Func<Task> work)
@@ -13,7 +13,11 @@ internal static class ModalAnswer
             while (!stop.IsCancellationRequested)
             {
                 foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                    form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.OK));
+                    form.BeginInvoke(new Action(() =>
+                    {
+                        if (form.AcceptButton is { } accept) accept.PerformClick();
+                        else form.DialogResult = DialogResult.OK;
+                    }));
                 await Task.Delay(100);
             }
         });

@@ -88,7 +88,7 @@ public sealed class ReportsPageTests
     }
 
     /// <summary>Two imported students, each with a committee room and member, a mark, a day's attendance and punch, a violation and an award.</summary>
-    private static async Task<ServiceDb> SchoolAsync()
+    internal static async Task<ServiceDb> SchoolAsync()
     {
         var school = await ServiceDb.OpenAsync();
         var sheet = school.WriteNoorSheet(ServiceDb.SchoolName, ("1", ["1100000001", "1100000002"]));
@@ -125,12 +125,12 @@ public sealed class ReportsPageTests
 
     private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Private)!.GetValue(owner)!;
 
-    private static string Flat(string text) => Regex.Replace(text, @"[\s\u200E\u200F\u202A-\u202E\u2066-\u2069\u064B-\u0652]", "");
+    internal static string Flat(string text) => Regex.Replace(text, @"[\s\u200E\u200F\u202A-\u202E\u2066-\u2069\u064B-\u0652]", "");
 
     /// <summary>The text of the newest preview PDF the page wrote for this title, read with pdftotext.</summary>
-    private static string PdfText(string title)
+    internal static string PdfText(string title)
     {
-        var pdf = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "PriroNor")).GetFiles(title + "-*.pdf")
+        var pdf = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "PriroNor")).GetFiles(title.Replace('/', '-') + "-*.pdf")
             .OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
         var start = new ProcessStartInfo("pdftotext", $"-enc UTF-8 \"{pdf}\" -")
         {

@@ -83,7 +83,7 @@ public sealed class SmsTests : IDisposable
         return settings;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

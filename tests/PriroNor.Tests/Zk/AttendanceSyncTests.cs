@@ -6,7 +6,11 @@ using PriroNor.Domain.Abstractions;
 using PriroNor.Domain.Entities;
 using PriroNor.Domain.Enums;
 using PriroNor.Services.Devices;
+using PriroNor.App.Views;
+using PriroNor.Controls;
+using PriroNor.Tests.App;
 using Xunit;
+using static PriroNor.Tests.App.CommitteesPageTests;
 
 namespace PriroNor.Tests.Zk;
 
@@ -72,6 +76,44 @@ public sealed class AttendanceSyncTests : IDisposable
             Assert.NotNull(summaries[0].StudentId);
             Assert.Equal((AttendanceStatus.Present, 0, (int?)null), (summaries[1].Status, summaries[1].LateMinutes, summaries[1].StudentId));
         }
+    }
+
+    [Fact]
+    public async Task A_device_added_on_its_screen_has_a_user_linked_to_a_student_and_its_punches_pulled_to_that_student()
+    {
+        PageDriver.NoUiContext();
+        File.WriteAllText(Path.Combine(_dir, "127.0.0.1_4372.json"), """
+            {"users":[{"userNumber":7,"name":"SALEM","enabled":true}],
+             "records":[{"userNumber":7,"punchTime":"2026-09-14T07:05:00","verifyMode":1,"inOutMode":0}]}
+            """);
+        var boot = await OpenDatabaseAsync();
+        using (var db = boot.CreateContext())
+        {
+            db.Students.Add(new Student { School = new School { Name = "مدرسة" }, NationalId = "1100000001", FullName = "سالم أحمد" });
+            await db.SaveChangesAsync();
+        }
+        using var page = new DevicesPage(boot.CreateContext, _bridge, db => Service(db, new AttendanceRules()));
+        await page.OnActivatedAsync();
+        var status = PageDriver.Field<SrLabel>(page, "_status");
+
+        PageDriver.Box(page, "اسم الجهاز").Text = "البوابة";
+        PageDriver.Box(page, "عنوان IP").Text = "127.0.0.1";
+        PageDriver.Box(page, "المنفذ").Text = "4372";
+        await Run(page, "SaveAsync");
+        var devices = PageDriver.Field<SrDataGridView>(page, "_devices");
+        devices.CurrentCell = devices.Rows[0].Cells[0];
+        var users = PageDriver.Field<SrDataGridView>(page, "_details");
+        PageDriver.Click(page, "قراءة المستخدمين");
+        await PageDriver.Until(() => users.Rows.Count == 1, () => status.Text);
+        Assert.Equal("SALEM", users.Rows[0].Cells["Name"].Value);
+        users.CurrentCell = users.Rows[0].Cells[0];
+        PageDriver.Box(page, "هوية الطالب").Text = "1100000001";
+        await Run(page, "LinkAsync");
+        await Run(page, "PullAsync");
+
+        Assert.StartsWith("سُحبت 1 بصمة: جديدة 1، مكرّرة 0، غير مرتبطة 0.", status.Text);
+        using var check = boot.CreateContext();
+        Assert.Equal("سالم أحمد", (await check.AttendanceSummaries.Include(s => s.Student).SingleAsync()).Student!.FullName);
     }
 
     [Fact]

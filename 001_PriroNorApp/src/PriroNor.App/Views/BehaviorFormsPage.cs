@@ -429,7 +429,7 @@ public sealed class BehaviorFormsPage : SrPage
                 using var dlg = new SaveFileDialog
                 {
                     Filter = "ملف PDF (*.pdf)|*.pdf",
-                    FileName = $"{(int)info.Number:D2}-{info.Title}-{DateTime.Now:yyyy-MM-dd}.pdf",
+                    FileName = $"{(int)info.Number:D2}-{info.Title.Replace('/', '-')}-{DateTime.Now:yyyy-MM-dd}.pdf",
                 };
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                 {
