@@ -6,11 +6,11 @@ using PriroNor.ApiClient.Session;
 using PriroNor.App.Views;
 using PriroNor.Controls;
 using PriroNor.Domain.Abstractions;
-using PriroNor.Domain.Entities;
 using PriroNor.Services.Behavior;
 using PriroNor.Services.Messaging;
 using PriroNor.Stubs.SmsGateway;
 using PriroNor.Tests.Services;
+using PriroNor.Tests.Services2;
 using Xunit;
 using static PriroNor.Tests.App.CommitteesPageTests;
 
@@ -23,7 +23,7 @@ public sealed class ViolationsPageTests
     {
         PageDriver.NoUiContext();
         using var http = new HttpClient();
-        using var gateway = new SmsGatewayServer(Services2.SmsTests.FreePort(), "school", "secret", balance: 10);
+        using var gateway = new SmsGatewayServer(SmsTests.FreePort(), "school", "secret", balance: 10);
         gateway.Start();
         using var school = await ServiceDb.OpenAsync();
         var sheet = school.WriteNoorSheet(ServiceDb.SchoolName, ("1", ["1100000001"]));
@@ -34,10 +34,7 @@ public sealed class ViolationsPageTests
             (await db.Students.SingleAsync()).GuardianPhone = "0501234567";
             await db.SaveChangesAsync();
             var sms = new SmsService(db, http);
-            var settings = new SmsSettings { IsEnabled = true, Username = "school", Password = "secret", SenderName = "Madrasa" };
-            SmsProviderPresets.Apply(settings, SmsProviderPresets.Find("generic.post.form"));
-            settings.SendUrl = settings.SendUrl!.Replace("https://example.com/", gateway.BaseAddress.ToString());
-            Assert.True((await sms.SaveSettingsAsync(settings)).IsSuccess);
+            Assert.True((await sms.SaveSettingsAsync(SmsTests.Settings("generic.post.form", gateway))).IsSuccess);
             await sms.SeedTemplatesAsync();
         }
         var auth = new AuthService(http, new FileSessionStore(Path.Combine(school.Folder, "session.json")));

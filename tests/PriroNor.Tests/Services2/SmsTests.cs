@@ -71,15 +71,18 @@ public sealed class SmsTests : IDisposable
         Assert.Equal(2, (await service.GetLogAsync()).Count(r => r.TemplateCode == "test"));
     }
 
-    private SmsSettings Settings(string preset)
+    private SmsSettings Settings(string preset) => Settings(preset, _gateway);
+
+    /// <summary>Settings for the stand-in gateway's account, its URLs taken from a provider preset.</summary>
+    internal static SmsSettings Settings(string preset, SmsGatewayServer gateway)
     {
         var settings = new SmsSettings
         {
             IsEnabled = true, Username = "school", Password = "secret", SenderName = "Madrasa", TestNumber = "0500000009",
         };
         SmsProviderPresets.Apply(settings, SmsProviderPresets.Find(preset));
-        settings.SendUrl = settings.SendUrl!.Replace("https://example.com/", _gateway.BaseAddress.ToString());
-        settings.BalanceUrl = settings.BalanceUrl?.Replace("https://example.com/", _gateway.BaseAddress.ToString());
+        settings.SendUrl = settings.SendUrl!.Replace("https://example.com/", gateway.BaseAddress.ToString());
+        settings.BalanceUrl = settings.BalanceUrl?.Replace("https://example.com/", gateway.BaseAddress.ToString());
         return settings;
     }
 
