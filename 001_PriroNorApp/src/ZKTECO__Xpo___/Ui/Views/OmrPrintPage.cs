@@ -135,7 +135,7 @@ public sealed class OmrPrintPage : SrPage
         };
         statusCard.Controls.Add(_status);
 
-        _optionsTab = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
+        _optionsTab = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, AutoScrollMinSize = new Size(0, 700) };
         _optionsTab.Controls.Add(statusCard);
         _optionsTab.Controls.Add(reportCard);
         _optionsTab.Controls.Add(filterCard);

@@ -134,7 +134,7 @@ public sealed class SmsSettingsPage : SrPage
         };
         hintCard.Controls.Add(hint);
 
-        _providerTab = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
+        _providerTab = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, AutoScrollMinSize = new Size(0, 700) };
         _providerTab.Controls.Add(providerCard);
         _providerTab.Controls.Add(hintCard);
 
@@ -210,7 +210,7 @@ public sealed class SmsSettingsPage : SrPage
         };
         editCard.Controls.Add(editor);
 
-        _templatesTab = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = Color.Transparent };
+        _templatesTab = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = Color.Transparent, AutoScrollMinSize = new Size(0, 600) };
         _templatesTab.Controls.Add(gridCard);
         _templatesTab.Controls.Add(editCard);
 
