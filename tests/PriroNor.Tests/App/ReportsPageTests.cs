@@ -66,6 +66,39 @@ public sealed class ReportsPageTests
     }
 
     [Fact]
+    public async Task Two_device_users_linked_to_no_student_are_two_people_in_the_monthly_and_detail_attendance_reports()
+    {
+        using var school = await SchoolAsync();
+        using (var db = school.Context())
+        {
+            var day = DateOnly.FromDateTime(DateTime.Today);
+            foreach (var user in new[] { 10, 11 })
+                db.AttendanceSummaries.Add(new AttendanceSummary { DeviceUserNumber = user, Date = day, Status = AttendanceStatus.Present });
+            await db.SaveChangesAsync();
+        }
+        var auth = new AuthService(new HttpClient(), new FileSessionStore(Path.Combine(school.Folder, "session.json")));
+        using var page = new ReportsPage(school.Context, new ReportService(), auth);
+        var category = Field<SrComboBox>(page, "_category");
+        var report = Field<SrComboBox>(page, "_report");
+        var status = Field<SrLabel>(page, "_status");
+        var preview = Enum.Parse(typeof(ReportsPage).GetNestedType("GenerateMode", BindingFlags.NonPublic)!, "Preview");
+
+        foreach (var title in new[] { "ملخّص الحضور الشهري", "التقرير التفصيلي للحضور والانصراف" })
+        {
+            category.SelectedIndex = Enumerable.Range(0, category.Items.Count).First(c =>
+            {
+                category.SelectedIndex = c;
+                return report.Items.Cast<object>().Any(r => r.ToString() == title);
+            });
+            report.SelectedItem = report.Items.Cast<object>().Single(r => r.ToString() == title);
+            await (Task)typeof(ReportsPage).GetMethod("GenerateAsync", Private)!.Invoke(page, [preview])!;
+            Assert.True(status.Text.StartsWith("تم التوليد. التقرير معروض"), $"{title}: {status.Text}");
+            // One row (monthly) or one page (detail) for each of the two unlinked users, each named «غير معروف».
+            Assert.Equal(2, Regex.Matches(PdfText(title), Flat("غير معروف")).Count);
+        }
+    }
+
+    [Fact]
     public async Task The_students_and_attendance_grids_export_to_right_to_left_excel_sheets()
     {
         using var school = await SchoolAsync();

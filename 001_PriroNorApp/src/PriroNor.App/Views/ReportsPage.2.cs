@@ -28,15 +28,15 @@ public sealed partial class ReportsPage : SrPage
                 Name = a.Student != null ? a.Student.FullName : (a.PersonName ?? "غير معروف"),
                 NationalId = a.Student != null ? a.Student.NationalId : null,
                 Classroom = a.Student != null ? a.Student.Classroom.Name : null,
-                a.Date, a.Status, a.LateMinutes
+                a.StudentId, a.DeviceUserNumber, a.Date, a.Status, a.LateMinutes
             })
             .ToListAsync();
 
         if (raw.Count == 0) return null;
 
-        var rows = raw.GroupBy(r => r.Name)
+        var rows = raw.GroupBy(r => (r.StudentId, User: r.StudentId == null ? r.DeviceUserNumber : 0))
             .Select(g => new MonthlyAttendanceRow(
-                g.Key,
+                g.First().Name,
                 g.First().NationalId,
                 g.First().Classroom,
                 g.ToDictionary(x => x.Date.Day, x => x.Status),

@@ -29,6 +29,8 @@ public sealed partial class ReportsPage : SrPage
                 NationalId = a.Student != null ? a.Student.NationalId : null,
                 Grade = a.Student != null ? a.Student.Grade.Name : null,
                 Classroom = a.Student != null ? a.Student.Classroom.Name : null,
+                a.StudentId,
+                a.DeviceUserNumber,
                 a.Date,
                 a.CheckIn,
                 a.CheckOut,
@@ -41,9 +43,9 @@ public sealed partial class ReportsPage : SrPage
             .ToListAsync(CancellationToken.None);
         if (summaries.Count == 0) return null;
         var people = summaries
-            .GroupBy(r => r.Name)
+            .GroupBy(r => (r.StudentId, User: r.StudentId == null ? r.DeviceUserNumber : 0))
             .Select(g => new AttendanceDetailPerson(
-                Name: g.Key,
+                Name: g.First().Name,
                 NationalId: g.First().NationalId,
                 Grade: g.First().Grade,
                 Classroom: g.First().Classroom,
