@@ -53,10 +53,11 @@ public sealed class ZKEM
         {
             1 => _device.Users.Count(u => u.Privilege == 3),
             2 => _device.Users.Count,
+            3 => _device.Fingerprints.Count,
             6 => _device.Records.Count,
             _ => 0,
         };
-        return _path is not null && status is 1 or 2 or 6;
+        return _path is not null && status is 1 or 2 or 3 or 6;
     }
 
     public bool GetDeviceTime(int machine, ref int year, ref int month, ref int day, ref int hour, ref int minute, ref int second)
@@ -146,5 +147,12 @@ public sealed class ZKEM
         public double ClockOffsetSeconds { get; set; }
         public List<ZkDeviceUser> Users { get; set; } = new();
         public List<ZkAttendanceRecord> Records { get; set; } = new();
+        public List<Fingerprint> Fingerprints { get; set; } = new();
+    }
+
+    /// <summary>A fingerprint template a user has enrolled on the device.</summary>
+    private sealed class Fingerprint
+    {
+        public int UserNumber { get; set; }
     }
 }

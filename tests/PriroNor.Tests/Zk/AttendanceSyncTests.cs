@@ -79,11 +79,12 @@ public sealed class AttendanceSyncTests : IDisposable
     }
 
     [Fact]
-    public async Task A_device_added_on_its_screen_has_a_user_linked_to_a_student_and_its_punches_pulled_to_that_student()
+    public async Task A_device_added_on_its_screen_shows_its_counts_has_a_user_linked_to_a_student_and_its_punches_pulled_to_that_student()
     {
         PageDriver.NoUiContext();
         File.WriteAllText(Path.Combine(_dir, "127.0.0.1_4372.json"), """
-            {"users":[{"userNumber":7,"name":"SALEM","enabled":true}],
+            {"users":[{"userNumber":7,"name":"SALEM","enabled":true},{"userNumber":1,"name":"ADMIN","privilege":3,"enabled":true}],
+             "fingerprints":[{"userNumber":7},{"userNumber":7},{"userNumber":1}],
              "records":[{"userNumber":7,"punchTime":"2026-09-14T07:05:00","verifyMode":1,"inOutMode":0}]}
             """);
         var boot = await OpenDatabaseAsync();
@@ -102,9 +103,12 @@ public sealed class AttendanceSyncTests : IDisposable
         await Run(page, "SaveAsync");
         var devices = PageDriver.Field<SrDataGridView>(page, "_devices");
         devices.CurrentCell = devices.Rows[0].Cells[0];
+        PageDriver.Click(page, "اختبار الاتصال");
+        await PageDriver.Until(() => status.Text.Contains("المستخدمون"), () => status.Text);
+        Assert.Contains("المستخدمون 2، البصمات 3، السجلات 1.", status.Text); // three templates, one admin
         var users = PageDriver.Field<SrDataGridView>(page, "_details");
         PageDriver.Click(page, "قراءة المستخدمين");
-        await PageDriver.Until(() => users.Rows.Count == 1, () => status.Text);
+        await PageDriver.Until(() => users.Rows.Count == 2, () => status.Text);
         Assert.Equal("SALEM", users.Rows[0].Cells["Name"].Value);
         users.CurrentCell = users.Rows[0].Cells[0];
         PageDriver.Box(page, "هوية الطالب").Text = "1100000001";

@@ -75,7 +75,7 @@ public sealed class ZkDevice : IDisposable
             SerialNumber = ReadOutString("GetSerialNumber"),
             Firmware = ReadOutString("GetFirmwareVersion"),
             UserCount = ReadDeviceStatus(2),   // GET_USER_COUNT
-            FingerCount = ReadDeviceStatus(1), // GET_FP_COUNT
+            FingerCount = ReadDeviceStatus(3), // GET_FP_COUNT
             RecordCount = ReadDeviceStatus(6), // GET_ATT_COUNT
             DeviceTime = ReadDeviceTime(),
         };
