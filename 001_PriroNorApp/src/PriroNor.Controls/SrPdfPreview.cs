@@ -76,11 +76,14 @@ public class SrPdfPreview : Panel, IThemedControl
         {
             pages = Render(_path, PrintScale);
             using var document = new PrintDocument { DocumentName = Path.GetFileName(_path) };
+            document.DefaultPageSettings.Landscape = pages.Count > 0 && pages[0].Width > pages[0].Height;
             var next = 0;
             document.PrintPage += (_, e) =>
             {
                 var page = pages[next++];
                 var area = e.PageBounds;
+                // Mono لا يقلب حدود الورقة مع الاتجاه العرضي.
+                if (e.PageSettings.Landscape && area.Height > area.Width) area = new Rectangle(area.X, area.Y, area.Height, area.Width);
                 var scale = Math.Min((float)area.Width / page.Width, (float)area.Height / page.Height);
                 e.Graphics!.DrawImage(page, area.X, area.Y, page.Width * scale, page.Height * scale);
                 e.HasMorePages = next < pages.Count;
