@@ -34,8 +34,6 @@ public sealed class ReportsPageTests
         var category = Field<SrComboBox>(page, "_category");
         var report = Field<SrComboBox>(page, "_report");
         var status = Field<SrLabel>(page, "_status");
-        var generate = typeof(ReportsPage).GetMethod("GenerateAsync", Private)!;
-        var preview = Enum.Parse(typeof(ReportsPage).GetNestedType("GenerateMode", BindingFlags.NonPublic)!, "Preview");
 
         var done = 0;
         for (var c = 0; c < category.Items.Count; c++)
@@ -45,7 +43,7 @@ public sealed class ReportsPageTests
             {
                 report.SelectedIndex = r;
                 var title = report.Items[r].ToString()!;
-                await (Task)generate.Invoke(page, [preview])!;
+                await PreviewAsync(page);
                 Assert.True(status.Text.StartsWith("تم التوليد. التقرير معروض"), $"{title}: {status.Text}");
 
                 var text = PdfText(title);
@@ -81,7 +79,6 @@ public sealed class ReportsPageTests
         var category = Field<SrComboBox>(page, "_category");
         var report = Field<SrComboBox>(page, "_report");
         var status = Field<SrLabel>(page, "_status");
-        var preview = Enum.Parse(typeof(ReportsPage).GetNestedType("GenerateMode", BindingFlags.NonPublic)!, "Preview");
 
         foreach (var title in new[] { "ملخّص الحضور الشهري", "التقرير التفصيلي للحضور والانصراف" })
         {
@@ -91,7 +88,7 @@ public sealed class ReportsPageTests
                 return report.Items.Cast<object>().Any(r => r.ToString() == title);
             });
             report.SelectedItem = report.Items.Cast<object>().Single(r => r.ToString() == title);
-            await (Task)typeof(ReportsPage).GetMethod("GenerateAsync", Private)!.Invoke(page, [preview])!;
+            await PreviewAsync(page);
             Assert.True(status.Text.StartsWith("تم التوليد. التقرير معروض"), $"{title}: {status.Text}");
             // One row (monthly) or one page (detail) for each of the two unlinked users, each named «غير معروف».
             Assert.Equal(2, Regex.Matches(PdfText(title), Flat("غير معروف")).Count);
@@ -155,6 +152,10 @@ public sealed class ReportsPageTests
         await db.SaveChangesAsync();
         return school;
     }
+
+    /// <summary>The page's «معاينة» for the chosen report.</summary>
+    private static Task PreviewAsync(ReportsPage page) => (Task)typeof(ReportsPage).GetMethod("GenerateAsync", Private)!
+        .Invoke(page, [Enum.Parse(typeof(ReportsPage).GetNestedType("GenerateMode", BindingFlags.NonPublic)!, "Preview")])!;
 
     private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Private)!.GetValue(owner)!;
 

@@ -53,12 +53,10 @@ public sealed class SmallScreenTests
         foreach (var name in fields)
         {
             var field = PageDriver.Field<Control>(page, name);
+            int Top() { var top = 0; for (var c = field; c != tab; c = c.Parent) top += c.Top; return top; }
             tab.AutoScrollPosition = Point.Empty;
-            var top = 0;
-            for (var c = field; c != tab; c = c.Parent) top += c.Top;
-            tab.AutoScrollPosition = new Point(0, top);
-            top = 0;
-            for (var c = field; c != tab; c = c.Parent) top += c.Top;
+            tab.AutoScrollPosition = new Point(0, Top());
+            var top = Top();
             Assert.True(top >= 0 && top + field.Height <= tab.ClientSize.Height, $"{name} lies at {top}..{top + field.Height} of a {tab.ClientSize.Height}-px tab");
         }
     }
