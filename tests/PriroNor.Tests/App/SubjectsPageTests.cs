@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using PriroNor.App.Views;
 using PriroNor.Controls;
 using PriroNor.Services;
@@ -34,5 +35,14 @@ public sealed class SubjectsPageTests
         using var db = school.Context();
         var subject = Assert.Single(await new SubjectService(db).GetAllAsync());
         Assert.Equal((3, "العلوم الطبيعية", 40m, 20m), (subject.Code, subject.Name, subject.MaxMark, subject.PassMark));
+
+        // Sorted by a header click, a row still loads its own subject.
+        Click(page, "جديدة");
+        (Box(page, "رقم المادة").Text, Box(page, "اسم المادة").Text) = ("5", "لغتي");
+        Click(page, "حفظ");
+        await Until(() => grid.Rows.Count == 2, () => status.Text);
+        grid.Sort(grid.Columns["Code"], ListSortDirection.Descending);
+        grid.CurrentCell = grid.Rows[0].Cells[0];
+        Assert.Equal("لغتي", Box(page, "اسم المادة").Text);
     }
 }

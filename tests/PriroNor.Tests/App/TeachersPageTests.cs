@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using PriroNor.App.Views;
 using PriroNor.Controls;
 using PriroNor.Domain.Abstractions;
@@ -18,7 +19,11 @@ public sealed class TeachersPageTests
         using var school = await ServiceDb.OpenAsync();
         var sheet = school.WriteNoorSheet(ServiceDb.SchoolName, ("1", ["1100000001"]));
         Assert.True((await school.ImportAsync(sheet, ServiceDb.LicensedHere())).Result.IsSuccess);
-        using (var db = school.Context()) await new SubjectService(db).AddAsync(1, "رياضيات", 100, 50);
+        using (var db = school.Context())
+        {
+            await new SubjectService(db).AddAsync(1, "رياضيات", 100, 50);
+            await new SubjectService(db).AddAsync(2, "علوم", 100, 50);
+        }
         using var page = new TeachersPage(school.Context, db => new TeacherService(db),
             db => new TeacherImportService(db, new SystemDateTimeProvider()));
         await page.OnActivatedAsync();
@@ -45,5 +50,28 @@ public sealed class TeachersPageTests
         Box(page, "اسم المعلّم").Text = "أحمد بدر";
         Click(page, "حفظ");
         await Until(() => grid.Rows.Count == 2, () => status.Text);
+
+        // Sorted by a header click, each row still picks, unassigns and deletes its own record.
+        grid.Sort(grid.Columns["Name"], ListSortDirection.Descending);
+        grid.CurrentCell = grid.Rows[0].Cells[0];
+        await Until(() => Box(page, "اسم المعلّم").Text == "محمد سالم", () => Box(page, "اسم المعلّم").Text);
+        Field<SrComboBox>(page, "_subject").SelectedIndex = 1;
+        Click(page, "إسناد");
+        await Until(() => assignments.Rows.Count == 2, () => status.Text);
+        assignments.Sort(assignments.Columns["Subject"], ListSortDirection.Descending);
+        Assert.Equal("علوم", assignments.Rows[0].Cells["Subject"].Value);
+        assignments.CurrentCell = assignments.Rows[0].Cells[0];
+        Click(page, "إلغاء الإسناد");
+        await Until(() => assignments.Rows.Count == 1, () => status.Text);
+        Assert.Equal("رياضيات", assignments.Rows[0].Cells["Subject"].Value);
+
+        grid.Sort(grid.Columns["Name"], ListSortDirection.Descending);
+        grid.CurrentCell = grid.Rows[1].Cells[0];
+        await ModalAnswer.OkAsync(async () =>
+        {
+            Click(page, "حذف");
+            await Until(() => grid.Rows.Count == 1, () => status.Text);
+        });
+        Assert.Equal("محمد سالم", grid.Rows[0].Cells["Name"].Value);
     }
 }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows.Forms;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -27,6 +28,7 @@ public sealed class WithdrawnStudentsPageTests
         var grid = Field<SrDataGridView>(page, "_grid");
         Assert.Equal(2, grid.Rows.Count);
 
+        grid.Sort(grid.Columns["NationalId"], ListSortDirection.Descending); // a header click
         grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["NationalId"].Value == "1100000003").Selected = true;
         using var stop = new CancellationTokenSource();
         _ = Task.Run(async () =>

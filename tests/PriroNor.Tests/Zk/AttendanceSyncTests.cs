@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Windows.Forms;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using PriroNor.Data;
@@ -91,6 +93,7 @@ public sealed class AttendanceSyncTests : IDisposable
         using (var db = boot.CreateContext())
         {
             db.Students.Add(new Student { School = new School { Name = "مدرسة" }, NationalId = "1100000001", FullName = "سالم أحمد" });
+            db.Devices.Add(new BiometricDevice { Name = "المبنى ب", IpAddress = "127.0.0.1", Port = 4373, MachineNumber = 1 }); // no such device
             await db.SaveChangesAsync();
         }
         using var page = new DevicesPage(boot.CreateContext, _bridge, db => Service(db, new AttendanceRules()));
@@ -102,7 +105,8 @@ public sealed class AttendanceSyncTests : IDisposable
         PageDriver.Box(page, "المنفذ").Text = "4372";
         await Run(page, "SaveAsync");
         var devices = PageDriver.Field<SrDataGridView>(page, "_devices");
-        devices.CurrentCell = devices.Rows[0].Cells[0];
+        devices.Sort(devices.Columns["Name"], ListSortDirection.Descending); // a header click
+        devices.CurrentCell = devices.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Name"].Value == "البوابة").Cells[0];
         PageDriver.Click(page, "اختبار الاتصال");
         await PageDriver.Until(() => status.Text.Contains("المستخدمون"), () => status.Text);
         Assert.Contains("المستخدمون 2، البصمات 3، السجلات 1.", status.Text); // three templates, one admin

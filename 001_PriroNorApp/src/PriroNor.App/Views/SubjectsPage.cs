@@ -128,8 +128,8 @@ public sealed class SubjectsPage : SrPage
             _grid.Rows.Clear();
             foreach (var subject in _subjects)
             {
-                _grid.Rows.Add(subject.Code, subject.Name, subject.MaxMark, subject.PassMark,
-                    subject.IsActive ? "نعم" : "لا");
+                _grid.Rows[_grid.Rows.Add(subject.Code, subject.Name, subject.MaxMark, subject.PassMark,
+                    subject.IsActive ? "نعم" : "لا")].Tag = subject;
             }
 
             _grid.ClearSelection();
@@ -152,7 +152,7 @@ public sealed class SubjectsPage : SrPage
         if (_binding)
             return;
 
-        int index = _grid.CurrentRow?.Index ?? -1;
+        int index = _subjects.IndexOf(_grid.CurrentRow?.Tag as SubjectRow);
         if (index < 0 || index >= _subjects.Count)
             return;
 
@@ -231,7 +231,7 @@ public sealed class SubjectsPage : SrPage
 
     private async Task DeleteAsync()
     {
-        int index = _grid.CurrentRow?.Index ?? -1;
+        int index = _subjects.IndexOf(_grid.CurrentRow?.Tag as SubjectRow);
         if (index < 0 || index >= _subjects.Count)
         {
             Note("اختر مادة من الجدول أولاً.", warning: true);

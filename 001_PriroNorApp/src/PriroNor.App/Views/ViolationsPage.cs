@@ -156,7 +156,7 @@ public sealed class ViolationsPage : SrPage
             _grid.Rows.Clear();
             foreach (var row in _rows)
             {
-                _grid.Rows.Add(
+                _grid.Rows[_grid.Rows.Add(
                     row.OccurredOn.ToString("yyyy/MM/dd"),
                     row.StudentName,
                     row.NationalId,
@@ -166,7 +166,7 @@ public sealed class ViolationsPage : SrPage
                     row.Deduction,
                     row.GuardianNotified ? "أُشعر" : "—",
                     row.ActionExecuted ? "نُفِّذ" : "معلّق",
-                    row.ReferredToCounsellor ? "حُوِّل" : "—");
+                    row.ReferredToCounsellor ? "حُوِّل" : "—")].Tag = row;
             }
 
             _grid.ClearSelection();
@@ -187,7 +187,7 @@ public sealed class ViolationsPage : SrPage
 
     private async Task DeleteAsync()
     {
-        int index = _grid.CurrentRow?.Index ?? -1;
+        int index = _rows.IndexOf(_grid.CurrentRow?.Tag as ViolationRow);
         if (index < 0 || index >= _rows.Count)
         {
             Note("اختر مخالفة أولاً.", warning: true);
@@ -212,8 +212,8 @@ public sealed class ViolationsPage : SrPage
     }
 
     private List<ViolationRow> Selected() => _grid.SelectedRows.Cast<DataGridViewRow>()
-        .Where(r => r.Index >= 0 && r.Index < _rows.Count)
-        .Select(r => _rows[r.Index])
+        .Select(r => r.Tag)
+        .OfType<ViolationRow>()
         .ToList();
 
     private async Task OpenBulkAsync()

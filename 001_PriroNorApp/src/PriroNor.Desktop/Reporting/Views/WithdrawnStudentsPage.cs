@@ -130,14 +130,14 @@ public sealed class WithdrawnStudentsPage : SrPage
             _grid.Rows.Clear();
             foreach (var s in _shown)
             {
-                _grid.Rows.Add(
+                _grid.Rows[_grid.Rows.Add(
                     s.FullName,
                     s.NationalId,
                     s.Grade ?? "—",
                     s.Classroom ?? "—",
                     s.AttendanceRecords,
                     s.Marks,
-                    s.WithdrawnAtUtc?.ToLocalTime().ToString("yyyy/MM/dd") ?? "—");
+                    s.WithdrawnAtUtc?.ToLocalTime().ToString("yyyy/MM/dd") ?? "—")].Tag = s;
             }
 
             _grid.ClearSelection();
@@ -182,8 +182,8 @@ public sealed class WithdrawnStudentsPage : SrPage
 
     private List<WithdrawalCandidate> Selected() =>
         _grid.SelectedRows.Cast<DataGridViewRow>()
-             .Where(r => r.Index >= 0 && r.Index < _shown.Count)
-             .Select(r => _shown[r.Index])
+             .Select(r => r.Tag)
+             .OfType<WithdrawalCandidate>()
              .ToList();
 
     private async Task ReinstateAsync()

@@ -206,14 +206,14 @@ public sealed class TeachersPage : SrPage
             _grid.Rows.Clear();
             foreach (var t in _teachers)
             {
-                _grid.Rows.Add(
+                _grid.Rows[_grid.Rows.Add(
                     t.CivilId,
                     t.FullName,
                     t.JobTitle ?? "",
                     t.Phone ?? "",
                     t.AssignmentCount,
                     t.WeeklyPeriods,
-                    t.IsActive ? "نعم" : "لا");
+                    t.IsActive ? "نعم" : "لا")].Tag = t;
             }
 
             _grid.ClearSelection();
@@ -240,7 +240,7 @@ public sealed class TeachersPage : SrPage
             return;
         }
 
-        var index = _grid.CurrentRow?.Index ?? -1;
+        var index = _teachers.IndexOf(_grid.CurrentRow?.Tag as TeacherRow);
         if (index < 0 || index >= _teachers.Count)
         {
             return;
@@ -271,7 +271,7 @@ public sealed class TeachersPage : SrPage
         _assignments.Rows.Clear();
         foreach (var r in _rows)
         {
-            _assignments.Rows.Add(r.SubjectName, r.ClassroomName, r.WeeklyPeriods);
+            _assignments.Rows[_assignments.Rows.Add(r.SubjectName, r.ClassroomName, r.WeeklyPeriods)].Tag = r;
         }
 
         _assignments.ClearSelection();
@@ -333,7 +333,7 @@ public sealed class TeachersPage : SrPage
 
     private async Task DeleteAsync()
     {
-        var index = _grid.CurrentRow?.Index ?? -1;
+        var index = _teachers.IndexOf(_grid.CurrentRow?.Tag as TeacherRow);
         if (index < 0 || index >= _teachers.Count)
         {
             Note("اختر معلّماً من الجدول أولاً.", warning: true);
@@ -400,7 +400,7 @@ public sealed class TeachersPage : SrPage
 
     private async Task UnassignAsync()
     {
-        var index = _assignments.CurrentRow?.Index ?? -1;
+        var index = _rows.IndexOf(_assignments.CurrentRow?.Tag as AssignmentRow);
         if (index < 0 || index >= _rows.Count)
         {
             Note("اختر إسناداً من جدول الإسنادات أولاً.", warning: true);

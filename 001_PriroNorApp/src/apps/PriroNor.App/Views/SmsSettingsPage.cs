@@ -595,7 +595,7 @@ public sealed class SmsSettingsPage : SrPage
             _templateGrid.Rows.Clear();
             foreach (SmsTemplate t in _templates)
             {
-                _templateGrid.Rows.Add(t.Code, t.Title, t.Body, t.IsEnabled ? "نعم" : "لا");
+                _templateGrid.Rows[_templateGrid.Rows.Add(t.Code, t.Title, t.Body, t.IsEnabled ? "نعم" : "لا")].Tag = t;
             }
             _templateGrid.ClearSelection();
             _templateGrid.CurrentCell = null;
@@ -613,7 +613,7 @@ public sealed class SmsSettingsPage : SrPage
     {
         if (_binding) return;
 
-        int row = _templateGrid.CurrentRow?.Index ?? -1;
+        int row = _templates.IndexOf(_templateGrid.CurrentRow?.Tag as SmsTemplate);
         if (row < 0 || row >= _templates.Count)
         {
             _editingTemplateId = 0;
@@ -653,7 +653,7 @@ public sealed class SmsSettingsPage : SrPage
 
     private async Task SaveTemplateAsync()
     {
-        int row = _templateGrid.CurrentRow?.Index ?? -1;
+        int row = _templates.IndexOf(_templateGrid.CurrentRow?.Tag as SmsTemplate);
         if (_editingTemplateId == 0 || row < 0 || row >= _templates.Count)
         {
             Note("اختر قالباً من الجدول أولاً.", warning: true);
