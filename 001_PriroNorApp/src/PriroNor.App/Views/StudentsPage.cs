@@ -149,6 +149,10 @@ public sealed class StudentsPage : SrPage
             await using var db = _dbFactory();
             await LoadDependentFiltersAsync(db, CancellationToken.None);
         }
+        catch (Exception ex)
+        {
+            _summary.Text = "تعذّر تحميل قوائم التصفية: " + ex.Message;
+        }
         finally
         {
             _suspendReload = false;
@@ -166,6 +170,10 @@ public sealed class StudentsPage : SrPage
             await using var db = _dbFactory();
             await LoadDependentFiltersAsync(db, CancellationToken.None);
         }
+        catch (Exception ex)
+        {
+            _summary.Text = "تعذّر تحميل قوائم التصفية: " + ex.Message;
+        }
         finally
         {
             _suspendReload = false;
@@ -182,6 +190,10 @@ public sealed class StudentsPage : SrPage
         {
             await using var db = _dbFactory();
             await LoadClassroomsAsync(db, CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            _summary.Text = "تعذّر تحميل قوائم التصفية: " + ex.Message;
         }
         finally
         {
@@ -203,6 +215,7 @@ public sealed class StudentsPage : SrPage
             .Select(s => new FilterItem(s.EduSystemId!.Value, s.EduSystem!.Name))
             .Distinct().ToListAsync(ct);
         var systemItems = systems.OrderBy(x => x.Label, ArabicNameComparer.Instance).ToList();
+        Fill(_systemFilter, "كل الأنظمة", systemItems);
 
         int systemId = Selected(_systemFilter);
         var scoped = active;
@@ -220,7 +233,6 @@ public sealed class StudentsPage : SrPage
             .Distinct().ToListAsync(ct);
         var sectItems = sections.OrderBy(x => x.Label, ArabicNameComparer.Instance).ToList();
 
-        Fill(_systemFilter, "كل الأنظمة", systemItems);
         Fill(_gradeFilter, "كل الصفوف", gradeItems);
         Fill(_sectionFilter, "كل الأقسام", sectItems);
 
