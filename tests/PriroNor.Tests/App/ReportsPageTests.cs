@@ -64,14 +64,14 @@ public sealed class ReportsPageTests
     }
 
     [Fact]
-    public async Task Two_device_users_linked_to_no_student_are_two_people_in_the_monthly_and_detail_attendance_reports()
+    public async Task Two_device_users_linked_to_no_student_are_two_people_in_the_monthly_detail_and_absence_follow_up_reports()
     {
         using var school = await SchoolAsync();
         using (var db = school.Context())
         {
             var day = DateOnly.FromDateTime(DateTime.Today);
             foreach (var user in new[] { 10, 11 })
-                db.AttendanceSummaries.Add(new AttendanceSummary { DeviceUserNumber = user, Date = day, Status = AttendanceStatus.Present });
+                db.AttendanceSummaries.Add(new AttendanceSummary { DeviceUserNumber = user, Date = day, Status = AttendanceStatus.Absent });
             await db.SaveChangesAsync();
         }
         var auth = new AuthService(new HttpClient(), new FileSessionStore(Path.Combine(school.Folder, "session.json")));
@@ -80,7 +80,7 @@ public sealed class ReportsPageTests
         var report = Field<SrComboBox>(page, "_report");
         var status = Field<SrLabel>(page, "_status");
 
-        foreach (var title in new[] { "ملخّص الحضور الشهري", "التقرير التفصيلي للحضور والانصراف" })
+        foreach (var title in new[] { "ملخّص الحضور الشهري", "التقرير التفصيلي للحضور والانصراف", "كشف متابعة الغياب والتأخّر" })
         {
             category.SelectedIndex = Enumerable.Range(0, category.Items.Count).First(c =>
             {
@@ -90,7 +90,7 @@ public sealed class ReportsPageTests
             report.SelectedItem = report.Items.Cast<object>().Single(r => r.ToString() == title);
             await PreviewAsync(page);
             Assert.True(status.Text.StartsWith("تم التوليد. التقرير معروض"), $"{title}: {status.Text}");
-            // One row (monthly) or one page (detail) for each of the two unlinked users, each named «غير معروف».
+            // One row (monthly, follow-up) or one page (detail) for each of the two unlinked users, each named «غير معروف».
             Assert.Equal(2, Regex.Matches(PdfText(title), Flat("غير معروف")).Count);
         }
     }

@@ -31,6 +31,8 @@ public sealed partial class ReportsPage
                 Grade = a.Student != null ? a.Student.Grade.Name : null,
                 Classroom = a.Student != null ? a.Student.Classroom.Name : null,
                 GuardianPhone = a.Student != null ? a.Student.GuardianPhone : null,
+                a.StudentId,
+                a.DeviceUserNumber,
                 Date = a.Date,
                 Status = a.Status,
                 LateMinutes = a.LateMinutes,
@@ -42,9 +44,9 @@ public sealed partial class ReportsPage
             return null;
 
         var followUps = rows
-            .GroupBy(row => row.Name)
+            .GroupBy(row => (row.StudentId, User: row.StudentId == null ? row.DeviceUserNumber : 0))
             .Select(group => new AbsenceFollowUpRow(
-                group.Key,
+                group.First().Name,
                 group.First().NationalId,
                 group.First().Grade,
                 group.First().Classroom,
