@@ -148,7 +148,7 @@ public sealed class NoorGradesPage : SrPage
             var json = await _browser.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML");
             var html = JsonSerializer.Deserialize<string>(json) ?? string.Empty;
             var result = NoorGradeSheet.ReadSheet(html, column);
-            if (result.IsFailure) { _sheet = null; Note(result.Error, error: true); UpdateButtons(); return; }
+            if (result.IsFailure) { _sheet = null; _match = null; ShowMatch(); Note(result.Error, error: true); UpdateButtons(); return; }
 
             _sheet = result.Value;
             _match = null;
@@ -159,6 +159,9 @@ public sealed class NoorGradesPage : SrPage
         }
         catch (Exception ex)
         {
+            _sheet = null;
+            _match = null;
+            ShowMatch();
             Note("تعذّرت قراءة الصفحة: " + ex.Message, error: true);
         }
 
@@ -176,7 +179,7 @@ public sealed class NoorGradesPage : SrPage
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
 
         var result = NoorGradeFile.Read(dialog.FileName, _writeStatuses.Checked);
-        if (result.IsFailure) { _grades = null; Note(result.Error, error: true); UpdateButtons(); return; }
+        if (result.IsFailure) { _grades = null; _match = null; ShowMatch(); Note(result.Error, error: true); UpdateButtons(); return; }
 
         _grades = result.Value;
         var note = $"قُرئ {_grades.Entries.Count} سطراً: {_grades.WithMark} درجة، {_grades.WithStatus} حالة.";
