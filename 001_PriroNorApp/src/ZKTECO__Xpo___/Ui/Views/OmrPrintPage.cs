@@ -494,6 +494,9 @@ public sealed class OmrPrintPage : SrPage
                 return;
             }
 
+            // طالب الفصل السابق لا يحصر قائمة الفصل الجديد.
+            _students = [new Lookup(AllId, "الكل")];
+            Fill(_student, _students);
             IQueryable<Student> students = Filtered(db);
             students = students.Where(s => s.ClassroomId == classroomId);
 
