@@ -30,6 +30,18 @@ public sealed class ControlsTests
     }
 
     [Fact]
+    public void The_first_tab_added_is_selected_with_the_selection_event()
+    {
+        using var tabs = new SrTabStrip();
+        var shown = new List<int>();
+        tabs.SelectedIndexChanged += (_, _) => shown.Add(tabs.SelectedIndex);
+        tabs.AddTab("الخيارات", PriroNor.Controls.Theming.SrIcon.Sliders);
+        tabs.AddTab("المعاينة", PriroNor.Controls.Theming.SrIcon.Eye);
+        tabs.SelectedIndex = 1;
+        Assert.Equal([0, 1], shown);
+    }
+
+    [Fact]
     public void Preview_shows_each_page_of_a_pdf()
     {
         var path = Path.Combine(Path.GetTempPath(), "prironor-preview-" + Guid.NewGuid().ToString("N") + ".pdf");
