@@ -52,6 +52,7 @@ public sealed class BehaviorFormsPage : SrPage
     private List<StudentLookup> _students = [];
     private List<StudentLookup> _shownStudents = [];
     private List<ViolationRow> _violations = [];
+    private int _violationLoad;
     private bool _binding;
     private bool _previewReady;
 
@@ -309,6 +310,7 @@ public sealed class BehaviorFormsPage : SrPage
         }
         _violations = [];
         _violationPicker.Items.Clear();
+        var load = ++_violationLoad;
 
         var student = SelectedStudent();
         if (student is null)
@@ -320,7 +322,10 @@ public sealed class BehaviorFormsPage : SrPage
         try
         {
             await using var db = _dbFactory();
-            _violations = await _serviceFactory(db).GetStudentViolationsAsync(student.Id);
+            var violations = await _serviceFactory(db).GetStudentViolationsAsync(student.Id);
+            // A later pick started its own load: this one's list is no longer the student shown.
+            if (load != _violationLoad) return;
+            _violations = violations;
             foreach (var v in _violations)
             {
                 _violationPicker.Items.Add(new Lookup(

@@ -413,6 +413,7 @@ public sealed class TimetablePage : SrPage
 
         await using PriroNorDbContext db = _dbFactory();
         Result<int> result = await _serviceFactory(db).ClearClassroomAsync(classroom.Id);
+        if (result.IsFailure) { Note(result.Error, error: true); return; }
         await ReloadGridAsync();
         Note($"مُسحت {result.Value} حصة.", success: true);
     }
