@@ -1,3 +1,4 @@
+using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging.Abstractions;
 using PriroNor.Domain.Abstractions;
@@ -12,7 +13,7 @@ namespace PriroNor.Tests.Services;
 public class SchoolSetupTests
 {
     [Fact]
-    public async Task Teacher_template_is_written_then_imported_with_its_known_subject()
+    public async Task Teacher_template_is_written_then_imported_with_its_known_subject_and_a_repeated_civil_id_kept_once()
     {
         using var env = await ServiceDb.OpenAsync();
         using var db = env.Context();
@@ -22,14 +23,21 @@ public class SchoolSetupTests
         var path = Path.Combine(env.Folder, "teachers.xlsx");
 
         Assert.True(TeacherImport.WriteTemplate(path).IsSuccess);
+        using (var book = new XLWorkbook(path))
+        {
+            // The second example's teacher again, now with a known subject.
+            var sheet = book.Worksheet("المعلّمون");
+            (sheet.Cell(4, 1).Value, sheet.Cell(4, 2).Value, sheet.Cell(4, 4).Value) = ("1087654321", "أحمد بدر الزهراني", "رياضيات");
+            book.Save();
+        }
         var result = await new TeacherImportService(db, new SystemDateTimeProvider()).ImportAsync(path);
 
         Assert.True(result.IsSuccess, result.Error);
-        Assert.Equal((2, 1), (result.Value.Inserted, result.Value.Assignments));
+        Assert.Equal((2, 1, 2), (result.Value.Inserted, result.Value.Updated, result.Value.Assignments));
         Assert.Equal(["انجليزي"], result.Value.UnknownSubjects);
         var teachers = await new TeacherService(db).GetAllAsync();
         Assert.Equal(["أحمد بدر الزهراني", "محمد سالم الحربي"], teachers.Select(t => t.FullName));
-        Assert.Equal([0, 1], teachers.Select(t => t.AssignmentCount));
+        Assert.Equal([1, 1], teachers.Select(t => t.AssignmentCount));
     }
 
     [Fact]
@@ -94,7 +102,10 @@ public class SchoolSetupTests
         await db.SaveChangesAsync();
         var conflict = Assert.Single(await timetable.FindConflictsAsync());
         Assert.Equal(["الأول المتوسط / 1", "الأول المتوسط / 2"], conflict.Classrooms);
-        Assert.Equal(("محمد سالم", 2, 0), Assert.Single(await timetable.GetLoadReportAsync()));
+        // A teacher with weekly periods assigned and none placed yet is listed too.
+        var unplaced = (await new TeacherService(db).AddAsync("1087654321", "أحمد بدر", null, null, null)).Value;
+        Assert.True((await new TeacherService(db).AssignAsync(unplaced, subject, null, 4)).IsSuccess);
+        Assert.Equal([("أحمد بدر", 0, 4), ("محمد سالم", 2, 0)], await timetable.GetLoadReportAsync());
 
         Assert.True((await timetable.ClearSlotAsync(rooms[1], 0, 1)).IsSuccess);
         Assert.Empty(await timetable.FindConflictsAsync());

@@ -66,4 +66,19 @@ public sealed class CommitteeTests
             Assert.False(await check.CommitteeAllocations.AnyAsync());
         }
     }
+
+    [Fact]
+    public async Task Grade_based_seat_starts_of_a_grades_classrooms_follow_one_another()
+    {
+        using var env = await ServiceDb.OpenAsync();
+        var sheet = env.WriteNoorSheet(ServiceDb.SchoolName, ("1", ["1100000001", "1100000002"]), ("2", ["1100000003"]));
+        Assert.True((await env.ImportAsync(sheet, ServiceDb.LicensedHere())).Result.IsSuccess);
+        using var db = env.Context();
+        var service = new CommitteeSetupService(db, new SystemDateTimeProvider(), NullLogger<CommitteeSetupService>.Instance);
+
+        var starts = (await service.ComputeSeatStartsAsync(DistributionUnitKind.Classroom, SeatStartMode.PerUnit)).Value!;
+        var first = 1000 * (await db.Grades.SingleAsync()).SortOrder + 1;
+        Assert.Equal(new[] { first, first + 2 }, starts.Select(u => u.SeatStart));
+        Assert.True((await service.SaveSeatStartsAsync(DistributionUnitKind.Classroom, starts)).IsSuccess);
+    }
 }

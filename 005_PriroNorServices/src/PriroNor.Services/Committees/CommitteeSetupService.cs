@@ -366,6 +366,8 @@ public sealed partial class CommitteeSetupService
     }
     else
     {
+      // فصول الصف الواحد تتتابع من رقم صفّها، كلٌّ بعد سابقه.
+      var usedInGrade = new Dictionary<int, int>();
       foreach (var u in units)
       {
         // يكفي طالب منتظم واحد في الوحدة لتُعدّ منتظمة؛ فالوحدة المختلطة
@@ -374,7 +376,9 @@ public sealed partial class CommitteeSetupService
           .Where(s => s.IsActive && s.EduSystem != null &&
                       (kind == DistributionUnitKind.Grade ? s.GradeId == u.Id : s.ClassroomId == u.Id))
           .AnyAsync(s => s.EduSystem!.Name.Contains("منتظم"), ct);
-        var serial = 1000 * u.SortOrder + 1;
+        usedInGrade.TryGetValue(u.GradeId, out var used);
+        usedInGrade[u.GradeId] = used + u.StudentCount;
+        var serial = 1000 * u.SortOrder + 1 + used;
         result.Add(u with { SeatStart = hasRegular ? serial : 900000 + serial });
       }
     }

@@ -354,7 +354,7 @@ namespace PriroNor.Services.Messaging
                 : SmsStatus.Failed);
             message.ProviderResponse = Trim(outcome.IsSuccess ? outcome.Value : outcome.Error);
             message.SentAtUtc = (outcome.IsSuccess ? new DateTime?(DateTime.UtcNow) : null);
-            await db.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(CancellationToken.None);
             return outcome.IsSuccess ? Result<long>.Success(message.Id) : Result<long>.Failure(outcome.Error, "SEND_FAILED");
         }
 
@@ -498,7 +498,7 @@ namespace PriroNor.Services.Messaging
                     }
                 }
             }
-            catch (TaskCanceledException)
+            catch (TaskCanceledException) when (!ct.IsCancellationRequested)
             {
                 return Result<string>.Failure("انتهت مهلة الاتصال بالمزوّد.", "TIMEOUT");
             }

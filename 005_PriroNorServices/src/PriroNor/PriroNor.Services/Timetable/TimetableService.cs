@@ -229,13 +229,15 @@ public sealed class TimetableService
             .Select(g => new { g.Key.TeacherId, g.Key.FullName, Count = g.Count() })
             .ToListAsync(ct);
         var assigned = await _db.TeacherAssignments.AsNoTracking()
-            .GroupBy(a => a.TeacherId)
-            .Select(g => new { TeacherId = g.Key, Total = g.Sum(x => x.WeeklyPeriods) })
+            .GroupBy(a => new { a.TeacherId, a.Teacher.FullName })
+            .Select(g => new { g.Key.TeacherId, g.Key.FullName, Total = g.Sum(x => x.WeeklyPeriods) })
             .ToListAsync(ct);
 
         // المقارنة العربية، لا المدمجة: عرض هذا الجدول لمستخدم عربي.
         return scheduled
             .Select(s => (s.FullName, s.Count, assigned.FirstOrDefault(a => a.TeacherId == s.TeacherId)?.Total ?? 0))
+            // المسند إليه بلا حصة في الجدول بعد: مجدوَله صفر.
+            .Concat(assigned.Where(a => scheduled.All(s => s.TeacherId != a.TeacherId)).Select(a => (a.FullName, 0, a.Total)))
             .OrderBy(x => x.FullName, ArabicNameComparer.Instance)
             .ToList();
     }

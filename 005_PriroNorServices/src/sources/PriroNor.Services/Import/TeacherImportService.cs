@@ -53,7 +53,9 @@ public sealed class TeacherImportService
                     continue;
                 }
 
-                var teacher = await _db.Teachers.FirstOrDefaultAsync(t => t.CivilId == row.CivilId, ct);
+                // معلّم أُضيف من سطر سابق في الملف ولم يُحفظ بعد يُعدّ موجوداً.
+                var teacher = _db.Teachers.Local.FirstOrDefault(t => t.CivilId == row.CivilId)
+                    ?? await _db.Teachers.FirstOrDefaultAsync(t => t.CivilId == row.CivilId, ct);
                 if (teacher is null)
                 {
                     teacher = new Teacher { CivilId = row.CivilId, SchoolId = school.Id, IsActive = true };
