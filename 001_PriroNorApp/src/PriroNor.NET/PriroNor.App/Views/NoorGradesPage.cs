@@ -148,7 +148,7 @@ public sealed class NoorGradesPage : SrPage
             var json = await _browser.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML");
             var html = JsonSerializer.Deserialize<string>(json) ?? string.Empty;
             var result = NoorGradeSheet.ReadSheet(html, column);
-            if (result.IsFailure) { _sheet = null; _match = null; ShowMatch(); Note(result.Error, error: true); UpdateButtons(); return; }
+            if (result.IsFailure) { _sheet = null; ShowMatch(); Note(result.Error, error: true); UpdateButtons(); return; }
 
             _sheet = result.Value;
             _match = null;
@@ -160,7 +160,6 @@ public sealed class NoorGradesPage : SrPage
         catch (Exception ex)
         {
             _sheet = null;
-            _match = null;
             ShowMatch();
             Note("تعذّرت قراءة الصفحة: " + ex.Message, error: true);
         }
@@ -179,7 +178,7 @@ public sealed class NoorGradesPage : SrPage
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
 
         var result = NoorGradeFile.Read(dialog.FileName, _writeStatuses.Checked);
-        if (result.IsFailure) { _grades = null; _match = null; ShowMatch(); Note(result.Error, error: true); UpdateButtons(); return; }
+        if (result.IsFailure) { _grades = null; ShowMatch(); Note(result.Error, error: true); UpdateButtons(); return; }
 
         _grades = result.Value;
         var note = $"قُرئ {_grades.Entries.Count} سطراً: {_grades.WithMark} درجة، {_grades.WithStatus} حالة.";
@@ -196,7 +195,8 @@ public sealed class NoorGradesPage : SrPage
         _preview.Columns.Clear();
         _preview.Rows.Clear();
 
-        if (_sheet is null || _grades is null) return;
+        // لا مطابقة بلا صفحة وملف قائمين: تسقط معهما المطابقة السابقة.
+        if (_sheet is null || _grades is null) { _match = null; return; }
 
         _match = NoorGradeSheet.Match(_sheet, _grades.Entries, _writeStatuses.Checked);
 

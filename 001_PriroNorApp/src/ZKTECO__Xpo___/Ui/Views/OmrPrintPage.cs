@@ -485,18 +485,17 @@ public sealed class OmrPrintPage : SrPage
             await using var db = _dbFactory();
             int? classroomId = SelectedId(_classroom, _classrooms);
 
+            // تُفرغ القائمة أولاً، فلا يحصر طالبُ الفصل السابق قائمةَ الفصل الجديد.
+            _students = [new Lookup(AllId, "الكل")];
+            Fill(_student, _students);
+
             // لا طالب إلا بعد اختيار فصل محدّد: اختيار «الكل» يُسقط القائمة.
             if (classroomId is null or AllId)
             {
-                _students = [new Lookup(AllId, "الكل")];
-                Fill(_student, _students);
                 UpdateFieldStates();
                 return;
             }
 
-            // طالب الفصل السابق لا يحصر قائمة الفصل الجديد.
-            _students = [new Lookup(AllId, "الكل")];
-            Fill(_student, _students);
             IQueryable<Student> students = Filtered(db);
             students = students.Where(s => s.ClassroomId == classroomId);
 
