@@ -21,7 +21,7 @@ namespace PriroNor.App.Views
             PriroNor.Reports.Infrastructure.ReportContext context, bool blank, PriroNorDbContext db)
         {
             var template = (_omrTemplate.SelectedItem as OmrTemplateChoice)?.Template
-                ?? OmrTemplateCatalog.Find("A4-1");
+                ?? OmrTemplateCatalog.Find("4-1");
             OmrSheetLanguage language = _omrLanguage.SelectedIndex == 1 ? OmrSheetLanguage.English : OmrSheetLanguage.Arabic;
             var examDate = DateOnly.FromDateTime(_to.Value.Date);
             if (blank)

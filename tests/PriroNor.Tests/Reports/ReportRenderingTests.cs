@@ -104,7 +104,7 @@ public class ReportRenderingTests
             SchoolName = School, StudentName = name, NationalId = $"104321000{i}", SeatNumber = 101 + i, ExamDate = new DateOnly(2026, 5, 3),
         }).ToList();
 
-        var pages = Pages(new OmrSheetDocument(OmrTemplateCatalog.Find("A4-1"), students));
+        var pages = Pages(new OmrSheetDocument(OmrTemplateCatalog.Find("4-1"), students));
 
         Assert.Equal(2, pages.Length);
         for (var i = 0; i < 2; i++)
@@ -116,6 +116,17 @@ public class ReportRenderingTests
             // The practical strip: one bubble per mark 0..20, labelled in Arabic-Indic digits.
             Assert.Equal(32, pages[i].Count(c => c is >= '\u0660' and <= '\u0669'));
         }
+    }
+
+    [Fact]
+    public void Quarter_point_score_bubbles_keep_both_decimals()
+    {
+        var template = OmrTemplateCatalog.Find("202") with { Sections = [new OmrSection(OmrSectionKind.Essay, 1, Marks: 1, RatingStep: 0.25m)] };
+
+        var page = Pages(new OmrSheetDocument(template, new OmrSheetData { SchoolName = School }, OmrSheetLanguage.English)).Single();
+
+        Assert.Contains("0.25", page);
+        Assert.Contains("0.75", page);
     }
 
     [Fact]

@@ -1039,7 +1039,7 @@ public sealed partial class OmrSheetDocument : IDocument
     {
         var text = value == decimal.Truncate(value)
             ? decimal.Truncate(value).ToString(CultureInfo.InvariantCulture)
-            : value.ToString("0.#", CultureInfo.InvariantCulture);
+            : value.ToString("0.##", CultureInfo.InvariantCulture);
         return Rtl ? ToArabicDigits(text) : text;
     }
 

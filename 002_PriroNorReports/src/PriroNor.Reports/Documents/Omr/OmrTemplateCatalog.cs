@@ -12,7 +12,7 @@ public static class OmrTemplateCatalog
     public static readonly IReadOnlyList<OmrSheetTemplate> All =
     [
         // --- Form 4 family (official A4) ----------------------------------
-        new("A4-1", "ورقة كاملة — صواب واختيار ومزاوجة", "Full sheet — true/false, choice, matching",
+        new("4-1", "ورقة كاملة — صواب واختيار ومزاوجة", "Full sheet — true/false, choice, matching",
             ReportPaperSize.A4, ReportOrientation.Portrait, OmrHeaderStyle.Official,
             [
                 new OmrSection(OmrSectionKind.TrueFalse, 30, OptionsPerQuestion: 2, DifficultyColumns: 2),
