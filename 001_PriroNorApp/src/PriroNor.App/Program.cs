@@ -112,7 +112,7 @@ internal static class Program
     private static UserSession? Authenticate(string[] args)
     {
         var auth = _host.Get<AuthService>();
-        var login = new LoginForm(auth, _host.Get<DatabaseBootstrapper>(), _host.Get<ISessionStore>());
+        using var login = new LoginForm(auth, _host.Get<DatabaseBootstrapper>(), _host.Get<ISessionStore>());
         return login.ShowDialog() == DialogResult.OK ? login.Session : null;
     }
 

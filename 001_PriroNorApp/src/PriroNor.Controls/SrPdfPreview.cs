@@ -107,7 +107,7 @@ public class SrPdfPreview : Panel, IThemedControl
         if (_path is null) return;
         try
         {
-            Process.Start(new ProcessStartInfo(_path) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(_path) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or FileNotFoundException)
         {

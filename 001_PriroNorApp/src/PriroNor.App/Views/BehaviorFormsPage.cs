@@ -300,6 +300,10 @@ public sealed class BehaviorFormsPage : SrPage
         {
             _studentPicker.SelectedIndex = 0;
         }
+        else
+        {
+            _ = LoadViolationsAsync();
+        }
     }
 
     private async Task LoadViolationsAsync()

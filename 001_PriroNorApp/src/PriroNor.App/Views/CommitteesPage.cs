@@ -631,7 +631,8 @@ public sealed class CommitteesPage : SrPage
 
     private async System.Threading.Tasks.Task GoToStepAsync(int index)
     {
-        if (_loading) return;
+        // A tab clicked mid-load goes back to the step still shown.
+        if (_loading) { ShowStep(_step3.Visible ? 2 : _step2.Visible ? 1 : 0); return; }
 
         // Step 1 needs every committee's capacity before distribution can
         // start, and step 3 needs a finished distribution.

@@ -69,11 +69,11 @@ public class LoginForm : SrForm
         if (remembered != null)
         {
             txtUser.Text = remembered.UserName;
-            txtPassword.Focus();
+            ActiveControl = txtPassword;
         }
         else
         {
-            txtUser.Focus();
+            ActiveControl = txtUser;
         }
     }
 
@@ -177,6 +177,7 @@ public class LoginForm : SrForm
     private void ClearMessage()
     {
         lblMessage.Text = string.Empty;
+        lblMessage.ForeColor = ThemeManager.Current.TextSecondary;
         txtUser.ErrorMessage = null;
         txtPassword.ErrorMessage = null;
     }

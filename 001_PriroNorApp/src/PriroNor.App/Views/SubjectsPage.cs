@@ -201,16 +201,17 @@ public sealed class SubjectsPage : SrPage
         await using var db = _dbFactory();
         var service = _serviceFactory(db);
 
+        string done;
         if (_editingId == 0)
         {
-            var result = await service.AddAsync(code, _name.Text, maxMark, passMark);
+            var result = await service.AddAsync(code, _name.Text, maxMark, passMark, _isActive.Checked);
             if (result.IsFailure)
             {
                 Note(result.Error, error: true);
                 return;
             }
 
-            Note($"أُضيفت «{_name.Text.Trim()}».", success: true);
+            done = $"أُضيفت «{_name.Text.Trim()}».";
             ClearForm();
         }
         else
@@ -223,10 +224,11 @@ public sealed class SubjectsPage : SrPage
                 return;
             }
 
-            Note($"حُفظت «{_name.Text.Trim()}».", success: true);
+            done = $"حُفظت «{_name.Text.Trim()}».";
         }
 
         await ReloadAsync();
+        Note(done, success: true);
     }
 
     private async Task DeleteAsync()

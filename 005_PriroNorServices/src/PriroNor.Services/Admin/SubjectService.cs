@@ -33,7 +33,7 @@ public sealed class SubjectService
     }
 
     public async Task<Result<int>> AddAsync(
-        int code, string name, decimal maxMark, decimal passMark, CancellationToken ct = default)
+        int code, string name, decimal maxMark, decimal passMark, bool isActive = true, CancellationToken ct = default)
     {
         var error = Validate(code, name, maxMark, passMark);
         if (error is not null) return Result<int>.Failure(error.Value.Message, error.Value.ErrorCode);
@@ -48,7 +48,7 @@ public sealed class SubjectService
             MaxMark = maxMark,
             PassMark = passMark,
             SortOrder = code,
-            IsActive = true
+            IsActive = isActive
         };
         _db.Subjects.Add(subject);
         await _db.SaveChangesAsync(ct);

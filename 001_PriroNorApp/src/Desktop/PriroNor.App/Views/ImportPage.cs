@@ -277,6 +277,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
             return;
         }
 
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         SetBusy(true);
 

@@ -107,6 +107,7 @@ public sealed class NoorGradesPage : SrPage
         open.Click += (_, _) => Navigate();
         _readSheet.Click += async (_, _) => await ReadSheetAsync();
         _openFile.Click += (_, _) => OpenGradeFile();
+        _writeStatuses.CheckedChanged += (_, _) => { ShowMatch(); UpdateButtons(); };
         _write.Click += async (_, _) => await WriteGradesAsync();
         _save.Click += async (_, _) => await SaveInNoorAsync();
     }

@@ -255,7 +255,10 @@ public sealed class TeachersPage : SrPage
         _isActive.Checked = teacher.IsActive;
 
         await using var db = _dbFactory();
-        _rows = await _serviceFactory(db).GetAssignmentsAsync(teacher.Id);
+        var rows = await _serviceFactory(db).GetAssignmentsAsync(teacher.Id);
+        // A later pick moved the form on: this load is no longer the teacher shown.
+        if (_editingId != teacher.Id) return;
+        _rows = rows;
         BindAssignments();
 
         Note($"تُحرَّر بيانات «{teacher.FullName}». اضغط «جديد» لإضافة معلّم.");
@@ -301,9 +304,10 @@ public sealed class TeachersPage : SrPage
         await using var db = _dbFactory();
         var service = _serviceFactory(db);
 
+        string done;
         if (_editingId == 0)
         {
-            var added = await service.AddAsync(_civilId.Text, _name.Text, _jobTitle.Text, _phone.Text, null);
+            var added = await service.AddAsync(_civilId.Text, _name.Text, _jobTitle.Text, _phone.Text, null, _isActive.Checked);
 
             if (added.IsFailure)
             {
@@ -311,7 +315,7 @@ public sealed class TeachersPage : SrPage
                 return;
             }
 
-            Note($"أُضيف «{_name.Text.Trim()}».", success: true);
+            done = $"أُضيف «{_name.Text.Trim()}».";
             ClearForm();
         }
         else
@@ -325,10 +329,11 @@ public sealed class TeachersPage : SrPage
                 return;
             }
 
-            Note($"حُفظت بيانات «{_name.Text.Trim()}».", success: true);
+            done = $"حُفظت بيانات «{_name.Text.Trim()}».";
         }
 
         await ReloadAsync();
+        Note(done, success: true);
     }
 
     private async Task DeleteAsync()

@@ -36,7 +36,7 @@ public sealed class TeacherService
     // الإضافة والتعديل والحذف
     // ---------------------------------------------------------------
     public async Task<Result<int>> AddAsync(string civilId, string fullName, string? jobTitle,
-        string? phone, string? email, CancellationToken ct = default)
+        string? phone, string? email, bool isActive = true, CancellationToken ct = default)
     {
         if (Validate(civilId, fullName) is var bad && bad is not null) return Result<int>.Failure(bad.Value.M, bad.Value.C);
 
@@ -50,7 +50,7 @@ public sealed class TeacherService
         var teacher = new Teacher
         {
             CivilId = id, FullName = fullName.Trim(), JobTitle = Trim(jobTitle),
-            Phone = Trim(phone), Email = Trim(email), SchoolId = school.Id, IsActive = true,
+            Phone = Trim(phone), Email = Trim(email), SchoolId = school.Id, IsActive = isActive,
         };
         _db.Teachers.Add(teacher);
         await _db.SaveChangesAsync(ct);
