@@ -90,7 +90,7 @@ public sealed class AppHost : IDisposable
         services.AddSingleton<ZkBridgeClient>();
 
         var rules = new AttendanceRules();
-        configuration.GetSection("Attendance").Bind(rules);
+        configuration.GetSection(AttendanceRules.SectionName).Bind(rules);
         services.AddSingleton(rules);
         services.AddSingleton<PriroNor.Reports.ReportService>();
 

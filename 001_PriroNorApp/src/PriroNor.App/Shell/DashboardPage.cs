@@ -50,11 +50,11 @@ public sealed class DashboardPage : SrPage
     private void AddMetric(string title, string value, AccentRole role)
     {
         var card = new Controls.SrCard { Title = title, Dock = DockStyle.Fill, Margin = new Padding(6), Padding = new Padding(18, 52, 18, 14) };
-        var lower = new Controls.SrLabel { Text = value, Role = PriroNor.Controls.SrTextRole.Kpi, Dock = DockStyle.Fill, AutoSize = false, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };
-        lower.ForeColor = role.Resolve(ThemeManager.Current).fg;
-        lower.Tag = role;
-        card.Controls.Add(lower);
-        card.Tag = lower;
+        var valueLabel = new Controls.SrLabel { Text = value, Role = PriroNor.Controls.SrTextRole.Kpi, Dock = DockStyle.Fill, AutoSize = false, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };
+        valueLabel.ForeColor = role.Resolve(ThemeManager.Current).fg;
+        valueLabel.Tag = role;
+        card.Controls.Add(valueLabel);
+        card.Tag = valueLabel;
         _cards.Add(card);
         PlaceCard(card, _cards.Count - 1, _metrics.ColumnCount);
     }

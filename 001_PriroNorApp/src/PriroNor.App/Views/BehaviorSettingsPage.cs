@@ -242,7 +242,7 @@ public sealed class BehaviorSettingsPage : SrPage
             return;
         }
         if (!SrDialog.Confirm(FindForm(), "حذف مخالفة", $"ستُحذف «{Text(row, "Text")}» من اللائحة.",
-                "المخالفة المسجّلة على طلاب لا تُحذف.", destructive: true))
+                "المخالفة المسجّلة على طلاب لا تُحذف.", danger: true))
             return;
 
         await using (var db = _dbFactory())
@@ -261,7 +261,7 @@ public sealed class BehaviorSettingsPage : SrPage
     private async Task RestoreDefaultsAsync()
     {
         if (!SrDialog.Confirm(FindForm(), "استعادة اللائحة الافتراضية", "يُعاد ما نقص من اللائحة الافتراضية.",
-                "ما أضفته أو عدّلته يبقى كما هو.", destructive: false))
+                "ما أضفته أو عدّلته يبقى كما هو.", danger: false))
             return;
 
         await using (var db = _dbFactory())

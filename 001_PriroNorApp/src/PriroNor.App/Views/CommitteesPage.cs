@@ -237,7 +237,7 @@ public sealed class CommitteesPage : SrPage
         if (!SrDialog.Confirm(FindForm(), "إنشاء اللجان",
             $"سيُنشأ {count} لجنة بأسماء جاهزة.",
             "سيُمسح أي توزيع أو أرقام جلوس سابقة، لأنها مبنية على اللجان الحالية.",
-            dangerous: _committees.Count > 0))
+            danger: _committees.Count > 0))
             return;
 
         await using var db = _dbFactory();
@@ -460,7 +460,7 @@ public sealed class CommitteesPage : SrPage
     {
         if (!SrDialog.Confirm(FindForm(), "مسح التوزيع",
             "سيُمسح توزيع كل الوحدات على اللجان، ومعه أرقام الجلوس.",
-            "اللجان وسعاتها تبقى كما هي.", dangerous: true))
+            "اللجان وسعاتها تبقى كما هي.", danger: true))
             return;
 
         await using var db = _dbFactory();

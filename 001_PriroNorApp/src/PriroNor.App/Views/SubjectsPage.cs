@@ -244,7 +244,7 @@ public sealed class SubjectsPage : SrPage
         if (!SrDialog.Confirm(FindForm(), "حذف مادة",
             $"سيُحذف «{subject.Name}» ({subject.Code}).",
             "المواد التي لها درجات مرصودة لا تُحذف — أوقف تفعيلها بدلاً من ذلك.",
-            destructive: true))
+            danger: true))
         {
             return;
         }

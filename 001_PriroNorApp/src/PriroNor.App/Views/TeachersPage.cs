@@ -347,7 +347,7 @@ public sealed class TeachersPage : SrPage
 
         var teacher = _teachers[index];
         if (!SrDialog.Confirm(FindForm(), "حذف معلّم", $"سيُحذف «{teacher.FullName}».",
-                "المعلّم الذي له إسنادات لا يُحذف — أوقف تفعيله إن ترك المدرسة.", destructive: true))
+                "المعلّم الذي له إسنادات لا يُحذف — أوقف تفعيله إن ترك المدرسة.", danger: true))
         {
             return;
         }

@@ -198,7 +198,7 @@ public sealed class ViolationsPage : SrPage
         if (!SrDialog.Confirm(FindForm(), "حذف مخالفة",
             $"ستُحذف مخالفة «{row.StudentName}» بتاريخ {row.OccurredOn:yyyy/MM/dd}.",
             "سيعود حسمها إلى درجة السلوك، وسيتراجع تصعيد الإجراء لهذه المخالفة.",
-            destructive: true))
+            danger: true))
         {
             return;
         }
@@ -370,7 +370,7 @@ public sealed class ViolationsPage : SrPage
         if (!SrDialog.Confirm(FindForm(), "تحويل إلى الموجّه الطلابي",
             $"ستُحوَّل {picked.Count} حالة إلى الموجّه الطلابي.",
             "التحويل يوثّق انتقال الحالة من الوكيل إلى التوجيه الطلابي لدراستها " +
-            "وإيجاد الحلول المناسبة.", destructive: false))
+            "وإيجاد الحلول المناسبة.", danger: false))
         {
             return;
         }

@@ -209,7 +209,7 @@ public sealed class WithdrawnStudentsPage : SrPage
         if (!SrDialog.Confirm(FindForm(), "إعادة القيد", message,
                 "سيظهرون من جديد في الشاشات والتقارير، ويدخلون في توزيع اللجان. "
                 + "أرقام الجلوس لا تعود تلقائياً — أعد التوزيع بعد إعادة القيد إن كان توزيع اللجان قد تم." + Environment.NewLine + Environment.NewLine + preview,
-                destructive: false))
+                danger: false))
         {
             return;
         }

@@ -51,8 +51,8 @@ internal sealed class MessageDialog : SrForm
         {
             var box = new SrTextBox { Text = details, Multiline = true, ReadOnly = true, Dock = DockStyle.Fill };
             body.Controls.Add(box);
-            var lines = TextRenderer.MeasureText(details, Font, new Size(DialogWidth - 70, 0), TextFormatFlags.WordBreak).Height;
-            height += Math.Min(260, lines + 24) + 8;
+            var detailsHeight = TextRenderer.MeasureText(details, Font, new Size(DialogWidth - 70, 0), TextFormatFlags.WordBreak).Height;
+            height += Math.Min(260, detailsHeight + 24) + 8;
         }
         body.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 8 });
         body.Controls.Add(head);

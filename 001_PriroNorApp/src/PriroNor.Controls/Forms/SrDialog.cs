@@ -12,13 +12,6 @@ public static class SrDialog
             (DialogResult.Yes, "متابعة", danger ? AccentRole.Danger : AccentRole.Primary),
             (DialogResult.Cancel, "إلغاء", null))) == DialogResult.Yes;
 
-    // الشاشات تسمّي علامة الخطر أيضاً destructive وdangerous؛ نوع المالك وحده يفرّق بين الصيغ الثلاث.
-    public static bool Confirm(Form? owner, string title, string message, string details, bool destructive) =>
-        Confirm((IWin32Window?)owner, title, message, details, danger: destructive);
-
-    public static bool Confirm(Control? owner, string title, string message, string details, bool dangerous) =>
-        Confirm((IWin32Window?)owner, title, message, details, danger: dangerous);
-
     public static void Success(IWin32Window? owner, string title, string message, string details = "") =>
         Notify(owner, title, message, details, SrIcon.Check, AccentRole.Success);
 
