@@ -73,7 +73,7 @@ public sealed class ImportPageTests
     private static Task Import(ImportPage page, string path, bool withdraw)
     {
         Field<SrTextBox>(page, "_filePath").Text = path;
-        Field<CheckBox>(page, "_replaceExisting").Checked = withdraw;
+        Field<CheckBox>(page, "_withdrawMissing").Checked = withdraw;
         return (Task)typeof(ImportPage).GetMethod("RunImportAsync", Private)!.Invoke(page, [])!;
     }
 }

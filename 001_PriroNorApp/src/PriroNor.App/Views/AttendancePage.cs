@@ -110,9 +110,9 @@ public sealed class AttendancePage : SrPage
                 return;
             }
 
-            var present = rows.Count(r => r.StatusId == 1);
-            var absent = rows.Count(r => r.StatusId == 2);
-            var late = rows.Count(r => r.StatusId == 4);
+            var present = rows.Count(r => r.StatusId == (int)Domain.Enums.AttendanceStatus.Present);
+            var absent = rows.Count(r => r.StatusId == (int)Domain.Enums.AttendanceStatus.Absent);
+            var late = rows.Count(r => r.StatusId == (int)Domain.Enums.AttendanceStatus.Late);
             _summary.Text = $"الإجمالي {rows.Count} — حاضر {present}، غائب {absent}، متأخر {late}.";
         }
         catch (Exception ex)

@@ -14,8 +14,7 @@ using System.ComponentModel;
 namespace PriroNor.App.Views;
 
 /// <summary>
-/// شاشة الاستيراد الشاملة — شاشة عمل مكتملة بطلبها ملفها وتنفيذها ومراجعتها، لا
-/// مجرد مؤشر «قريباً».
+/// شاشة الاستيراد الشاملة — شاشة عمل مكتملة بطلبها ملفها وتنفيذها ومراجعتها.
 /// </summary>
 public sealed class ImportPage : Controls.Forms.SrPage
 {
@@ -27,7 +26,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
     private readonly SrTextBox _filePath;
     private readonly SrButton _browse;
     private readonly SrButton _start;
-    private readonly CheckBox _replaceExisting;
+    private readonly CheckBox _withdrawMissing;
     private readonly SrLabel _licenseNote;
     private readonly SrComboBox _assignTo;
     private readonly ProgressBar _progress;
@@ -94,7 +93,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
             WrapContents = true,
             BackColor = Color.Transparent
         };
-        _replaceExisting = new CheckBox
+        _withdrawMissing = new CheckBox
         {
             Text = "طيّ قيد من لم يرد في الملف",
             AutoSize = true,
@@ -109,7 +108,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
             Margin = new Padding(0, 8, 0, 0)
         };
 
-        optionsRow.Controls.Add(_replaceExisting);
+        optionsRow.Controls.Add(_withdrawMissing);
         optionsRow.Controls.Add(_licenseNote);
 
         // كشوف نور لا تحمل الرقم الوزاري؛ هذا الإسناد اليدوي يُسوّي كشفاً ملتبساً، ولا
@@ -190,7 +189,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
 
     private static SrButton NewButton(string text, SrIcon glyph, SrButtonVariant variant = SrButtonVariant.Primary)
     {
-        var button = new SrButton
+        return new SrButton
         {
             Text = text,
             Glyph = glyph,
@@ -202,8 +201,6 @@ public sealed class ImportPage : Controls.Forms.SrPage
             Padding = new Padding(18, 0, 18, 0),
             Margin = new Padding(0, 0, 10, 0)
         };
-
-        return button;
     }
 
     private void OnBrowseClicked(object? sender, EventArgs e)
@@ -291,7 +288,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
             var options = new ImportOptions
             {
                 SchoolId = school?.Id ?? 0,
-                WithdrawMissing = _replaceExisting.Checked,
+                WithdrawMissing = _withdrawMissing.Checked,
 
                 // مدارس الترخيص من جلسة الحساب، وتُسلَّم للخدمة صراحةً.
                 LicensedSchools = LicensedSchools(),
@@ -317,7 +314,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
             }
 
             // الخدمة لا تطوي قيد أحد — ذلك قرارٌ تسأل عنه هذه الشاشة (OfferWithdrawalAsync).
-            if (result.IsSuccess && _replaceExisting.Checked)
+            if (result.IsSuccess && _withdrawMissing.Checked)
             {
                 await OfferWithdrawalAsync(result.Value);
             }
@@ -626,7 +623,7 @@ public sealed class ImportPage : Controls.Forms.SrPage
     {
         _browse.Enabled = !busy;
         _start.Enabled = !busy && _filePath.Text.Length > 0;
-        _replaceExisting.Enabled = !busy;
+        _withdrawMissing.Enabled = !busy;
         _progress.Visible = busy;
         Cursor = busy ? Cursors.WaitCursor : Cursors.Default;
 

@@ -41,7 +41,7 @@ public sealed class NoorGradesPage : SrPage
         _markColumn = new SrTextBox
         {
             PlaceholderText = "عمود الدرجة",
-            Text = 2.ToString(),
+            Text = NoorGradeSheet.DefaultMarkColumn.ToString(),
             Width = 110,
             Height = 38,
             Margin = new Padding(0, 0, 8, 8),
@@ -59,11 +59,11 @@ public sealed class NoorGradesPage : SrPage
         var toolbar = new PageToolbar();
         var open = toolbar.AddButton("فتح نور", SrIcon.ExternalLink, SrButtonVariant.Secondary);
         toolbar.Controls.Add(_markColumn);
-        _readSheet = toolbar.AddButton("قراءة الجدول", SrIcon.ReloadRider, SrButtonVariant.Secondary);
+        _readSheet = toolbar.AddButton("قراءة الجدول", SrIcon.Refresh, SrButtonVariant.Secondary);
         _openFile = toolbar.AddButton("فتح ملف الدرجات", SrIcon.FileLines, SrButtonVariant.Secondary);
         toolbar.Controls.Add(_writeStatuses);
         _write = toolbar.AddButton("كتابة الدرجات", SrIcon.Check, SrButtonVariant.Primary);
-        _save = toolbar.AddButton("حفظ في نور", SrIcon.SaveRider, SrButtonVariant.Secondary);
+        _save = toolbar.AddButton("حفظ في نور", SrIcon.Save, SrButtonVariant.Secondary);
         _readSheet.Enabled = false;
         _openFile.Enabled = false;
         _write.Enabled = false;
@@ -142,11 +142,11 @@ public sealed class NoorGradesPage : SrPage
     private async Task ReadSheetAsync()
     {
         if (!_ready) return;
-        if (!int.TryParse(_markColumn.Text.Trim(), out var column)) column = 2;
+        if (!int.TryParse(_markColumn.Text.Trim(), out var column)) column = NoorGradeSheet.DefaultMarkColumn;
 
         try
         {
-            var json = await _browser.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML");
+            var json = await _browser.CoreWebView2.ExecuteScriptAsync(NoorGradeSheet.ReadPageScript);
             var html = JsonSerializer.Deserialize<string>(json) ?? string.Empty;
             var result = NoorGradeSheet.ReadSheet(html, column);
             if (result.IsFailure) { _sheet = null; ShowMatch(); Note(result.Error, error: true); UpdateButtons(); return; }
@@ -173,7 +173,7 @@ public sealed class NoorGradesPage : SrPage
         using var dialog = new OpenFileDialog
         {
             Title = "اختر ملف نتائج التصحيح",
-            Filter = "ملف نتائج التصحيح (*.asc;*.txt)|*.asc;*.txt|كل الملفات|*.*",
+            Filter = NoorGradeFile.FileFilter,
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;

@@ -854,7 +854,7 @@ public sealed class OmrPrintPage : SrPage
             ? OmrSheetLanguage.English
             : OmrSheetLanguage.Arabic;
 
-        // وثيقة إجابة المعلّم: ورقة واحدة بلا طالب وبباركود عشرة أصفار (v2).
+        // وثيقة إجابة المعلّم: ورقة واحدة بلا طالب وبباركود عشرة أصفار.
         if (_teacherKey.Checked)
         {
             var teacherData = new OmrSheetData
@@ -973,7 +973,7 @@ public sealed class OmrPrintPage : SrPage
 
     private static SrLabel NewCaption(string text)
     {
-        var label = new SrLabel
+        return new SrLabel
         {
             Text = text,
             Role = SrTextRole.Caption,
@@ -983,7 +983,6 @@ public sealed class OmrPrintPage : SrPage
             AutoSize = false,
             Margin = new Padding(0, 5, 8, 5)
         };
-        return label;
     }
 
     private static string? NullIfBlank(string value)

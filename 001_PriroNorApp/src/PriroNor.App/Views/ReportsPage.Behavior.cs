@@ -7,6 +7,7 @@ using PriroNor.Controls.Forms;
 using System.Net.Http;
 using PriroNor.Reports.Documents;
 using PriroNor.Reports.Infrastructure;
+using PriroNor.Services.Behavior;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic;
 
@@ -77,7 +78,7 @@ public sealed partial class ReportsPage : SrPage
                 var first = g.First();
                 decimal totalDeduction = g.Sum(x => x.Deduction);
                 var award = awards.FirstOrDefault(a => a.StudentId == g.Key)?.Points ?? 0m;
-                return new BehaviorSummaryRow(first.StudentName, first.NationalId, first.Grade, first.Classroom, g.Count(), totalDeduction, award, Math.Max(0m, 80m - totalDeduction) + Math.Min(20m, award));
+                return new BehaviorSummaryRow(first.StudentName, first.NationalId, first.Grade, first.Classroom, g.Count(), totalDeduction, award, Math.Max(0m, BehaviorRules.PositiveAllowance - totalDeduction) + Math.Min(BehaviorRules.DistinguishedCap, award));
             })
             .OrderBy(s => s.Total)
             .ToList();

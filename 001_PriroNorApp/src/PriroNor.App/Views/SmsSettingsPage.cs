@@ -242,7 +242,7 @@ public sealed class SmsSettingsPage : SrPage
         SrButton balanceButton = toolbar.AddButton("الرصيد", SrIcon.Coins, SrButtonVariant.Ghost, AccentRole.Info);
         SrButton seedButton = toolbar.AddButton("القوالب الافتراضية", SrIcon.Wand, SrButtonVariant.Ghost, AccentRole.Accent);
         SrButton reload = toolbar.AddButton("تحديث", SrIcon.Refresh, SrButtonVariant.Outline, AccentRole.Accent);
-        var status = new SrLabel
+        _status = new SrLabel
         {
             Dock = DockStyle.Bottom,
             Role = SrTextRole.Body,
@@ -251,7 +251,6 @@ public sealed class SmsSettingsPage : SrPage
             TextAlign = ContentAlignment.MiddleLeft,
             Text = "الإرسال معطَّل حتى تُضبط بيانات المزوّد وتُفعّله.",
         };
-        _status = status;
 
         var content = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
         content.Controls.Add(_logTab);
@@ -352,7 +351,7 @@ public sealed class SmsSettingsPage : SrPage
         table.Controls.Add(_password, 3, 7);
 
         // الصف 8: الدولة والتجربة والحظر الهادئ
-        var p3 = new TableLayoutPanel
+        var countryAndQuietRow = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 8,
@@ -360,24 +359,24 @@ public sealed class SmsSettingsPage : SrPage
             BackColor = Color.Transparent,
             Margin = new Padding(0),
         };
-        p3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 74));
-        p3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 60));
-        p3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
-        p3.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        p3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
-        p3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140));
-        p3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
-        p3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140));
-        p3.Controls.Add(NewCaption("مفتاح الدولة"), 0, 0);
-        p3.Controls.Add(_countryCode, 1, 0);
-        p3.Controls.Add(NewCaption("رقم التجربة"), 2, 0);
-        p3.Controls.Add(_testNumber, 3, 0);
-        p3.Controls.Add(NewCaption("إمساك من"), 4, 0);
-        p3.Controls.Add(_quietFrom, 5, 0);
-        p3.Controls.Add(NewCaption("إلى"), 6, 0);
-        p3.Controls.Add(_quietTo, 7, 0);
-        table.Controls.Add(p3, 0, 8);
-        table.SetColumnSpan(p3, 4);
+        countryAndQuietRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 74));
+        countryAndQuietRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 60));
+        countryAndQuietRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
+        countryAndQuietRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        countryAndQuietRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
+        countryAndQuietRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140));
+        countryAndQuietRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 92));
+        countryAndQuietRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 140));
+        countryAndQuietRow.Controls.Add(NewCaption("مفتاح الدولة"), 0, 0);
+        countryAndQuietRow.Controls.Add(_countryCode, 1, 0);
+        countryAndQuietRow.Controls.Add(NewCaption("رقم التجربة"), 2, 0);
+        countryAndQuietRow.Controls.Add(_testNumber, 3, 0);
+        countryAndQuietRow.Controls.Add(NewCaption("إمساك من"), 4, 0);
+        countryAndQuietRow.Controls.Add(_quietFrom, 5, 0);
+        countryAndQuietRow.Controls.Add(NewCaption("إلى"), 6, 0);
+        countryAndQuietRow.Controls.Add(_quietTo, 7, 0);
+        table.Controls.Add(countryAndQuietRow, 0, 8);
+        table.SetColumnSpan(countryAndQuietRow, 4);
 
         var card = new SrCard
         {
@@ -389,7 +388,7 @@ public sealed class SmsSettingsPage : SrPage
         card.Controls.Add(table);
 
         // رابط الرصيد وعلامة النجاح في شريط أسفل البطاقة
-        var priceBar = new TableLayoutPanel
+        var balanceBar = new TableLayoutPanel
         {
             Dock = DockStyle.Bottom,
             Height = 46,
@@ -397,15 +396,15 @@ public sealed class SmsSettingsPage : SrPage
             RowCount = 1,
             BackColor = Color.Transparent,
         };
-        priceBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
-        priceBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-        priceBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
-        priceBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-        priceBar.Controls.Add(NewCaption("رابط الرصيد"), 0, 0);
-        priceBar.Controls.Add(_balanceUrl, 1, 0);
-        priceBar.Controls.Add(NewCaption("علامة النجاح"), 2, 0);
-        priceBar.Controls.Add(_successMarker, 3, 0);
-        card.Controls.Add(priceBar);
+        balanceBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
+        balanceBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        balanceBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
+        balanceBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        balanceBar.Controls.Add(NewCaption("رابط الرصيد"), 0, 0);
+        balanceBar.Controls.Add(_balanceUrl, 1, 0);
+        balanceBar.Controls.Add(NewCaption("علامة النجاح"), 2, 0);
+        balanceBar.Controls.Add(_successMarker, 3, 0);
+        card.Controls.Add(balanceBar);
 
         return card;
     }
@@ -473,7 +472,7 @@ public sealed class SmsSettingsPage : SrPage
         return new SmsSettings
         {
             IsEnabled = _enabled.Checked,
-            ProviderCode = (_preset.SelectedItem as SmsProviderPreset)?.Code ?? "custom",
+            ProviderCode = (_preset.SelectedItem as SmsProviderPreset)?.Code ?? SmsProviderPresets.CustomCode,
             ProviderName = _providerName.Text.Trim(),
             SendUrl = _sendUrl.Text.Trim(),
             Method = _method.SelectedIndex == 1 ? SmsHttpMethod.Post : SmsHttpMethod.Get,
@@ -756,7 +755,7 @@ public sealed class SmsSettingsPage : SrPage
         if (p is null) return;
 
         _presetNote.Text = p.Note;
-        if (p.Code == "custom") { UpdateFieldStates(); return; }
+        if (p.Code == SmsProviderPresets.CustomCode) { UpdateFieldStates(); return; }
 
         _providerName.Text = p.Name;
         _sendUrl.Text = p.SendUrl;
@@ -780,14 +779,12 @@ public sealed class SmsSettingsPage : SrPage
 
     private static void AddColumn(SrDataGridView grid, string header, int width)
     {
-        DataGridViewColumnCollection cols = grid.Columns;
-        var col = new DataGridViewTextBoxColumn
+        grid.Columns.Add(new DataGridViewTextBoxColumn
         {
             HeaderText = header,
             ReadOnly = true,
             FillWeight = width,
-        };
-        cols.Add(col);
+        });
     }
 
     private static SrTextBox NewText(string placeholder)
@@ -840,7 +837,7 @@ public sealed class SmsSettingsPage : SrPage
 
     private static SrLabel NewCaption(string text)
     {
-        var l = new SrLabel
+        return new SrLabel
         {
             Text = text,
             Role = SrTextRole.Caption,
@@ -849,7 +846,6 @@ public sealed class SmsSettingsPage : SrPage
             TextAlign = ContentAlignment.MiddleRight,
             Margin = new Padding(0, 4, 8, 4),
         };
-        return l;
     }
 
     private static string? NullIfBlank(string? value)

@@ -12,7 +12,7 @@ public enum SrIcon
 
     Plus = Add,
     ExternalLink = ArrowUpRightFromSquare, OpenInNew = ArrowUpRightFromSquare,
-    RefreshCw = Refresh, ReloadRider = Refresh, Loop = Refresh,
+    RefreshCw = Refresh, Loop = Refresh,
     CalendarDays = Calendar,
     Cancel = Close, X = Close,
     Done = Check,
@@ -24,7 +24,7 @@ public enum SrIcon
     Users = Family, UsersRound = Family, StudentGroup = Family,
     FilePdf = FileText, FileLines = FileText,
     UploadCloud = FileUp, Import = FileUp,
-    Save = FloppyDisk, SaveRider = FloppyDisk,
+    Save = FloppyDisk,
     SlidersHorizontal = Sliders,
 }
 
