@@ -15,11 +15,6 @@ using PriroNor.Services.Behavior;
 namespace PriroNor.App.Views;
 
 using System.Threading; using System.ComponentModel;
-using Button = PriroNor.Controls.SrButton;
-using ComboBox = PriroNor.Controls.SrComboBox;
-using Label = PriroNor.Controls.SrLabel;
-using Panel = System.Windows.Forms.Panel;
-using TextBox = PriroNor.Controls.SrTextBox;
 
 public sealed class BehaviorFormsPage : SrPage
 {
@@ -32,22 +27,22 @@ public sealed class BehaviorFormsPage : SrPage
     private readonly Panel _previewTab;
 
     private readonly ListBox _formList;
-    private readonly Label _formHint;
+    private readonly SrLabel _formHint;
 
-    private readonly TextBox _studentSearch;
-    private readonly ComboBox _studentPicker;
-    private readonly ComboBox _violationPicker;
-    private readonly TextBox _extra;
-    private readonly Label _extraCaption;
+    private readonly SrTextBox _studentSearch;
+    private readonly SrComboBox _studentPicker;
+    private readonly SrComboBox _violationPicker;
+    private readonly SrTextBox _extra;
+    private readonly SrLabel _extraCaption;
     private readonly DateTimePicker _date;
-    private readonly Label _dateCaption;
+    private readonly SrLabel _dateCaption;
     private readonly CheckBox _hijriDate;
-    private readonly Label _status;
+    private readonly SrLabel _status;
 
     private readonly SrPdfPreview _preview;
-    private readonly Button _print;
-    private readonly Button _save;
-    private readonly Button _openExternal;
+    private readonly SrButton _print;
+    private readonly SrButton _save;
+    private readonly SrButton _openExternal;
 
     private List<StudentLookup> _students = [];
     private List<StudentLookup> _shownStudents = [];
@@ -105,7 +100,7 @@ public sealed class BehaviorFormsPage : SrPage
             Padding = new Padding(12, 64, 12, 12),
         };
 
-        _studentSearch = new TextBox
+        _studentSearch = new SrTextBox
         {
             PlaceholderText = "ابحث عن الطالب بالاسم أو السجل",
             Dock = DockStyle.Fill,
@@ -114,7 +109,7 @@ public sealed class BehaviorFormsPage : SrPage
         };
         _studentPicker = NewCombo("اختر الطالب");
         _violationPicker = NewCombo("اختر المخالفة");
-        _extra = new TextBox { Dock = DockStyle.Fill, Height = 38, Margin = new Padding(0, 6, 16, 6) };
+        _extra = new SrTextBox { Dock = DockStyle.Fill, Height = 38, Margin = new Padding(0, 6, 16, 6) };
         _date = new DateTimePicker
         {
             Format = DateTimePickerFormat.Short,
@@ -133,7 +128,7 @@ public sealed class BehaviorFormsPage : SrPage
             Margin = new Padding(0, 10, 0, 0),
             BackColor = Color.Transparent,
         };
-        _formHint = new Label { Role = SrTextRole.Secondary, Dock = DockStyle.Fill, AutoSize = false, Text = "اختر نموذجاً من القائمة." };
+        _formHint = new SrLabel { Role = SrTextRole.Secondary, Dock = DockStyle.Fill, AutoSize = false, Text = "اختر نموذجاً من القائمة." };
         _extraCaption = NewCaption("حقل إضافي");
         _dateCaption = NewCaption("التاريخ");
 
@@ -214,7 +209,7 @@ public sealed class BehaviorFormsPage : SrPage
         _openExternal = toolbar.AddButton("فتح خارجياً", SrIcon.OpenInNew, SrButtonVariant.Ghost, AccentRole.Primary);
         SetOutputButtons(enabled: false);
 
-        var status = new Label
+        _status = new SrLabel
         {
             Dock = DockStyle.Bottom,
             Role = SrTextRole.Caption,
@@ -223,7 +218,6 @@ public sealed class BehaviorFormsPage : SrPage
             TextAlign = ContentAlignment.MiddleLeft,
             Text = "اختر نموذجاً ثم اضغط «معاينة».",
         };
-        _status = status;
 
         var content = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
         content.Controls.Add(_previewTab);
@@ -438,7 +432,7 @@ public sealed class BehaviorFormsPage : SrPage
                 using var dlg = new SaveFileDialog
                 {
                     Filter = "ملف PDF (*.pdf)|*.pdf",
-                    FileName = $"{(int)info.Number:D2}-{info.Title.Replace('/', '-')}-{DateTime.Now:yyyy-MM-dd}.pdf",
+                    FileName = $"{info.Number:D2}-{info.Title.Replace('/', '-')}-{DateTime.Now:yyyy-MM-dd}.pdf",
                 };
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                 {
@@ -592,7 +586,7 @@ public sealed class BehaviorFormsPage : SrPage
         _openExternal.Enabled = enabled;
     }
 
-    private static ComboBox NewCombo(string placeholder) => new()
+    private static SrComboBox NewCombo(string placeholder) => new()
     {
         PlaceholderText = placeholder,
         Dock = DockStyle.Fill,
@@ -600,7 +594,7 @@ public sealed class BehaviorFormsPage : SrPage
         Margin = new Padding(0, 6, 16, 6),
     };
 
-    private static Label NewCaption(string text) => new()
+    private static SrLabel NewCaption(string text) => new()
     {
         Text = text,
         Role = SrTextRole.Secondary,

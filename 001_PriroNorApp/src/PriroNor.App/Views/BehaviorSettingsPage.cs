@@ -203,11 +203,11 @@ public sealed class BehaviorSettingsPage : SrPage
                 var id = Int(row, "Id");
                 Result<int> result = Tab switch
                 {
-                    Stages => await service.SaveStageAsync(id, Text(row, "Name"), Int(row, "Sort")),
-                    Degrees => await service.SaveDegreeAsync(id, StageId, Int(row, "Number"), Text(row, "Title"), _remote.Checked, Dec(row, "Deduction") ?? 0),
-                    Types => await service.SaveTypeAsync(id, DegreeId, Text(row, "Text"), Dec(row, "Deduction"), Int(row, "Sort")),
-                    Actions => await service.SaveActionAsync(id, DegreeId, Int(row, "Order"), Text(row, "Title"), Text(row, "Details"), Dec(row, "Deduction") ?? 0),
-                    _ => await service.SavePositiveActionAsync(id, Text(row, "Text"), Dec(row, "Points") ?? 0, Int(row, "Sort")),
+                    Stages => await service.SaveStageAsync(id, CellText(row, "Name"), Int(row, "Sort")),
+                    Degrees => await service.SaveDegreeAsync(id, StageId, Int(row, "Number"), CellText(row, "Title"), _remote.Checked, Dec(row, "Deduction") ?? 0),
+                    Types => await service.SaveTypeAsync(id, DegreeId, CellText(row, "Text"), Dec(row, "Deduction"), Int(row, "Sort")),
+                    Actions => await service.SaveActionAsync(id, DegreeId, Int(row, "Order"), CellText(row, "Title"), CellText(row, "Details"), Dec(row, "Deduction") ?? 0),
+                    _ => await service.SavePositiveActionAsync(id, CellText(row, "Text"), Dec(row, "Points") ?? 0, Int(row, "Sort")),
                 };
                 if (result.IsFailure)
                 {
@@ -241,7 +241,7 @@ public sealed class BehaviorSettingsPage : SrPage
             Note("اختر مخالفة محفوظة من الجدول أولاً.", warning: true);
             return;
         }
-        if (!SrDialog.Confirm(FindForm(), "حذف مخالفة", $"ستُحذف «{Text(row, "Text")}» من اللائحة.",
+        if (!SrDialog.Confirm(FindForm(), "حذف مخالفة", $"ستُحذف «{CellText(row, "Text")}» من اللائحة.",
                 "المخالفة المسجّلة على طلاب لا تُحذف.", danger: true))
             return;
 
@@ -295,11 +295,11 @@ public sealed class BehaviorSettingsPage : SrPage
         _binding = false;
     }
 
-    private static string Text(DataGridViewRow row, string column) => row.Cells[column].Value?.ToString()?.Trim() ?? string.Empty;
+    private static string CellText(DataGridViewRow row, string column) => row.Cells[column].Value?.ToString()?.Trim() ?? string.Empty;
 
-    private static int Int(DataGridViewRow row, string column) => int.TryParse(Text(row, column), out var n) ? n : 0;
+    private static int Int(DataGridViewRow row, string column) => int.TryParse(CellText(row, column), out var n) ? n : 0;
 
-    private static decimal? Dec(DataGridViewRow row, string column) => decimal.TryParse(Text(row, column), out var n) ? n : null;
+    private static decimal? Dec(DataGridViewRow row, string column) => decimal.TryParse(CellText(row, column), out var n) ? n : null;
 
     private void Note(string message, bool success = false, bool warning = false, bool error = false)
     {

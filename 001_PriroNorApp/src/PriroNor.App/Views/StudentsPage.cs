@@ -20,7 +20,7 @@ public sealed class StudentsPage : SrPage
     private readonly SrComboBox _sectionFilter;
     private readonly SrComboBox _classroomFilter;
     private readonly SrComboBox _sortMode;
-    private readonly CheckBox _activeOnly;
+    private readonly CheckBox _showWithdrawn;
 
     private readonly SrDataGridView _grid;
     private readonly SrLabel _summary;
@@ -50,14 +50,14 @@ public sealed class StudentsPage : SrPage
             new SortItem(StudentSortMode.SeatNumber, "رقم الجلوس")
         });
         _sortMode.SelectedIndex = 0;
-        _activeOnly = new CheckBox
+        _showWithdrawn = new CheckBox
         {
             Text = "إظهار المطويّ قيدهم",
             Checked = false,
             AutoSize = true,
             Margin = new Padding(0, 10, 10, 8)
         };
-        toolbar.Controls.Add(_activeOnly);
+        toolbar.Controls.Add(_showWithdrawn);
         var refresh = toolbar.AddButton("تحديث", SrIcon.Refresh);
         _export = toolbar.AddButton("تصدير Excel", SrIcon.FileExcel, accent: AccentRole.Secondary);
 
@@ -80,12 +80,12 @@ public sealed class StudentsPage : SrPage
 
         _search.InnerTextBox.TextChanged += (_, _) => QueueReload();
         _schoolFilter.SelectedIndexChanged += async (_, _) => await OnSchoolChangedAsync();
-        _systemFilter.SelectedIndexChanged += async (_, _) => await OnUpstreamChangedAsync();
+        _systemFilter.SelectedIndexChanged += async (_, _) => await OnSystemChangedAsync();
         _gradeFilter.SelectedIndexChanged += async (_, _) => await OnGradeChangedAsync();
         _sectionFilter.SelectedIndexChanged += (_, _) => QueueReload();
         _classroomFilter.SelectedIndexChanged += (_, _) => QueueReload();
         _sortMode.SelectedIndexChanged += (_, _) => QueueReload();
-        _activeOnly.CheckedChanged += (_, _) => QueueReload();
+        _showWithdrawn.CheckedChanged += (_, _) => QueueReload();
         refresh.Click += async (_, _) => await ReloadFiltersAndDataAsync();
         _export.Click += OnExportClicked;
     }
@@ -161,7 +161,7 @@ public sealed class StudentsPage : SrPage
         await ReloadAsync();
     }
 
-    private async Task OnUpstreamChangedAsync()
+    private async Task OnSystemChangedAsync()
     {
         if (_suspendReload) return;
         _suspendReload = true;
@@ -207,18 +207,18 @@ public sealed class StudentsPage : SrPage
     {
         int schoolId = Selected(_schoolFilter);
 
-        var active = db.Students.AsNoTracking();
+        var inSchool = db.Students.AsNoTracking();
         if (schoolId > 0)
-            active = active.Where(s => s.SchoolId == schoolId);
+            inSchool = inSchool.Where(s => s.SchoolId == schoolId);
 
-        var systems = await active.Where(s => s.EduSystem != null)
+        var systems = await inSchool.Where(s => s.EduSystem != null)
             .Select(s => new FilterItem(s.EduSystemId!.Value, s.EduSystem!.Name))
             .Distinct().ToListAsync(ct);
         var systemItems = systems.OrderBy(x => x.Label, ArabicNameComparer.Instance).ToList();
         Fill(_systemFilter, "كل الأنظمة", systemItems);
 
         int systemId = Selected(_systemFilter);
-        var scoped = active;
+        var scoped = inSchool;
         if (systemId > 0)
             scoped = scoped.Where(s => s.EduSystemId == systemId);
 
@@ -294,7 +294,7 @@ public sealed class StudentsPage : SrPage
             int classroomId = Selected(_classroomFilter);
             if (classroomId > 0) q = q.Where(s => s.ClassroomId == classroomId);
 
-            if (!_activeOnly.Checked)
+            if (!_showWithdrawn.Checked)
                 q = q.Where(s => s.IsActive);
 
             string term = _search.Text.Trim();

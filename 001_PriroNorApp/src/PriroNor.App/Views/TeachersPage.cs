@@ -434,7 +434,7 @@ public sealed class TeachersPage : SrPage
         using var dialog = new SaveFileDialog
         {
             Title = "حفظ قالب بيانات المعلّمين",
-            Filter = "ملف Excel (*.xlsx)|*.xlsx",
+            Filter = TeacherImport.FileFilter,
             FileName = "قالب-المعلمين.xlsx",
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
         };
@@ -459,7 +459,7 @@ public sealed class TeachersPage : SrPage
         using var dialog = new OpenFileDialog
         {
             Title = "اختر ملف بيانات المعلّمين",
-            Filter = "ملف Excel (*.xlsx)|*.xlsx",
+            Filter = TeacherImport.FileFilter,
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
         };
 

@@ -276,7 +276,7 @@ public sealed class ViolationsPage : SrPage
             }
 
             var templates = await sms.GetTemplatesAsync();
-            var template = templates.FirstOrDefault(t => t.Code == "violation" && t.IsEnabled);
+            var template = templates.FirstOrDefault(t => t.Code == Services.Messaging.SmsDefaultTemplates.Violation && t.IsEnabled);
             if (template is null)
             {
                 Note("لا يوجد قالب «إشعار بمخالفة سلوكية» مفعّل. أنشئه من شاشة إعدادات الرسائل.", warning: true);
@@ -332,7 +332,7 @@ public sealed class ViolationsPage : SrPage
             foreach (var v in reachable)
             {
                 var phone = phones[v.StudentId].GuardianPhone;
-                var send = await sms.SendAsync(phone, Render(v), v.StudentId, v.Id, "violation", false);
+                var send = await sms.SendAsync(phone, Render(v), v.StudentId, v.Id, Services.Messaging.SmsDefaultTemplates.Violation, false);
                 if (send.IsSuccess) sentIds.Add(v.Id);
                 else failures.Add(string.Concat(v.StudentName, ": ", send.Error));
             }
