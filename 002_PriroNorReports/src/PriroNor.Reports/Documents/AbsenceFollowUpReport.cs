@@ -45,7 +45,7 @@ public sealed class AbsenceFollowUpReport : SchoolReportDocument
                 .AlignCenter()
                 .PaddingTop(40)
                 .Text("لا توجد حالات غياب أو تأخّر في هذه المدة.")
-                .FontColor("#6B7480");
+                .FontColor(ReportTheme.Muted);
             return;
         }
 
@@ -66,7 +66,7 @@ public sealed class AbsenceFollowUpReport : SchoolReportDocument
         container
             .Background("#E3F2EF")
             .Border(0.5f)
-            .BorderColor("#C7CED6")
+            .BorderColor(ReportTheme.Line)
             .Padding(6)
             .Row(row =>
             {
@@ -77,7 +77,7 @@ public sealed class AbsenceFollowUpReport : SchoolReportDocument
                 row.AutoItem().Text(
                     $"بلغ أو تجاوز حدّ الإشعار ({Bidi.Number(_alertThreshold)} أيام): " +
                     $"{Bidi.Number(flagged)} من {Bidi.Number(_rows.Count)}")
-                    .FontColor(flagged > 0 ? "#B3261E" : "#6B7480");
+                    .FontColor(flagged > 0 ? "#B3261E" : ReportTheme.Muted);
             });
     }
 
@@ -214,6 +214,6 @@ public sealed class AbsenceFollowUpReport : SchoolReportDocument
         container
             .Text(note)
             .FontSize(Options.BaseFontSize - 1.5f)
-            .FontColor("#6B7480");
+            .FontColor(ReportTheme.Muted);
     }
 }

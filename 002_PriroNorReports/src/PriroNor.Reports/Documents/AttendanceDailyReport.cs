@@ -34,7 +34,7 @@ public sealed class AttendanceDailyReport : SchoolReportDocument
         if (_rows.Count == 0)
         {
             container.AlignCenter().PaddingTop(40).Text($"لا توجد سجلات حضور بتاريخ {Bidi.GregorianDate(_date)}.")
-                .FontColor("#6B7480");
+                .FontColor(ReportTheme.Muted);
             return;
         }
 
@@ -58,7 +58,7 @@ public sealed class AttendanceDailyReport : SchoolReportDocument
             foreach (AttendanceStatus status in Enum.GetValues<AttendanceStatus>().Distinct())
             {
                 if (counts[status] == 0 && status != AttendanceStatus.Present) continue;
-                row.RelativeItem().Background(ReportTheme.ForStatus(status)).Border(0.5f).BorderColor("#C7CED6").Padding(6).Column(c =>
+                row.RelativeItem().Background(ReportTheme.ForStatus(status)).Border(0.5f).BorderColor(ReportTheme.Line).Padding(6).Column(c =>
                 {
                     c.Item().AlignCenter().Text(ReportTheme.StatusName(status)).FontSize(Options.BaseFontSize - 1);
                     c.Item().AlignCenter().Text(Bidi.Number(counts[status])).FontSize(Options.BaseFontSize + 5).Bold();
@@ -123,8 +123,8 @@ public sealed class AttendanceDailyReport : SchoolReportDocument
             {
                 row.AutoItem().Row(item =>
                 {
-                    item.ConstantItem(10).Height(10).Background(ReportTheme.ForStatus(status)).Border(0.5f).BorderColor("#C7CED6");
-                    item.AutoItem().PaddingHorizontal(4).Text(ReportTheme.StatusName(status)).FontSize(Options.BaseFontSize - 1.5f).FontColor("#6B7480");
+                    item.ConstantItem(10).Height(10).Background(ReportTheme.ForStatus(status)).Border(0.5f).BorderColor(ReportTheme.Line);
+                    item.AutoItem().PaddingHorizontal(4).Text(ReportTheme.StatusName(status)).FontSize(Options.BaseFontSize - 1.5f).FontColor(ReportTheme.Muted);
                 });
             }
         });

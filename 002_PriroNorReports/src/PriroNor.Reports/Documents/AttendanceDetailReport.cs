@@ -34,7 +34,7 @@ public sealed class AttendanceDetailReport : SchoolReportDocument
         if (people.Count == 0)
         {
             container.AlignCenter().PaddingTop(40).Text($"لا توجد سجلات حضور بين {Bidi.GregorianDate(from)} و{Bidi.GregorianDate(to)}.")
-                .FontColor("#6B7480");
+                .FontColor(ReportTheme.Muted);
             return;
         }
 
@@ -68,10 +68,10 @@ public sealed class AttendanceDetailReport : SchoolReportDocument
 
     private void ComposePeriod(IContainer container)
     {
-        container.Background("#E3F2EF").Border(0.5f).BorderColor("#C7CED6").Padding(6).Row(row =>
+        container.Background("#E3F2EF").Border(0.5f).BorderColor(ReportTheme.Line).Padding(6).Row(row =>
         {
             row.RelativeItem().Text($"المدة: من {Bidi.GregorianDate(from)} إلى {Bidi.GregorianDate(to)}").SemiBold();
-            row.AutoItem().Text("عدد الطلاب: " + Bidi.Number(people.Count)).FontColor("#6B7480");
+            row.AutoItem().Text("عدد الطلاب: " + Bidi.Number(people.Count)).FontColor(ReportTheme.Muted);
         });
     }
 
@@ -82,7 +82,7 @@ public sealed class AttendanceDetailReport : SchoolReportDocument
             row.RelativeItem().Text(person.Name).Bold().FontSize(Options.BaseFontSize + 2);
             row.AutoItem().PaddingHorizontal(8).Text(text =>
             {
-                text.DefaultTextStyle(x => x.FontColor("#6B7480"));
+                text.DefaultTextStyle(x => x.FontColor(ReportTheme.Muted));
                 if (!string.IsNullOrWhiteSpace(person.NationalId))
                 {
                     text.Span("الهوية: " + Bidi.Ltr(person.NationalId) + "   ");
@@ -157,7 +157,7 @@ public sealed class AttendanceDetailReport : SchoolReportDocument
 
     private void ComposeSummary(IContainer container, AttendanceDetailPerson person)
     {
-        container.Border(0.5f).BorderColor("#C7CED6").Background("#F7F9FA").Padding(6).Row(row =>
+        container.Border(0.5f).BorderColor(ReportTheme.Line).Background("#F7F9FA").Padding(6).Row(row =>
         {
             row.Spacing(6);
             Box(row, "أيام السجل", Bidi.Number(person.Days.Count), "#FFFFFF");
@@ -179,9 +179,9 @@ public sealed class AttendanceDetailReport : SchoolReportDocument
 
     private void Box(RowDescriptor row, string caption, string value, string background = "#FFFFFF")
     {
-        row.RelativeItem().Background(background).Border(0.5f).BorderColor("#C7CED6").Padding(4).Column(c =>
+        row.RelativeItem().Background(background).Border(0.5f).BorderColor(ReportTheme.Line).Padding(4).Column(c =>
         {
-            c.Item().AlignCenter().Text(caption).FontSize(Options.BaseFontSize - 1.5f).FontColor("#6B7480");
+            c.Item().AlignCenter().Text(caption).FontSize(Options.BaseFontSize - 1.5f).FontColor(ReportTheme.Muted);
             c.Item().AlignCenter().Text(value).FontSize(Options.BaseFontSize + 1).SemiBold();
         });
     }

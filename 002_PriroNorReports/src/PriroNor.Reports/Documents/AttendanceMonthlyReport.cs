@@ -39,7 +39,7 @@ public sealed class AttendanceMonthlyReport : SchoolReportDocument
     {
         if (_rows.Count == 0)
         {
-            container.AlignCenter().PaddingTop(40).Text("لا توجد بيانات حضور لهذا الشهر.").FontColor("#6B7480");
+            container.AlignCenter().PaddingTop(40).Text("لا توجد بيانات حضور لهذا الشهر.").FontColor(ReportTheme.Muted);
             return;
         }
 
@@ -126,8 +126,8 @@ public sealed class AttendanceMonthlyReport : SchoolReportDocument
             {
                 row.AutoItem().Row(item =>
                 {
-                    item.ConstantItem(10).Height(10).Background((Color)ReportTheme.ForStatus(status)).Border(0.5f).BorderColor("#C7CED6");
-                    item.AutoItem().PaddingHorizontal(4).Text($"{ShortCode(status)} = {ReportTheme.StatusName(status)}").FontSize(Options.BaseFontSize - 1.5f).FontColor("#6B7480");
+                    item.ConstantItem(10).Height(10).Background(ReportTheme.ForStatus(status)).Border(0.5f).BorderColor(ReportTheme.Line);
+                    item.AutoItem().PaddingHorizontal(4).Text($"{ShortCode(status)} = {ReportTheme.StatusName(status)}").FontSize(Options.BaseFontSize - 1.5f).FontColor(ReportTheme.Muted);
                 });
             }
         });

@@ -43,7 +43,7 @@ public sealed class BehaviorReport : SchoolReportDocument
         {
             container.AlignCenter().PaddingTop(40)
                 .Text($"لا توجد مخالفات بين {Bidi.GregorianDate(_from)} و{Bidi.GregorianDate(_to)}.")
-                .FontColor("#6B7480");
+                .FontColor(ReportTheme.Muted);
             return;
         }
 
@@ -56,7 +56,7 @@ public sealed class BehaviorReport : SchoolReportDocument
             column.Item().Text(
                     "درجة السلوك من 100: ثمانون للسلوك الإيجابي تُمنح تلقائياً ويُحسم منها، "
                     + "وعشرون للسلوك المتميز تُكتسب بفرص التعويض.")
-                .FontSize(Options.BaseFontSize - 1.5f).FontColor("#6B7480");
+                .FontSize(Options.BaseFontSize - 1.5f).FontColor(ReportTheme.Muted);
         });
     }
 
@@ -70,14 +70,14 @@ public sealed class BehaviorReport : SchoolReportDocument
             : _summary.Sum(s => s.Violations);
 
         container.Background("#E3F2EF").Border(0.5f)
-            .BorderColor("#C7CED6").Padding(6)
+            .BorderColor(ReportTheme.Line).Padding(6)
             .Row(row =>
             {
                 row.RelativeItem(1).Text($"المدة: من {Bidi.GregorianDate(_from)} إلى {Bidi.GregorianDate(_to)}").SemiBold();
                 row.AutoItem().Text(
                         $"عدد المخالفات: {Bidi.Number(count)}   " +
                         $"مجموع الحسم: {Bidi.Ltr(deducted.ToString("0.##"))}")
-                    .FontColor("#6B7480");
+                    .FontColor(ReportTheme.Muted);
             });
     }
 

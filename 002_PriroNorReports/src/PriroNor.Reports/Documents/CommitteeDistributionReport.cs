@@ -36,7 +36,7 @@ public sealed class CommitteeDistributionReport
         {
             container.AlignCenter().PaddingTop(40)
                 .Text("لا توجد لجان أو قاعات معرّفة.")
-                .FontColor("#6B7480");
+                .FontColor(ReportTheme.Muted);
             return;
         }
 

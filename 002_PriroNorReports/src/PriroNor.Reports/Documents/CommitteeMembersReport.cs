@@ -20,7 +20,7 @@ public sealed class CommitteeMembersReport : SchoolReportDocument
     {
         if (_members.Count == 0)
         {
-            container.AlignCenter().PaddingTop(40).Text("لا يوجد أعضاء لجان مسجّلون.").FontColor("#6B7480");
+            container.AlignCenter().PaddingTop(40).Text("لا يوجد أعضاء لجان مسجّلون.").FontColor(ReportTheme.Muted);
             return;
         }
 

@@ -22,7 +22,7 @@ public sealed class GradesSheetReport(
     {
         if (groups.Count == 0 || subjects.Count == 0)
         {
-            container.AlignCenter().PaddingTop(40).Text("لا توجد درجات لعرضها.").FontColor("#6B7480");
+            container.AlignCenter().PaddingTop(40).Text("لا توجد درجات لعرضها.").FontColor(ReportTheme.Muted);
             return;
         }
         var visible = subjects.Take(MaxSubjects).ToList();

@@ -84,7 +84,7 @@ public sealed class OmrAnswerSheetReport : SchoolReportDocument
         });
 
     private void ComposeStudentBlock(IContainer container) =>
-        container.Border(1).BorderColor("#C7CED6").Padding(8).Row(row =>
+        container.Border(1).BorderColor(ReportTheme.Line).Padding(8).Row(row =>
         {
             row.RelativeItem().Column(c =>
             {
@@ -109,7 +109,7 @@ public sealed class OmrAnswerSheetReport : SchoolReportDocument
     private void ComposeSeatNumberGrid(IContainer container)
     {
         var digits = Math.Clamp(sheet_.SeatNumberDigits, 2, 8);
-        container.Border(1).BorderColor("#C7CED6").Padding(6).ContentFromLeftToRight().Column(block =>
+        container.Border(1).BorderColor(ReportTheme.Line).Padding(6).ContentFromLeftToRight().Column(block =>
         {
             block.Item().ContentFromRightToLeft().Text("ظلّل رقم الجلوس").SemiBold().FontSize(Options.BaseFontSize - 0.5f);
             block.Item().PaddingTop(4).Table(table =>
@@ -204,7 +204,7 @@ public sealed class OmrAnswerSheetReport : SchoolReportDocument
     private IContainer BubbleCell(IContainer container, int rowIndex) =>
         container
             .Background(rowIndex % 2 == 1 ? "#F7F9FA" : Colors.White)
-            .BorderBottom(0.4f).BorderColor("#C7CED6")
+            .BorderBottom(0.4f).BorderColor(ReportTheme.Line)
             .PaddingVertical(0.5f).PaddingHorizontal(2)
             .AlignCenter().AlignMiddle();
 

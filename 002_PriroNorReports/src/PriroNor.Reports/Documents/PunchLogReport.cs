@@ -19,24 +19,24 @@ public sealed class PunchLogReport(ReportContext context, ReportOptions options,
         {
             container.AlignCenter().PaddingTop(40)
                 .Text($"لا توجد بصمات مسجّلة بين {Bidi.GregorianDate(from)} و{Bidi.GregorianDate(to)}.")
-                .FontColor("#6B7480");
+                .FontColor(ReportTheme.Muted);
             return;
         }
 
         container.Column(column =>
         {
             column.Spacing(10);
-            column.Item().Background("#E3F2EF").Border(0.5f).BorderColor("#C7CED6").Padding(6).Row(row =>
+            column.Item().Background("#E3F2EF").Border(0.5f).BorderColor(ReportTheme.Line).Padding(6).Row(row =>
             {
                 row.RelativeItem().Text("المدة: من " + Bidi.GregorianDate(from) + " إلى " + Bidi.GregorianDate(to)).SemiBold();
-                row.AutoItem().Text("عدد البصمات: " + Bidi.Number(rows.Count)).FontColor("#6B7480");
+                row.AutoItem().Text("عدد البصمات: " + Bidi.Number(rows.Count)).FontColor(ReportTheme.Muted);
             });
 
             column.Item().Element(ComposeTable);
 
             if (!Wide)
                 column.Item().Text("لعرض رقم الهوية ورقم المستخدم على الجهاز ووسيلة التحقّق والمصدر، اطبع التقرير عرضياً.")
-                    .FontSize(Options.BaseFontSize - 1.5f).FontColor("#6B7480");
+                    .FontSize(Options.BaseFontSize - 1.5f).FontColor(ReportTheme.Muted);
         });
     }
 

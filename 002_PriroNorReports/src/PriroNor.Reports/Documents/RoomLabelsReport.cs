@@ -22,7 +22,7 @@ public sealed class RoomLabelsReport : SchoolReportDocument
     {
         if (_rooms.Count == 0)
         {
-            container.AlignCenter().PaddingTop(40).Text("لا توجد قاعات معرّفة.").FontColor("#6B7480");
+            container.AlignCenter().PaddingTop(40).Text("لا توجد قاعات معرّفة.").FontColor(ReportTheme.Muted);
             return;
         }
 
@@ -37,7 +37,7 @@ public sealed class RoomLabelsReport : SchoolReportDocument
                     label.Item().PaddingTop(2).AlignCenter().Text(room.RoomName).FontSize(Options.BaseFontSize + 14).Bold();
                     if (!string.IsNullOrWhiteSpace(room.Venue))
                     {
-                        label.Item().AlignCenter().Text(room.Venue).FontSize(Options.BaseFontSize + 1).FontColor("#6B7480");
+                        label.Item().AlignCenter().Text(room.Venue).FontSize(Options.BaseFontSize + 1).FontColor(ReportTheme.Muted);
                     }
 
                     label.Item().PaddingTop(8).Row(row =>

@@ -31,7 +31,7 @@ public sealed class SeatCardsReport : SchoolReportDocument
     {
         if (students.Count == 0)
         {
-            container.AlignCenter().PaddingTop(40).Text("لا يوجد طلاب.").FontColor("#6B7480");
+            container.AlignCenter().PaddingTop(40).Text("لا يوجد طلاب.").FontColor(ReportTheme.Muted);
             return;
         }
 
@@ -60,17 +60,17 @@ public sealed class SeatCardsReport : SchoolReportDocument
 
     private void Card(IContainer container, SeatCardRow student)
     {
-        container.Border(1).BorderColor("#C7CED6").Background(Colors.White).Padding(10).Column(card =>
+        container.Border(1).BorderColor(ReportTheme.Line).Background(Colors.White).Padding(10).Column(card =>
         {
             card.Spacing(4);
             card.Item().AlignCenter().Text(Context.SchoolName).FontSize(Options.BaseFontSize).SemiBold();
-            card.Item().AlignCenter().Text("بطاقة دخول الاختبار").FontSize(Options.BaseFontSize - 1).FontColor("#6B7480");
-            card.Item().LineHorizontal(0.5f).LineColor("#C7CED6");
+            card.Item().AlignCenter().Text("بطاقة دخول الاختبار").FontSize(Options.BaseFontSize - 1).FontColor(ReportTheme.Muted);
+            card.Item().LineHorizontal(0.5f).LineColor(ReportTheme.Line);
             card.Item().Text(student.FullName).FontSize(Options.BaseFontSize + 2).Bold();
             card.Item().Text($"رقم الهوية: {Bidi.Ltr(student.NationalId)}").FontSize(Options.BaseFontSize - 1);
             if (!string.IsNullOrWhiteSpace(student.Grade))
             {
-                card.Item().Text($"{student.Grade} — {student.Classroom}").FontSize(Options.BaseFontSize - 1).FontColor("#6B7480");
+                card.Item().Text($"{student.Grade} — {student.Classroom}").FontSize(Options.BaseFontSize - 1).FontColor(ReportTheme.Muted);
             }
 
             card.Item().PaddingTop(4).Background("#E3F2EF").Padding(8).Row(row =>

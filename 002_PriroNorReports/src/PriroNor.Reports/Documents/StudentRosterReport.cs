@@ -25,7 +25,7 @@ public sealed class StudentRosterReport : SchoolReportDocument
     {
         if (_groups.Count == 0)
         {
-            container.AlignCenter().PaddingTop(40).Text("لا توجد بيانات لعرضها.").FontColor("#6B7480");
+            container.AlignCenter().PaddingTop(40).Text("لا توجد بيانات لعرضها.").FontColor(ReportTheme.Muted);
             return;
         }
 
@@ -42,7 +42,7 @@ public sealed class StudentRosterReport : SchoolReportDocument
                     }
 
                     section.Item().Element(table => ComposeTable(table, group.Rows));
-                    section.Item().PaddingTop(3).Text("عدد الطلاب: " + Bidi.Number(group.Rows.Count)).FontSize(Options.BaseFontSize - 1).FontColor("#6B7480");
+                    section.Item().PaddingTop(3).Text("عدد الطلاب: " + Bidi.Number(group.Rows.Count)).FontSize(Options.BaseFontSize - 1).FontColor(ReportTheme.Muted);
                 });
             }
         });

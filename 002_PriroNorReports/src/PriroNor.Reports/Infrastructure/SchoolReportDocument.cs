@@ -69,10 +69,10 @@ public abstract class SchoolReportDocument : IDocument
             {
                 row.RelativeItem(1).Column(side =>
                 {
-                    side.Item().Text("المملكة العربية السعودية").FontSize(Options.BaseFontSize - 0.5f).FontColor("#6B7480");
-                    side.Item().Text("وزارة التعليم").FontSize(Options.BaseFontSize - 0.5f).FontColor("#6B7480");
+                    side.Item().Text("المملكة العربية السعودية").FontSize(Options.BaseFontSize - 0.5f).FontColor(ReportTheme.Muted);
+                    side.Item().Text("وزارة التعليم").FontSize(Options.BaseFontSize - 0.5f).FontColor(ReportTheme.Muted);
                     if (!string.IsNullOrWhiteSpace(Context.Directorate))
-                        side.Item().Text(Context.Directorate).FontSize(Options.BaseFontSize - 0.5f).FontColor("#6B7480");
+                        side.Item().Text(Context.Directorate).FontSize(Options.BaseFontSize - 0.5f).FontColor(ReportTheme.Muted);
                     side.Item().Text(Context.SchoolName).FontSize(Options.BaseFontSize).SemiBold();
                 });
 
@@ -88,25 +88,25 @@ public abstract class SchoolReportDocument : IDocument
                 {
                     if (!string.IsNullOrWhiteSpace(Context.AcademicYear))
                         side.Item().Text("العام الدراسي: " + Bidi.Ltr(Context.AcademicYear))
-                            .FontSize(Options.BaseFontSize - 0.5f).FontColor("#6B7480");
+                            .FontSize(Options.BaseFontSize - 0.5f).FontColor(ReportTheme.Muted);
                     side.Item().Text("التاريخ: " + Bidi.GregorianDate(Context.PrintedAt))
-                        .FontSize(Options.BaseFontSize - 0.5f).FontColor("#6B7480");
+                        .FontSize(Options.BaseFontSize - 0.5f).FontColor(ReportTheme.Muted);
                     if (Context.ShowHijriDate)
                         side.Item().Text("الموافق: " + Bidi.HijriDate(Context.PrintedAt) + " هـ")
-                            .FontSize(Options.BaseFontSize - 0.5f).FontColor("#6B7480");
+                            .FontSize(Options.BaseFontSize - 0.5f).FontColor(ReportTheme.Muted);
                     if (!string.IsNullOrWhiteSpace(Context.MinistryNumber))
                         side.Item().Text("الرقم الإحصائي: " + Bidi.Ltr(Context.MinistryNumber))
-                            .FontSize(Options.BaseFontSize - 0.5f).FontColor("#6B7480");
+                            .FontSize(Options.BaseFontSize - 0.5f).FontColor(ReportTheme.Muted);
                 });
             });
 
-            column.Item().PaddingTop(6).LineHorizontal(1).LineColor("#C7CED6");
+            column.Item().PaddingTop(6).LineHorizontal(1).LineColor(ReportTheme.Line);
             column.Item().PaddingTop(6).AlignCenter().Text(Context.Title)
                 .Bold().FontSize(Options.BaseFontSize + 4f).WordSpacing(0.25f).FontColor("#0E6B5C");
             if (!string.IsNullOrWhiteSpace(Context.Subtitle))
                 column.Item().AlignCenter().Text(Context.Subtitle)
-                    .FontSize(Options.BaseFontSize).FontColor("#6B7480");
-            column.Item().PaddingTop(6).LineHorizontal(1).LineColor("#C7CED6");
+                    .FontSize(Options.BaseFontSize).FontColor(ReportTheme.Muted);
+            column.Item().PaddingTop(6).LineHorizontal(1).LineColor(ReportTheme.Line);
 
             column.Item().Element(ComposeHeaderExtras);
         });
@@ -125,7 +125,7 @@ public abstract class SchoolReportDocument : IDocument
                     row.RelativeItem().AlignCenter().Width(150).Column(c =>
                     {
                         c.Item().AlignCenter().Text("مدير المدرسة").FontSize(Options.BaseFontSize - 0.5f);
-                        c.Item().PaddingTop(20).LineHorizontal(0.8f).LineColor("#C7CED6");
+                        c.Item().PaddingTop(20).LineHorizontal(0.8f).LineColor(ReportTheme.Line);
                     });
 
                     row.ConstantItem(30);
@@ -133,38 +133,38 @@ public abstract class SchoolReportDocument : IDocument
                     row.RelativeItem().AlignCenter().Width(150).Column(c =>
                     {
                         c.Item().AlignCenter().Text("المعدّ").FontSize(Options.BaseFontSize - 0.5f);
-                        c.Item().PaddingTop(20).LineHorizontal(0.8f).LineColor("#C7CED6");
+                        c.Item().PaddingTop(20).LineHorizontal(0.8f).LineColor(ReportTheme.Line);
                     });
                 });
             }
 
-            column.Item().LineHorizontal(0.8f).LineColor("#C7CED6");
+            column.Item().LineHorizontal(0.8f).LineColor(ReportTheme.Line);
             column.Item().PaddingTop(4).Row(row =>
             {
                 row.RelativeItem().Text(text =>
                 {
-                    text.DefaultTextStyle(x => x.FontSize(Options.BaseFontSize - 1.5f).FontColor("#6B7480"));
+                    text.DefaultTextStyle(x => x.FontSize(Options.BaseFontSize - 1.5f).FontColor(ReportTheme.Muted));
                     text.Span("صفحة ");
                     text.CurrentPageNumber();
                     text.Span(" من ");
                     text.TotalPages();
                 });
                 row.RelativeItem().AlignRight().Text(string.IsNullOrWhiteSpace(Context.PrintedBy) ? "رصد نور" : $"رصد نور — {Context.PrintedBy}")
-                    .FontSize(Options.BaseFontSize - 1.5f).FontColor("#6B7480");
+                    .FontSize(Options.BaseFontSize - 1.5f).FontColor(ReportTheme.Muted);
             });
         });
     }
 
     protected IContainer HeaderCell(IContainer container) =>
-        container.Background("#E3F2EF").BorderBottom(1).BorderColor("#C7CED6")
+        container.Background("#E3F2EF").BorderBottom(1).BorderColor(ReportTheme.Line)
             .PaddingVertical(4).PaddingHorizontal(3).AlignCenter().AlignMiddle();
 
     protected IContainer BodyCell(IContainer container, int rowIndex) =>
         container.Background(rowIndex % 2 == 1 ? "#F7F9FA" : Colors.White)
-            .BorderBottom(0.5f).BorderColor("#C7CED6")
+            .BorderBottom(0.5f).BorderColor(ReportTheme.Line)
             .PaddingVertical(3).PaddingHorizontal(3).AlignMiddle();
 
     protected IContainer ColoredCell(IContainer container, string background) =>
-        container.Background(background).BorderBottom(0.5f).BorderColor("#C7CED6")
+        container.Background(background).BorderBottom(0.5f).BorderColor(ReportTheme.Line)
             .PaddingVertical(3).PaddingHorizontal(3).AlignCenter().AlignMiddle();
 }

@@ -30,12 +30,12 @@ public sealed class AbsenceProcedureForm : OfficialFormDocument
     {
         container.Column(column =>
         {
-            StudentHeader(column, _student, withRank: false);
+            StudentHeader(column, _student, showStage: false);
             column.Item().PaddingTop(6)
                 .Text(_excused
                     ? "الغياب بعذر: تُتَّخذ الإجراءات التالية دون حسم من درجة المواظبة."
                     : "الغياب بدون عذر: تُتَّخذ الإجراءات التالية مع الحسم من درجة المواظبة.")
-                .FontSize(Options.BaseFontSize - 0.5f).FontColor("#6B7480");
+                .FontSize(Options.BaseFontSize - 0.5f).FontColor(PriroNor.Reports.Infrastructure.ReportTheme.Muted);
 
             column.Item().PaddingTop(10).Table(table =>
             {

@@ -23,18 +23,18 @@ public sealed class AbuseReportForm : OfficialFormDocument
     {
         container.Column(column =>
         {
-            FieldRow(column, ("اليوم:", (string?)null, 2), ("التاريخ:", (string?)null, 2), ("الساعة:", (string?)null, 2));
+            FieldRow(column, ("اليوم:", null, 2), ("التاريخ:", null, 2), ("الساعة:", null, 2));
 
             column.Item().Element(c => SectionTitle(c, "بيانات الحالة المتعرّضة للعنف"));
-            FieldRow(column, ("الاسم:", student?.Name, 3), ("العمر:", (string?)null, 1));
-            FieldRow(column, ("الحالة الاجتماعية:", (string?)null, 1), ("الجنس:", (string?)null, 1));
-            FieldRow(column, ("رقم السجل المدني:", Bidi.Ltr(student?.NationalId), 1), ("الجنسية:", (string?)null, 1));
-            FieldRow(column, ("رقم الهاتف:", (string?)null, 1), ("رقم الجوال:", Bidi.Ltr(student?.GuardianPhone), 1));
-            FieldRow(column, ("العنوان:", (string?)null, 1));
+            FieldRow(column, ("الاسم:", student?.Name, 3), ("العمر:", null, 1));
+            FieldRow(column, ("الحالة الاجتماعية:", null, 1), ("الجنس:", null, 1));
+            FieldRow(column, ("رقم السجل المدني:", Bidi.Ltr(student?.NationalId), 1), ("الجنسية:", null, 1));
+            FieldRow(column, ("رقم الهاتف:", null, 1), ("رقم الجوال:", Bidi.Ltr(student?.GuardianPhone), 1));
+            FieldRow(column, ("العنوان:", null, 1));
 
             column.Item().Element(c => SectionTitle(c, "بيانات الجهة المبلِّغة"));
-            FieldRow(column, ("اسم المبلِّغ:", (string?)null, 3), ("رقم السجل المدني:", (string?)null, 2));
-            FieldRow(column, ("الجنسية:", (string?)null, 2), ("رقم الهاتف:", (string?)null, 2), ("رقم الجوال:", (string?)null, 2));
+            FieldRow(column, ("اسم المبلِّغ:", null, 3), ("رقم السجل المدني:", null, 2));
+            FieldRow(column, ("الجنسية:", null, 2), ("رقم الهاتف:", null, 2), ("رقم الجوال:", null, 2));
             FieldRow(column, ("العنوان:", Context.SchoolName, 1));
 
             column.Item().Element(c => SectionTitle(c, "ملخّص المشكلة"));

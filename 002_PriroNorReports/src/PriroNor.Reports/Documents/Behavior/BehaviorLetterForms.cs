@@ -136,7 +136,7 @@ public sealed class GuardianInvitationForm(
             });
 
             // ── الردّ ───────────────────────────────────────────────────
-            column.Item().PaddingTop(22).BorderTop(1).BorderColor("#C7CED6").PaddingTop(10).Column(reply =>
+            column.Item().PaddingTop(22).BorderTop(1).BorderColor(ReportTheme.Line).PaddingTop(10).Column(reply =>
             {
                 reply.Item().Text("ردّ وليّ الأمر:")
                     .Bold().FontSize(Options.BaseFontSize + 0.5f).FontColor("#0E6B5C");

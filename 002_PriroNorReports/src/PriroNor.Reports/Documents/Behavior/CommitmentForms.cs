@@ -72,7 +72,7 @@ public sealed class SchoolCommitmentForm : OfficialFormDocument
     /// <summary>حاوية جانبيّة مؤطَّرة: رأس بعنوان (الطالب/وليّ الأمر) ثمّ محتواها.</summary>
     private void Side(IContainer container, string title, System.Action<ColumnDescriptor> body)
     {
-        container.Border(0.8f).BorderColor("#C7CED6").Row(row =>
+        container.Border(0.8f).BorderColor(ReportTheme.Line).Row(row =>
         {
             row.ConstantItem(34).Background("#E3F2EF").AlignCenter().AlignMiddle()
                 .Text(title).FontSize(Options.BaseFontSize - 1).SemiBold();

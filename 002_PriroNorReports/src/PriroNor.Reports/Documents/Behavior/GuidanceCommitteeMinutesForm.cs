@@ -36,7 +36,7 @@ public sealed class GuidanceCommitteeMinutesForm : OfficialFormDocument
     {
         container.Column(column =>
         {
-            FieldRow(column, ("اليوم:", (string?)null, 2), ("التاريخ:", (string?)null, 2), ("الساعة:", (string?)null, 2));
+            FieldRow(column, ("اليوم:", null, 2), ("التاريخ:", null, 2), ("الساعة:", null, 2));
             if (student != null)
                 FieldRow(column, ("اسم الطالب/الطالبة:", student.Name, 3), ("الصف:", student.Grade, 2));
 

@@ -34,7 +34,7 @@ public sealed class IncidentReportForm : OfficialFormDocument
             StudentHeader(column, student, gender: true);
             FieldRow(column, ("المشكلة السلوكية:", violation?.TypeText, 3), ("درجتها:", violation?.DegreeTitle, 2));
             FieldRow(column, ("تاريخ الواقعة:", violation != null ? Bidi.GregorianDate(violation.OccurredOn) : null, 2),
-                     ("وقتها:", (string?)null, 2));
+                     ("وقتها:", null, 2));
 
             column.Item().PaddingTop(12).Text("نوع المشاهدة المضبوطة:").FontSize(Options.BaseFontSize).SemiBold();
             column.Item().PaddingTop(2).Row(row =>

@@ -34,11 +34,11 @@ public abstract class OfficialFormDocument : SchoolReportDocument
 
     /// <summary>The student's name, grade and classroom, with the stage, national ID and gender where the form asks.</summary>
     protected void StudentHeader(ColumnDescriptor column, FormStudent? student,
-        bool withRank = true, bool showNationalId = true, bool gender = false)
+        bool showStage = true, bool showNationalId = true, bool gender = false)
     {
         FieldRow(column, ("اسم الطالب/الطالبة:", student?.Name, 3), ("الصف:", student?.Grade, 2), ("الفصل:", student?.Classroom, 1));
         var more = new List<(string Label, string? Value, int Weight)>();
-        if (withRank) more.Add(("المرحلة:", student?.Stage, 2));
+        if (showStage) more.Add(("المرحلة:", student?.Stage, 2));
         if (showNationalId) more.Add(("رقم الهوية:", Bidi.Ltr(student?.NationalId), 2));
         if (gender) more.Add(("الجنس:", null, 1));
         if (more.Count > 0) FieldRow(column, more.ToArray());

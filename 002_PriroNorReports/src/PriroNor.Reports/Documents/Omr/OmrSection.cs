@@ -13,7 +13,7 @@ namespace PriroNor.Reports.Documents.Omr;
 ///     Marking boxes per digit position when <paramref name="Kind"/> is
 ///     <see cref="OmrSectionKind.MultipleChoice"/>.
 /// </param>
-/// <param name="DifficultyColumns">How many digits to lay out across.</param>
+/// <param name="Columns">How many digits to lay out across.</param>
 /// <param name="Marks">
 ///     Highest score a <see cref="OmrSectionKind.Score"/> group lets the checker mark.
 /// </param>
@@ -32,7 +32,7 @@ public sealed record OmrSection(
     OmrSectionKind Kind,
     int Count,
     int OptionsPerQuestion = 0,
-    int DifficultyColumns = 1,
+    int Columns = 1,
     decimal Marks = 0m,
     decimal RatingStep = 0m,
     string? TitleArabic = null,

@@ -426,7 +426,7 @@ public sealed partial class OmrSheetDocument : IDocument
             // The ID is drawn with a Code 39 barcode font, and printed as
             // digits below it.
             column.Item().Height(Compact ? 36 : 50).AlignCenter().AlignMiddle()
-                .Text(ReportFonts.ToCode39(id)).FontFamily("IDAutomationHC39M")
+                .Text(ReportFonts.ToCode39(id)).FontFamily(ReportFonts.Barcode)
                 .FontSize(Compact ? 9 : 12).LineHeight(1);
             column.Item().AlignCenter().Row(row =>
             {
@@ -719,7 +719,7 @@ public sealed partial class OmrSheetDocument : IDocument
         OmrSectionKind.ExtraMarks => 3 * (OptionPitch + 2),
         OmrSectionKind.Practical => StripPerRow(section) * OptionPitch,
         _ => EffectiveColumns(section) * QuestionWidth(section)
-             + (EffectiveColumns(section) - 1) * 3
+             + (EffectiveColumns(section) - 1) * ColumnGap
     };
 
     private float QuestionWidth(OmrSection section)
@@ -728,7 +728,7 @@ public sealed partial class OmrSheetDocument : IDocument
     private int EffectiveColumns(OmrSection section)
     {
         plan ??= BuildPlan();
-        return plan.TryGetValue(section, out var chosen) ? chosen : FitWidth(section, section.DifficultyColumns);
+        return plan.TryGetValue(section, out var chosen) ? chosen : FitWidth(section, section.Columns);
     }
 
     private const float ColumnGap = 3;
@@ -771,7 +771,7 @@ public sealed partial class OmrSheetDocument : IDocument
             .ToList();
         foreach (var section in sections)
         {
-            columns[section] = FitWidth(section, section.DifficultyColumns);
+            columns[section] = FitWidth(section, section.Columns);
         }
         plan = columns;
         return plan = SpreadToFit(columns, sections);
@@ -941,7 +941,7 @@ public sealed partial class OmrSheetDocument : IDocument
     {
         var possible = ScoreLabels(section).Length;
         // A section asking for columns wraps its strip at that many bubbles.
-        return section.DifficultyColumns <= 1 ? possible : Math.Min(section.DifficultyColumns, possible);
+        return section.Columns <= 1 ? possible : Math.Min(section.Columns, possible);
     }
 
     private void ComposeScoreStrip(IContainer container, OmrSection section)
@@ -1071,7 +1071,7 @@ public sealed partial class OmrSheetDocument : IDocument
     private string StudentName() => data.IsTeacherKey ? (data.TeacherName ?? Text.TeacherKeyTitle) : (data.StudentName ?? " ");
 
     private string? BarcodeValue() =>
-        data.IsTeacherKey ? "0000000000" : data.NationalId;
+        data.IsTeacherKey ? OmrSheetData.TeacherKeyBarcode : data.NationalId;
 
     private string? GradeLine()
     {
