@@ -79,7 +79,7 @@ internal class Program
                 }
 
                 // الرسائل المفرطة الحجم تُتجاهل دون تحليل.
-                if (line.Length > 8 * 1024 * 1024)
+                if (line.Length > ZkProtocol.MaxMessageBytes)
                 {
                     continue;
                 }
@@ -124,7 +124,7 @@ internal class Program
             return ZkResponse.Fail("", "رسالة فارغة.", "BAD_REQUEST");
         }
 
-        if (request.Version != 1)
+        if (request.Version != ZkProtocol.Version)
         {
             return ZkResponse.Fail(request.Id,
                 $"إصدار البروتوكول غير متوافق (الجسر 1، الطلب {request.Version}).",
@@ -178,7 +178,7 @@ internal class Program
         var response = ZkResponse.Ok(request.Id);
         switch (request.Command)
         {
-            case ZkCommand.Connect:
+            case ZkCommand.TestConnection:
                 response.DeviceStatus = device.ReadStatus();
                 response.Message = "تم الاتصال بالجهاز بنجاح.";
                 break;
