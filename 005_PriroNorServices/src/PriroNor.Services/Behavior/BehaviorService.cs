@@ -179,10 +179,9 @@ public sealed class BehaviorService
             return Result<int>.Failure("الدرجة المضافة أكبر من صفر.", "INVALID_POINTS");
 
         // اللائحة تحدّ تقدير المدرسة بست درجات للممارسة الواحدة.
-        const decimal SingleActionCap = 6m;
-        if (points > SingleActionCap)
+        if (points > BehaviorRules.MaxSingleAward)
             return Result<int>.Failure(
-                $"اللائحة تحدّ تقدير المدرسة بـ{SingleActionCap:0.##} درجات " +
+                $"اللائحة تحدّ تقدير المدرسة بـ{BehaviorRules.MaxSingleAward:0.##} درجات " +
                 "للممارسة الواحدة.",
                 "ABOVE_SINGLE_CAP");
 
@@ -429,9 +428,6 @@ public sealed class BehaviorService
     public Task<List<ViolationRow>> GetPendingActionsAsync(CancellationToken ct = default)
         => LoadViolationsAsync(v => !v.ActionExecuted && v.Student.IsActive, ct);
 
-    /// <summary>شفرة حالة الحضور «غياب».</summary>
-    private const int AbsentAttendanceStatusCode = 2;
-
     /// <summary>
     /// طلاب نشطون بلغ عدد أيام غيابهم في الفترة الحدّ المطلوب، الأكثر غياباً أولاً.
     /// </summary>
@@ -443,7 +439,7 @@ public sealed class BehaviorService
             .AsNoTracking()
             .Where(a => a.Date >= from && a.Date <= to
                         && a.Student != null && a.Student.IsActive
-                        && (int)a.Status == AbsentAttendanceStatusCode)
+                        && a.Status == AttendanceStatus.Absent)
             .Select(a => new
             {
                 a.StudentId,
@@ -501,8 +497,8 @@ public sealed class BehaviorService
 
         var deductions = violations.Sum();
         return new BehaviorScore(
-            Math.Max(0m, 80m - deductions),
-            Math.Min(20m, added),
+            Math.Max(0m, BehaviorRules.PositiveAllowance - deductions),
+            Math.Min(BehaviorRules.DistinguishedCap, added),
             deductions,
             violations.Count);
     }

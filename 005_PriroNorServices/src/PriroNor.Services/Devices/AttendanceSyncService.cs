@@ -46,10 +46,9 @@ public sealed class AttendanceSyncService
         // الافتراضي: ما بعد آخر بصمة مخزّنة لهذا الجهاز.
         if (since is null)
         {
-            var last = await _db.AttendanceRecords
+            since = await _db.AttendanceRecords
                 .Where(r => r.DeviceId == device.Id)
                 .MaxAsync(r => (DateTime?)r.PunchTime, ct);
-            since = last;
         }
 
         var fetch = await _bridge.FetchAttendanceAsync(new ZkDeviceInfo

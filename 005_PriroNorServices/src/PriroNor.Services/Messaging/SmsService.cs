@@ -35,7 +35,7 @@ namespace PriroNor.Services.Messaging
         /// <summary>إعدادات الإرسال — صف واحد يُنشأ عند الحاجة.</summary>
         public async Task<SmsSettings> GetSettingsAsync(CancellationToken ct = default)
         {
-            SmsSettings? settings = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.FirstOrDefaultAsync<SmsSettings>(db.SmsSettings, (SmsSettings s) => (s.Id == 1), ct);
+            SmsSettings? settings = await db.SmsSettings.FirstOrDefaultAsync(s => s.Id == SettingsId, ct);
             if (settings != null)
             {
                 return settings;
@@ -45,7 +45,7 @@ namespace PriroNor.Services.Messaging
             {
                 Id = SettingsId,
                 IsEnabled = false,
-                ProviderCode = "custom",
+                ProviderCode = SmsProviderPresets.CustomCode,
                 ProviderName = string.Empty,
                 CountryCode = "966"
             };
@@ -70,9 +70,8 @@ namespace PriroNor.Services.Messaging
                 {
                     return Result.Failure("لا يمكن تفعيل الإرسال بلا رابط مزوّد.", "NO_URL");
                 }
-                Uri? target;
                 if (!Uri.TryCreate(RemovePlaceholders(edited.SendUrl),
-                        UriKind.Absolute, out target) ||
+                        UriKind.Absolute, out var target) ||
                     (target.Scheme != Uri.UriSchemeHttps &&
                      target.Scheme != Uri.UriSchemeHttp))
                 {
@@ -87,28 +86,7 @@ namespace PriroNor.Services.Messaging
                         "طلب POST يحتاج قالب جسم الطلب.", "NO_BODY");
                 }
             }
-            int from = edited.QuietFromHour;
-            bool hourWrong;
-            if (from >= 0 && from <= 23)
-            {
-                int to2 = edited.QuietToHour;
-                bool flag;
-                if (to2 >= 0)
-                {
-                    int to3 = edited.QuietToHour;
-                    flag = (to3 > 23);
-                }
-                else
-                {
-                    flag = true;
-                }
-                hourWrong = flag;
-            }
-            else
-            {
-                hourWrong = true;
-            }
-            if (hourWrong)
+            if (edited.QuietFromHour is < 0 or > 23 || edited.QuietToHour is < 0 or > 23)
             {
                 return Result.Failure(
                     "ساعات الإمساك يجب أن تكون بين 0 و23.", "BAD_HOURS");
@@ -139,7 +117,7 @@ namespace PriroNor.Services.Messaging
         /// <summary>قوالب الرسائل مرتّبة.</summary>
         public async Task<List<SmsTemplate>> GetTemplatesAsync(CancellationToken ct = default)
         {
-            return await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToListAsync<SmsTemplate>(System.Linq.Queryable.OrderBy<SmsTemplate, int>(db.SmsTemplates, (SmsTemplate t) => (t.SortOrder)), ct);
+            return await db.SmsTemplates.OrderBy(t => t.SortOrder).ToListAsync(ct);
         }
 
         /// <summary>
@@ -148,22 +126,18 @@ namespace PriroNor.Services.Messaging
         /// </summary>
         public async Task<int> SeedTemplatesAsync(CancellationToken ct = default)
         {
-            HashSet<string> existingCodes = (await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToListAsync<string>(System.Linq.Queryable.Select<SmsTemplate, string>(db.SmsTemplates, (SmsTemplate t) => (t.Code)), ct)).ToHashSet();
+            HashSet<string> existingCodes = (await db.SmsTemplates.Select(t => t.Code).ToListAsync(ct)).ToHashSet();
             int added = 0;
-            foreach ((string code, string title, string body, int sortOrder) item in SmsDefaultTemplates.All)
+            foreach (var (code, title, body, sortOrder) in SmsDefaultTemplates.All)
             {
-                string itemCode = item.code;
-                string itemTitle = item.title;
-                string itemBody = item.body;
-                int itemSortOrder = item.sortOrder;
-                if (!existingCodes.Contains(itemCode))
+                if (!existingCodes.Contains(code))
                 {
                     db.SmsTemplates.Add(new SmsTemplate
                     {
-                        Code = itemCode,
-                        Title = itemTitle,
-                        Body = itemBody,
-                        SortOrder = itemSortOrder,
+                        Code = code,
+                        Title = title,
+                        Body = body,
+                        SortOrder = sortOrder,
                         IsEnabled = true
                     });
                     added++;
@@ -195,11 +169,11 @@ namespace PriroNor.Services.Messaging
             SmsTemplate? entity = null;
             if (template.Id != 0)
             {
-                entity = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.FirstOrDefaultAsync<SmsTemplate>(db.SmsTemplates, (SmsTemplate t) => (t.Id == template.Id), ct);
+                entity = await db.SmsTemplates.FirstOrDefaultAsync(t => t.Id == template.Id, ct);
             }
             if (entity == null)
             {
-                if (await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.AnyAsync<SmsTemplate>(db.SmsTemplates, (SmsTemplate t) => (t.Code == template.Code), ct))
+                if (await db.SmsTemplates.AnyAsync(t => t.Code == template.Code, ct))
                 {
                     return Result<int>.Failure("رمز القالب مستخدم.", "DUPLICATE");
                 }
@@ -236,11 +210,11 @@ namespace PriroNor.Services.Messaging
                 { "days", tokens.Days },
                 { "msg", tokens.Message }
             };
-            string replaced = System.Text.RegularExpressions.Regex.Replace(template, "\\{(\\w+)\\}", (System.Text.RegularExpressions.Match match) => (values.TryGetValue(match.Groups[1].Value, out string? v) ? ((v != null) ? v : string.Empty) : match.Value));
+            string replaced = Regex.Replace(template, "\\{(\\w+)\\}", match => values.TryGetValue(match.Groups[1].Value, out var v) ? v ?? string.Empty : match.Value);
             // أقواس بقيت فارغة بعد غياب قيمتها (الدرجة/الإجراء مثلاً) تُحذف،
             // والفراغات المتكرّرة تُطوى إلى فراغ واحد.
-            replaced = System.Text.RegularExpressions.Regex.Replace(replaced, "\\(\\s*\\)", string.Empty);
-            return System.Text.RegularExpressions.Regex.Replace(replaced, "[ \\t]{2,}", " ").Trim();
+            replaced = Regex.Replace(replaced, "\\(\\s*\\)", string.Empty);
+            return Regex.Replace(replaced, "[ \\t]{2,}", " ").Trim();
         }
 
         /// <summary>
@@ -263,11 +237,11 @@ namespace PriroNor.Services.Messaging
                 }
                 else if (ch >= '٠' && ch <= '٩')
                 {
-                    digits.Append((char)(48 + (ch - 1632)));
+                    digits.Append((char)('0' + (ch - '٠')));
                 }
                 else if (ch >= '۰' && ch <= '۹')
                 {
-                    digits.Append((char)(48 + (ch - 1776)));
+                    digits.Append((char)('0' + (ch - '۰')));
                 }
             }
             string number = digits.ToString();
@@ -278,7 +252,7 @@ namespace PriroNor.Services.Messaging
             string code = string.IsNullOrWhiteSpace(countryCode) ? "966" : countryCode.Trim();
             if (number.StartsWith("00", StringComparison.Ordinal))
             {
-                number = number.Substring(2, number.Length - 2);
+                number = number.Substring(2);
             }
             if (number.StartsWith(code, StringComparison.Ordinal))
             {
@@ -286,7 +260,7 @@ namespace PriroNor.Services.Messaging
             }
             if (number.StartsWith('0'))
             {
-                return code + number.Substring(1, number.Length - 1);
+                return code + number.Substring(1);
             }
             return code + number;
         }
@@ -349,11 +323,11 @@ namespace PriroNor.Services.Messaging
 
             Result<string> outcome = await CallProviderAsync(
                 settings, number, message.Body, ct);
-            message.Status = (outcome.IsSuccess
+            message.Status = outcome.IsSuccess
                 ? SmsStatus.Sent
-                : SmsStatus.Failed);
-            message.ProviderResponse = Trim(outcome.IsSuccess ? outcome.Value : outcome.Error);
-            message.SentAtUtc = (outcome.IsSuccess ? new DateTime?(DateTime.UtcNow) : null);
+                : SmsStatus.Failed;
+            message.ProviderResponse = Truncate(outcome.IsSuccess ? outcome.Value : outcome.Error);
+            message.SentAtUtc = outcome.IsSuccess ? DateTime.UtcNow : null;
             await db.SaveChangesAsync(CancellationToken.None);
             return outcome.IsSuccess ? Result<long>.Success(message.Id) : Result<long>.Failure(outcome.Error, "SEND_FAILED");
         }
@@ -382,11 +356,11 @@ namespace PriroNor.Services.Messaging
                 PhoneNumber = number,
                 Body = body,
                 TemplateCode = "test",
-                Status = (outcome.IsSuccess
+                Status = outcome.IsSuccess
                     ? SmsStatus.Sent
-                    : SmsStatus.Failed),
-                ProviderResponse = Trim(outcome.IsSuccess ? outcome.Value : outcome.Error),
-                SentAtUtc = (outcome.IsSuccess ? new DateTime?(DateTime.UtcNow) : null)
+                    : SmsStatus.Failed,
+                ProviderResponse = Truncate(outcome.IsSuccess ? outcome.Value : outcome.Error),
+                SentAtUtc = outcome.IsSuccess ? DateTime.UtcNow : null
             });
             await db.SaveChangesAsync(ct);
             return outcome;
@@ -414,12 +388,11 @@ namespace PriroNor.Services.Messaging
                         string text = Redact((await response.Content.ReadAsStringAsync()).Trim(), draft);
                         if (!response.IsSuccessStatusCode)
                         {
-                            int statusCode = (int)response.StatusCode;
-                            return Result<string>.Failure(string.Format("المزوّد ردّ بالحالة {0}: {1}", statusCode, Trim(text)), "HTTP");
+                            return Result<string>.Failure(string.Format("المزوّد ردّ بالحالة {0}: {1}", (int)response.StatusCode, Truncate(text)), "HTTP");
                         }
                         SmsSettings current = await GetSettingsAsync(ct);
-                        current.LastBalance = Trim(text, 100);
-                        current.LastBalanceAtUtc = new DateTime?(DateTime.UtcNow);
+                        current.LastBalance = Truncate(text, 100);
+                        current.LastBalanceAtUtc = DateTime.UtcNow;
                         await db.SaveChangesAsync(ct);
                         return Result<string>.Success(text);
                     }
@@ -435,17 +408,17 @@ namespace PriroNor.Services.Messaging
         public async Task<List<SmsLogRow>> GetLogAsync(
             int take = 200, CancellationToken ct = default)
         {
-            var rows = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.ToListAsync(System.Linq.Queryable.Take(System.Linq.Queryable.OrderByDescending<SmsMessage, long>(Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.AsNoTracking<SmsMessage>(db.SmsMessages), (SmsMessage m) => (m.Id)), take).Select(m => new
+            var rows = await db.SmsMessages.AsNoTracking().OrderByDescending(m => m.Id).Take(take).Select(m => new
             {
                 m.Id,
                 m.SentAtUtc,
-                StudentName = ((m.Student != null) ? m.Student.FullName : (string?)null),
+                StudentName = m.Student != null ? m.Student.FullName : null,
                 m.PhoneNumber,
                 m.Body,
                 m.Status,
                 m.ProviderResponse,
                 m.TemplateCode
-            }), ct);
+            }).ToListAsync(ct);
             return rows.Select(r => new SmsLogRow(r.Id, r.SentAtUtc, r.StudentName, r.PhoneNumber, r.Body, r.Status, r.ProviderResponse, r.TemplateCode)).ToList();
         }
 
@@ -487,12 +460,11 @@ namespace PriroNor.Services.Messaging
                         string redactedReply = Redact(reply, settings);
                         if (!response.IsSuccessStatusCode)
                         {
-                            int statusCode = (int)response.StatusCode;
-                            return Result<string>.Failure(string.Format("المزوّد ردّ بالحالة {0}: {1}", statusCode, Trim(redactedReply)), "HTTP");
+                            return Result<string>.Failure(string.Format("المزوّد ردّ بالحالة {0}: {1}", (int)response.StatusCode, Truncate(redactedReply)), "HTTP");
                         }
                         if (!string.IsNullOrWhiteSpace(settings.SuccessMarker) && !reply.Contains(settings.SuccessMarker!, StringComparison.OrdinalIgnoreCase))
                         {
-                            return Result<string>.Failure("ردّ المزوّد لا يحمل علامة النجاح المطلوبة: " + Trim(redactedReply), "NO_MARKER");
+                            return Result<string>.Failure("ردّ المزوّد لا يحمل علامة النجاح المطلوبة: " + Truncate(redactedReply), "NO_MARKER");
                         }
                         return Result<string>.Success(redactedReply);
                     }
@@ -522,7 +494,7 @@ namespace PriroNor.Services.Messaging
                     continue;
                 }
                 string name = line.Substring(0, colon).Trim();
-                string value = Fill(line.Substring(colon + 1, line.Length - (colon + 1)).Trim(), settings, string.Empty, string.Empty, encode: false);
+                string value = Fill(line.Substring(colon + 1).Trim(), settings, string.Empty, string.Empty, encode: false);
                 if (name.Length != 0 && value.Length != 0)
                 {
                     request.Headers.TryAddWithoutValidation(name, value);
@@ -538,7 +510,7 @@ namespace PriroNor.Services.Messaging
             bool encode,
             bool json = false)
         {
-            return System.Text.RegularExpressions.Regex.Replace(template, "\\{(user|pass|sender|to|msg)\\}", delegate (System.Text.RegularExpressions.Match match)
+            return Regex.Replace(template, "\\{(user|pass|sender|to|msg)\\}", delegate (Match match)
             {
                 string value;
                 switch (match.Groups[1].Value)
@@ -641,7 +613,7 @@ namespace PriroNor.Services.Messaging
 
         private static string RemovePlaceholders(string url) => Regex.Replace(url, @"\{\w+\}", "x");
 
-        private static string? Trim(string? value, int limit = ResponseLimit)
+        private static string? Truncate(string? value, int limit = ResponseLimit)
             => value is not null && value.Length > limit ? value[..limit] + "…" : value;
 
         private static string Safe(Exception ex, SmsSettings settings)
