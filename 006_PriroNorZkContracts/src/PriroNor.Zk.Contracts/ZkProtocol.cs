@@ -4,7 +4,6 @@ public enum ZkCommand
 {
     Ping = 0,
     TestConnection = 1,
-    Connect = TestConnection,
     FetchAttendance = 2,
     FetchUsers = 3,
     SyncClock = 4,
