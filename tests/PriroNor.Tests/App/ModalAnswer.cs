@@ -8,6 +8,9 @@ internal static class ModalAnswer
 {
     public static async Task OkAsync(Func<Task> work, string? fileName = null)
     {
+        // Mono's file dialogs start in the desktop folder (or the last one used, often the desktop), as every Windows
+        // machine has one; while it is missing they refuse the answer and ask again, forever.
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
         using var stop = new CancellationTokenSource();
         _ = Task.Run(async () =>
         {

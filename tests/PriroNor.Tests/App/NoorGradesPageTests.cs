@@ -38,8 +38,6 @@ public sealed class NoorGradesPageTests : IDisposable
             browser.Navigate(new Uri(path).AbsoluteUri);
             await Run(page, "ReadSheetAsync");
         }
-        // Mono's file dialog starts in the desktop folder (as Windows machines have) and refuses a typed file while it is missing.
-        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
         Task OpenAsync(string path) => ModalAnswer.OkAsync(() => { Call(page, "OpenGradeFile"); return Task.CompletedTask; }, path);
 
         await ReadAsync(sheet);
